@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WoWLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
