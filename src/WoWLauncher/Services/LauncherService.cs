@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using WoWLauncher.Models;
 
 namespace WoWLauncher.Services
@@ -23,7 +24,9 @@ namespace WoWLauncher.Services
         public LauncherService(MainWindow mainWindow)
         {
             _mainWindow = mainWindow;
-            _config = new LauncherConfig();
+            // launcher_config.json junto al exe (p. ej. {"ServerUrl": "http://127.0.0.1:8000"}) cambia los valores por defecto
+            string settingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_config.json");
+            _config = File.Exists(settingsPath) ? JsonConvert.DeserializeObject<LauncherConfig>(File.ReadAllText(settingsPath))! : new LauncherConfig();
             _verificationService = new FileVerificationService(_config);
             
             var appPath = AppDomain.CurrentDomain.BaseDirectory;
@@ -167,7 +170,9 @@ namespace WoWLauncher.Services
                 _bytesDownloaded = 0;
                 _downloadStartTime = DateTime.Now;
 
-                await DownloadFilesAsync(_filesToDownload, _totalFiles);
+                int failed = await DownloadFilesAsync(_filesToDownload, _totalFiles);
+                if (failed > 0)
+                    throw new Exception($"{failed} archivo(s) no se pudieron descargar");
 
                 _mainWindow.UpdateStatus("Listo para jugar", "Reparación completada exitosamente");
                 _mainWindow.UpdateProgress(100, _totalFiles, _totalFiles, "");
@@ -183,7 +188,7 @@ namespace WoWLauncher.Services
             }
         }
 
-        private async Task DownloadFilesAsync(List<Models.FileInfo> files, int totalFiles)
+        private async Task<int> DownloadFilesAsync(List<Models.FileInfo> files, int totalFiles)
         {
             var downloaded = 0;
             var failed = 0;
@@ -224,6 +229,7 @@ namespace WoWLauncher.Services
             {
                 _mainWindow.AddLog($"✓ {downloaded} archivos descargados exitosamente");
             }
+            return failed;
         }
 
         private void UpdateDownloadStats(long additionalBytes)
