@@ -71,6 +71,7 @@ public sealed class ContentIndex
 public sealed class LocalState
 {
     [JsonPropertyName("files")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, Record> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>This file is advisory; a missing or stale one only re-hashes.</summary>

@@ -18,11 +18,11 @@ namespace WowLauncher;
 /// </summary>
 public sealed class MainForm : Form
 {
-    const string Portal = "https://play.realm.example";
-    const string ManifestUrl = Portal + "/api/launcher/manifest";
-    const string AccountUrl = Portal + "/panel";
-    const string ContentUrl = Portal + "/api/content/player-client";
-    const string LoginUrl = Portal + "/api/launcher/login";
+    static readonly string Portal = Environment.GetEnvironmentVariable("WOWLAUNCHER_PORTAL")?.TrimEnd('/') ?? "https://play.realm.example";
+    static readonly string ManifestUrl = Portal + "/api/launcher/manifest";
+    static readonly string AccountUrl = Portal + "/panel";
+    static readonly string ContentUrl = Portal + "/api/content/player-client";
+    static readonly string LoginUrl = Portal + "/api/launcher/login";
     const int HeaderH = 92;
     const int RailW = 168;
     const int BarH = 76;
@@ -861,7 +861,7 @@ public sealed class MainForm : Form
         try
         {
             Log.Write("GET " + ContentUrl);
-            _content = await ContentIndex.FetchAsync(_http, ContentUrl, _auth.Token);
+            _content = await ContentIndex.FetchAsync(_http, ContentUrl, _auth.Token, CancellationToken.None);
             Log.Write($"content index: {_content.Count} file(s), {_content.Bytes / 1073741824.0:0.00} GiB, base {_content.Base}");
             await LoadPatchesAsync(_content);
         }
@@ -1020,8 +1020,8 @@ public sealed class MainForm : Form
                     _strip.Value = pr.Total > 0 ? (double)pr.Done / pr.Total : 0;
                     Say($"{p.Name} · {file} · {Patch.Human(pr.Done)} of {Patch.Human(pr.Total)}" + (pr.Rate > 0 ? $" · {pr.Rate / 1048576.0:0.0} MB/s" : ""));
                 });
-                var hash = await Downloader.FetchAsync(_http, entry.Url, target, entry.Sha256, progress, _cts.Token);
-                Log.Write($"{file} done, sha256 {hash}");
+                await Downloader.FetchAsync(_http, entry.Url, target, entry.Sha256, progress, _cts.Token);
+                Log.Write($"{file} done, sha256 {entry.Sha256}");
             }
             Say($"{p.Name} downloaded — enable it when you want it");
         }
