@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Microsoft.Extensions.Logging;
-using WowLauncher.Core.Models;
-using WowLauncher.Core.Platform;
 namespace WowLauncher.Core.Services;
 public enum LanguageError
 {

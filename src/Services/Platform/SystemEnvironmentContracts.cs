@@ -92,19 +92,6 @@ public enum PeArch
     Arm64,
 }
 
-public enum MacKind
-{
-    NotMac,
-    AppleSilicon,
-    Intel,
-}
-
-public enum ClientRuntime
-{
-    Legacy32,
-    Modern64,
-}
-
 public enum DesktopIntegrationOutcome
 {
     Installed,

@@ -1,12 +1,5 @@
 namespace WowLauncher.Services.SettingsSync;
 
-public enum PendingSyncKind
-{
-    UploadCurrent,
-    Restore,
-    Dismiss
-}
-
 /// <summary>
 /// One queued offline action; Revision is used only where the kind needs a target revision.
 /// </summary>

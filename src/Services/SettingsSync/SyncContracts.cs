@@ -2,13 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace WowLauncher.Services.SettingsSync;
 
-public enum SyncMode
-{
-    Off,
-    ApiOnly,
-    On
-}
-
 /// <summary>Resolved switch state for the UI: backend mode plus which families the backend will carry.
 /// Families may be unknown before load; unknown never behaves as active.</summary>
 public sealed class SyncCapability : IEquatable<SyncCapability>
@@ -98,20 +91,6 @@ public sealed class SyncCapability : IEquatable<SyncCapability>
     }
 }
 
-/// <summary>Outcome of one sync transport call.</summary>
-public enum SyncCallStatus
-{
-    Ok,
-    Disabled,
-    NoSession,
-    SessionUnavailable,
-    Conflict,
-    CasRace,
-    TooLarge,
-    Offline,
-    InvalidResponse,
-    Error
-}
 
 public sealed record SyncResult<T>(SyncCallStatus Status, T? Value)
 {

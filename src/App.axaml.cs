@@ -1,0 +1,90 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using Serilog;
+using WowLauncher.Localization;
+using WowLauncher.Services;
+using WowLauncher.Services.Platform;
+using WowLauncher.Startup;
+using WowLauncher.ViewModels;
+using WowLauncher.Views;
+
+namespace WowLauncher;
+
+/// <summary>
+/// The composition root: the services are created here and handed to the view models; the start
+/// runs in the splash, then the main window opens.
+/// </summary>
+public partial class App : Application
+{
+    private readonly IAppPaths _paths;
+
+    public App() : this(AppPaths.ForCurrentOs())
+    {
+    }
+
+    public App(IAppPaths paths)
+    {
+        _paths = paths;
+    }
+
+    /// <summary>The launcher's version as the splash and the rail show it.</summary>
+    public static string Version { get; } =
+        typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
+        ?? typeof(App).Assembly.GetName().Version?.ToString(3) ?? "";
+
+    public static string VersionText => "v" + Version;
+
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var config = new ConfigService(_paths);
+            // The language is set before any window, so the splash already speaks it.
+            var settings = config.Load();
+            Loc.Current = settings.LauncherLanguage.Length > 0 ? settings.LauncherLanguage : settings.Locale;
+
+            var splashModel = new SplashViewModel(VersionText);
+            var splash = new SplashWindow { DataContext = splashModel };
+            desktop.MainWindow = splash;
+            _ = StartAsync(desktop, splash, splashModel, config);
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    private async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop, Window splash,
+        SplashViewModel splashModel, IConfigService config)
+    {
+        var facts = new InitFacts();
+        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts),
+            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text));
+        var outcome = await splashModel.RunAsync(work, CancellationToken.None);
+        Log.Information("Start finished: {Outcome}", outcome);
+        if (outcome is StartupOutcome.LauncherUpdate or StartupOutcome.Cancelled)
+        {
+            desktop.Shutdown();
+            return;
+        }
+
+        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load()) };
+        desktop.MainWindow = main;
+        main.Show();
+        splash.Close();
+    }
+
+    /// <summary>The main window's view model and its pages.</summary>
+    public static MainWindowViewModel CreateShell(Models.LauncherConfig config) =>
+        new(config, VersionText, Browser.Open,
+            new PlayViewModel(Browser.Open),
+            new PatchNotesViewModel(Browser.Open),
+            new SettingsViewModel());
+}
