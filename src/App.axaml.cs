@@ -75,16 +75,16 @@ public partial class App : Application
             return;
         }
 
-        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load()) };
+        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open) };
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
     }
 
     /// <summary>The main window's view model and its pages.</summary>
-    public static MainWindowViewModel CreateShell(Models.LauncherConfig config) =>
-        new(config, VersionText, Browser.Open,
-            new PlayViewModel(Browser.Open),
-            new PatchNotesViewModel(Browser.Open),
+    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl) =>
+        new(config, VersionText, openUrl,
+            new PlayViewModel(openUrl),
+            new PatchNotesViewModel(openUrl),
             new SettingsViewModel());
 }

@@ -1,0 +1,59 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using WowLauncher.Models;
+using WowLauncher.Views;
+using Xunit;
+
+namespace WowLauncher.Tests;
+
+// The shell's view models follow Loc, which the Loc tests switch: run apart from them.
+[Collection("Loc")]
+public class ShellTests
+{
+    [AvaloniaFact]
+    public void NavRail_ClicksSwitchThePageAndTheActiveMark()
+    {
+        var window = new MainWindow { DataContext = App.CreateShell(new LauncherConfig(), _ => { }) };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var nav = window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("nav")).ToList();
+        Assert.Equal(3, nav.Count);
+        Assert.Contains("active", nav[0].Classes);
+        Assert.NotEmpty(window.GetVisualDescendants().OfType<PlayView>());
+
+        Click(window, nav[1]);
+        Assert.NotEmpty(window.GetVisualDescendants().OfType<PatchNotesView>());
+        Assert.Equal(new[] { false, true, false }, nav.Select(b => b.Classes.Contains("active")));
+
+        Click(window, nav[2]);
+        Assert.NotEmpty(window.GetVisualDescendants().OfType<SettingsView>());
+        Assert.Equal(new[] { false, false, true }, nav.Select(b => b.Classes.Contains("active")));
+        window.Close();
+    }
+
+    [Fact]
+    public void SiteLinks_OpenPagesUnderSiteBaseUrl()
+    {
+        var opened = new List<string>();
+        var shell = App.CreateShell(new LauncherConfig { SiteBaseUrl = "http://127.0.0.1:8080/" }, opened.Add);
+
+        shell.OpenForumCommand.Execute(null);
+        shell.OpenDiscordCommand.Execute(null);
+        shell.OpenDonateCommand.Execute(null);
+
+        Assert.Equal(new[] { "http://127.0.0.1:8080/forum", "http://127.0.0.1:8080/discord", "http://127.0.0.1:8080/donate" }, opened);
+    }
+
+    private static void Click(Window window, Control target)
+    {
+        var at = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
