@@ -105,21 +105,6 @@ public static class Loc
         }
     }
 
-    private static Stream? Open(string language)
-    {
-        var assembly = typeof(Loc).Assembly;
-        var stream = assembly.GetManifestResourceStream($"WowLauncher.Localization.Strings.{language}.json");
-        if (stream is not null) return stream;
-        // The build reads the "de" in Strings.de.json as a culture and puts that map, under the
-        // plain name, into the de satellite assembly.
-        try
-        {
-            return assembly.GetSatelliteAssembly(CultureInfo.GetCultureInfo(language))
-                .GetManifestResourceStream("WowLauncher.Localization.Strings.json");
-        }
-        catch (Exception e) when (e is IOException or ArgumentException)
-        {
-            return null;
-        }
-    }
+    private static Stream? Open(string language) =>
+        typeof(Loc).Assembly.GetManifestResourceStream($"WowLauncher.Localization.Strings.{language}.json");
 }
