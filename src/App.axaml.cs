@@ -75,16 +75,25 @@ public partial class App : Application
             return;
         }
 
-        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open) };
+        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, work.Reports) };
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
     }
 
-    /// <summary>The main window's view model and its pages.</summary>
-    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl) =>
-        new(config, VersionText, openUrl,
+    private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
+
+    /// <summary>The main window's view model and its pages; paths and config service default to the per-user ones.</summary>
+    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
+        IAppPaths? paths = null, IConfigService? configService = null, IReadOnlyList<InitStepReport>? startReport = null)
+    {
+        paths ??= AppPaths.ForCurrentOs();
+        var window = new MainWindowServices();
+        return new(config, VersionText, openUrl,
             new PlayViewModel(openUrl),
             new PatchNotesViewModel(openUrl),
-            new SettingsViewModel());
+            new SettingsViewModel(config, configService ?? new ConfigService(paths), paths, Version, window, window, window,
+                new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
+                new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl, startReport ?? []));
+    }
 }

@@ -1,13 +1,32 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using WowLauncher.Localization;
 using WowLauncher.Models;
+using WowLauncher.Services;
+using WowLauncher.Services.Platform;
+using WowLauncher.Startup;
 
 namespace WowLauncher.ViewModels;
 
 /// <summary>The Settings tab: launcher language, game paths and other options.</summary>
 public sealed partial class SettingsViewModel : ViewModelBase
 {
+    private readonly LauncherConfig _config;
+    private readonly IConfigService _configService;
+    private readonly IAppPaths _paths;
+    private readonly string _version;
+    private readonly IFolderPickerService _picker;
+    private readonly IClipboardService _clipboard;
+    private readonly IDisplayResolution _display;
+    private readonly IDesktopIntegrationService _desktop;
+    private readonly IUpdateCheckLog _updateLog;
+    private readonly IProblemReportSender _reportSender;
+    private readonly Func<ProblemReportViewModel, Task> _showReport;
+    private readonly Action<string> _open;
+    private readonly IdentityScrubber _scrubber = new(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.UserName);
+
     [NotifyPropertyChangedFor(nameof(HasNotice))]
     [ObservableProperty] private string _notice = "";
 
@@ -52,6 +71,40 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasStartReportCopyStatus))]
     [ObservableProperty] private string _startReportCopyStatus = "";
 
+    /// <param name="open">Opens a folder or a page (Browser.Open).</param>
+    /// <param name="startReport">The reports of this start's steps.</param>
+    public SettingsViewModel(LauncherConfig config, IConfigService configService, IAppPaths paths, string version,
+        IFolderPickerService picker, IClipboardService clipboard, IDisplayResolution display,
+        IDesktopIntegrationService desktop, IUpdateCheckLog updateLog, IProblemReportSender reportSender,
+        Func<ProblemReportViewModel, Task> showReport, Action<string> open, IReadOnlyList<InitStepReport> startReport)
+    {
+        _config = config;
+        _configService = configService;
+        _paths = paths;
+        _version = version;
+        _picker = picker;
+        _clipboard = clipboard;
+        _display = display;
+        _desktop = desktop;
+        _updateLog = updateLog;
+        _reportSender = reportSender;
+        _showReport = showReport;
+        _open = open;
+
+        SelectedLanguage = Languages.FirstOrDefault(l => l.Code == config.LauncherLanguage) ?? Languages[0];
+        WowPath = config.WowExecutablePath;
+        InstallFolder = config.PreferredInstallRoot ?? "";
+        ShowLocateClientSection = true;
+        ShowRuntimeSection = OperatingSystem.IsLinux();
+        CustomRuntimePath = config.LinuxRuntimeCustomPath;
+        ShowDesktopIntegration = desktop.IsSupported;
+        ShowReleaseInfo = true;
+        ShowTroubleshooting = true;
+        StartReport = string.Join("\n", startReport.Select(r => $"{r.State,-6} {r.Key}: {r.Detail}"));
+        OnLauncherLanguageChanged();
+        UpdateClientState();
+    }
+
     public IReadOnlyList<LauncherLanguageChoice> Languages => LauncherLanguageChoice.All;
     public ObservableCollection<string> RuntimeChoices { get; } = new();
 
@@ -62,12 +115,200 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public bool HasStartReport => StartReport.Length > 0;
     public bool HasStartReportCopyStatus => StartReportCopyStatus.Length > 0;
 
-    [RelayCommand] private void BrowseInstallFolder() { }
-    [RelayCommand] private void LocateClient() { }
-    [RelayCommand] private void ResetVideo() { }
-    [RelayCommand] private void AddToMenu() { }
-    [RelayCommand] private void CreateSupportPackage() { }
-    [RelayCommand] private void ReportProblem() { }
-    [RelayCommand] private void OpenLogFolder() { }
-    [RelayCommand] private void CopyStartReport() { }
+    /// <summary>Texts made here follow a language switch; the runtime list keeps its choice.</summary>
+    protected override void OnLauncherLanguageChanged()
+    {
+        var kind = LinuxRuntimeDecision.Kind(_config.LinuxRuntime);
+        RuntimeChoices.Clear();
+        foreach (var choice in Enum.GetValues<LinuxRuntimeKind>()) RuntimeChoices.Add(Loc.T("Settings_Runtime_" + choice));
+        SelectedRuntime = RuntimeChoices[(int)kind];
+        UpdateRuntimeStatus();
+        AddToMenuLabel = Loc.T(_config.DesktopIntegrationDone ? "Settings_AddToMenu_Again" : "Settings_AddToMenu");
+        ReleaseVersion = Loc.F("Settings_Release_Version", _version);
+        ReleaseDetails = _updateLog.LastSuccess is not { } checkedAt ? Loc.T("Settings_Release_NeverChecked")
+            : _updateLog.LastOffered.Length == 0 ? Loc.F("Settings_Release_NothingOffered", checkedAt.LocalDateTime)
+            : Loc.F("Settings_Release_Offered", checkedAt.LocalDateTime, _updateLog.LastOffered);
+    }
+
+    /// <summary>Writes the config; the notice says so when it did not reach the disk.</summary>
+    private void Save()
+    {
+        _configService.Save(_config);
+        Notice = _configService.LastSaveSucceeded ? "" : Loc.T("Settings_Notice_NotSaved");
+    }
+
+    /// <summary>"Same as the game" speaks the language of the game locale.</summary>
+    partial void OnSelectedLanguageChanged(LauncherLanguageChoice? value)
+    {
+        if (value is null || value.Code == _config.LauncherLanguage) return;
+        _config.LauncherLanguage = value.Code;
+        Save();
+        Loc.Current = value.Code.Length > 0 ? value.Code : _config.Locale;
+    }
+
+    partial void OnWowPathChanged(string value)
+    {
+        if (value == _config.WowExecutablePath) return;
+        _config.WowExecutablePath = value;
+        Save();
+        UpdateClientState();
+    }
+
+    /// <summary>A folder is taken only when the launcher can write there (ClientFolderAccess); else the old one stays.</summary>
+    partial void OnInstallFolderChanged(string value)
+    {
+        if (value == (_config.PreferredInstallRoot ?? "")) return;
+        if (value.Length > 0 && ClientFolderAccess.Check(value) is { Writable: false } refused)
+        {
+            Notice = Loc.F("Settings_InstallFolder_Refused", value, refused.Problem);
+            InstallFolder = _config.PreferredInstallRoot ?? "";
+            // A binding ignores what its own write changes back, so the box is told once the write is over.
+            Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(InstallFolder)));
+            return;
+        }
+        _config.PreferredInstallRoot = value.Length > 0 ? value : null;
+        Save();
+    }
+
+    [RelayCommand]
+    private async Task BrowseInstallFolder()
+    {
+        if (await _picker.PickFolderAsync(Loc.T("Settings_InstallFolder_Browse_A11y"), InstallFolder) is { } folder)
+            InstallFolder = folder;
+    }
+
+    /// <summary>The build of the chosen expansion, when the config names one.</summary>
+    private int? SelectedBuild => int.TryParse(_config.SelectedExpansion, out var build) ? build : null;
+
+    /// <summary>
+    /// The client folder the page works on: the selected build's install, else the folder of the
+    /// game executable path, else any recorded install holding a client.
+    /// </summary>
+    private string? ClientDirectory()
+    {
+        if (SelectedBuild is { } build)
+            return _config.ClientInstalls.TryGetValue(build, out var dir) && ClientVersion.FindExe(dir) is not null ? dir : null;
+        if (Path.IsPathRooted(_config.WowExecutablePath) && File.Exists(_config.WowExecutablePath))
+            return Path.GetDirectoryName(_config.WowExecutablePath);
+        return _config.ClientInstalls.Values.FirstOrDefault(dir => ClientVersion.FindExe(dir) is not null);
+    }
+
+    private void UpdateClientState()
+    {
+        NeedsClientLocation = ClientDirectory() is null;
+        ShowResetVideo = !NeedsClientLocation;
+    }
+
+    /// <summary>A folder holding the client: its build is read from the executable and the install recorded.</summary>
+    [RelayCommand]
+    private async Task LocateClient()
+    {
+        if (await _picker.PickFolderAsync(Loc.T("Play_Locate_A11y")) is not { } folder) return;
+        if (ClientVersion.DetectBuild(folder) is not { } build)
+        {
+            Notice = Loc.F("Settings_LocateClient_NoBuild", folder);
+            return;
+        }
+        _config.ClientInstalls[build] = folder;
+        Save();
+        UpdateClientState();
+    }
+
+    [RelayCommand]
+    private void ResetVideo()
+    {
+        if (ClientDirectory() is not { } dir)
+        {
+            ResetVideoStatus = Loc.T("Settings_LocateClient_Hint");
+            return;
+        }
+        var result = VideoReset.Apply(dir, _display.Current());
+        ResetVideoStatus = result.Decision is { } decision ? decision.Reason : Loc.F("Settings_ResetVideo_Failed", result.Error);
+    }
+
+    partial void OnSelectedRuntimeChanged(string? value)
+    {
+        // The list empties for a moment while the language switches.
+        var index = value is null ? -1 : RuntimeChoices.IndexOf(value);
+        if (index < 0) return;
+        var kind = (LinuxRuntimeKind)index;
+        IsCustomRuntime = kind == LinuxRuntimeKind.Custom;
+        if (LinuxRuntimeDecision.Setting(kind) == LinuxRuntimeDecision.Setting(LinuxRuntimeDecision.Kind(_config.LinuxRuntime))) return;
+        _config.LinuxRuntime = LinuxRuntimeDecision.Setting(kind);
+        Save();
+        UpdateRuntimeStatus();
+    }
+
+    partial void OnCustomRuntimePathChanged(string value)
+    {
+        if (value == _config.LinuxRuntimeCustomPath) return;
+        _config.LinuxRuntimeCustomPath = value;
+        Save();
+        UpdateRuntimeStatus();
+    }
+
+    /// <summary>Which runtime Play would use, and whether it is there.</summary>
+    private void UpdateRuntimeStatus()
+    {
+        var inUse = LinuxRuntimeDecision.For(_config, _paths).InUse();
+        RuntimeStatus = inUse.Source == LinuxRuntimeSource.None
+            ? Loc.T("Settings_Runtime_Status_NothingFound")
+            : Loc.F(inUse.Wine.Reason switch
+            {
+                LinuxRuntimeReason.WineGeMissing => "Settings_Runtime_Status_WineGeMissing",
+                LinuxRuntimeReason.CustomMissing => "Settings_Runtime_Status_CustomMissing",
+                _ => "Settings_Runtime_Status_Uses",
+            }, inUse.Wine.WineBinary);
+    }
+
+    [RelayCommand]
+    private async Task AddToMenu()
+    {
+        var result = await _desktop.InstallAsync();
+        if (result.Outcome is DesktopIntegrationOutcome.Installed or DesktopIntegrationOutcome.AlreadyInstalled)
+        {
+            _config.DesktopIntegrationDone = true;
+            Save();
+            AddToMenuLabel = Loc.T("Settings_AddToMenu_Again");
+            DesktopIntegrationStatus = Loc.F("Settings_DesktopIntegration_Done", result.Detail);
+        }
+        else
+        {
+            DesktopIntegrationStatus = Loc.F("Settings_DesktopIntegration_Failed", result.Detail);
+        }
+    }
+
+    private string Scrub(string text) => _scrubber.Scrub(text, _config.LastAccountName);
+
+    /// <summary>Written to the desktop folder when there is one, else to the home folder.</summary>
+    [RelayCommand]
+    private void CreateSupportPackage()
+    {
+        var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+        var target = Directory.Exists(desktop) ? desktop : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        try
+        {
+            TroubleshootingStatus = Loc.F("Settings_SupportPackage_Done", SupportPackage.Create(_paths, Scrub, StartReport, target));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            TroubleshootingStatus = Loc.F("Settings_SupportPackage_Failed", ex.Message);
+        }
+    }
+
+    /// <summary>The report carries the version, the system, the start report and the end of the log.</summary>
+    [RelayCommand]
+    private Task ReportProblem() => _showReport(new ProblemReportViewModel(_reportSender, Scrub,
+        $"Launcher {_version} on {System.Runtime.InteropServices.RuntimeInformation.OSDescription}\n\n{StartReport}\n\n{SupportPackage.LogTail(_paths, 50)}"));
+
+    [RelayCommand]
+    private void OpenLogFolder()
+    {
+        Directory.CreateDirectory(_paths.LogDir);
+        _open(_paths.LogDir);
+    }
+
+    [RelayCommand]
+    private async Task CopyStartReport() =>
+        StartReportCopyStatus = Loc.T(await _clipboard.SetTextAsync(StartReport) ? "Settings_StartReport_Copied" : "Settings_StartReport_NotCopied");
 }
