@@ -92,7 +92,8 @@ public partial class App : Application
         return new(config, VersionText, openUrl,
             new PlayViewModel(openUrl),
             new PatchNotesViewModel(openUrl),
-            new SettingsViewModel(config, configService ?? new ConfigService(paths), paths, Version, window, window, window,
+            new SettingsViewModel(config, configService ?? new ConfigService(paths), paths,
+                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Version, window, window, window,
                 new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
                 new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl, startReport ?? []));
     }

@@ -25,7 +25,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly IProblemReportSender _reportSender;
     private readonly Func<ProblemReportViewModel, Task> _showReport;
     private readonly Action<string> _open;
-    private readonly IdentityScrubber _scrubber = new(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.UserName);
+    private readonly string _home;
+    private readonly IdentityScrubber _scrubber;
 
     [NotifyPropertyChangedFor(nameof(HasNotice))]
     [ObservableProperty] private string _notice = "";
@@ -71,9 +72,10 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasStartReportCopyStatus))]
     [ObservableProperty] private string _startReportCopyStatus = "";
 
+    /// <param name="home">The user's home folder: scrubbed from reports, and where the support package goes.</param>
     /// <param name="open">Opens a folder or a page (Browser.Open).</param>
     /// <param name="startReport">The reports of this start's steps.</param>
-    public SettingsViewModel(LauncherConfig config, IConfigService configService, IAppPaths paths, string version,
+    public SettingsViewModel(LauncherConfig config, IConfigService configService, IAppPaths paths, string home, string version,
         IFolderPickerService picker, IClipboardService clipboard, IDisplayResolution display,
         IDesktopIntegrationService desktop, IUpdateCheckLog updateLog, IProblemReportSender reportSender,
         Func<ProblemReportViewModel, Task> showReport, Action<string> open, IReadOnlyList<InitStepReport> startReport)
@@ -81,6 +83,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _config = config;
         _configService = configService;
         _paths = paths;
+        _home = home;
+        _scrubber = new IdentityScrubber(home, Environment.UserName);
         _version = version;
         _picker = picker;
         _clipboard = clipboard;
@@ -280,12 +284,12 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     private string Scrub(string text) => _scrubber.Scrub(text, _config.LastAccountName);
 
-    /// <summary>Written to the desktop folder when there is one, else to the home folder.</summary>
+    /// <summary>Written to the desktop folder when the home has one, else to the home folder.</summary>
     [RelayCommand]
     private void CreateSupportPackage()
     {
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-        var target = Directory.Exists(desktop) ? desktop : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var target = Directory.Exists(desktop) && desktop.StartsWith(_home, StringComparison.Ordinal) ? desktop : _home;
         try
         {
             TroubleshootingStatus = Loc.F("Settings_SupportPackage_Done", SupportPackage.Create(_paths, Scrub, StartReport, target));
