@@ -95,6 +95,6 @@ public partial class App : Application
             new SettingsViewModel(config, configService ?? new ConfigService(paths), paths,
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Version, window, window, window,
                 new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
-                new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl, startReport ?? []));
+                new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl, () => null, startReport ?? []));
     }
 }

@@ -25,6 +25,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly IProblemReportSender _reportSender;
     private readonly Func<ProblemReportViewModel, Task> _showReport;
     private readonly Action<string> _open;
+    private readonly Func<int?> _selectedBuild;
     private readonly string _home;
     private readonly IdentityScrubber _scrubber;
 
@@ -74,11 +75,13 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     /// <param name="home">The user's home folder: scrubbed from reports, and where the support package goes.</param>
     /// <param name="open">Opens a folder or a page (Browser.Open).</param>
+    /// <param name="selectedBuild">The build of the expansion chosen on the Play page; null while none is.</param>
     /// <param name="startReport">The reports of this start's steps.</param>
     public SettingsViewModel(LauncherConfig config, IConfigService configService, IAppPaths paths, string home, string version,
         IFolderPickerService picker, IClipboardService clipboard, IDisplayResolution display,
         IDesktopIntegrationService desktop, IUpdateCheckLog updateLog, IProblemReportSender reportSender,
-        Func<ProblemReportViewModel, Task> showReport, Action<string> open, IReadOnlyList<InitStepReport> startReport)
+        Func<ProblemReportViewModel, Task> showReport, Action<string> open, Func<int?> selectedBuild,
+        IReadOnlyList<InitStepReport> startReport)
     {
         _config = config;
         _configService = configService;
@@ -94,6 +97,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _reportSender = reportSender;
         _showReport = showReport;
         _open = open;
+        _selectedBuild = selectedBuild;
 
         SelectedLanguage = Languages.FirstOrDefault(l => l.Code == config.LauncherLanguage) ?? Languages[0];
         WowPath = config.WowExecutablePath;
@@ -181,23 +185,21 @@ public sealed partial class SettingsViewModel : ViewModelBase
             InstallFolder = folder;
     }
 
-    /// <summary>The build of the chosen expansion, when the config names one.</summary>
-    private int? SelectedBuild => int.TryParse(_config.SelectedExpansion, out var build) ? build : null;
-
     /// <summary>
     /// The client folder the page works on: the selected build's install, else the folder of the
     /// game executable path, else any recorded install holding a client.
     /// </summary>
     private string? ClientDirectory()
     {
-        if (SelectedBuild is { } build)
+        if (_selectedBuild() is { } build)
             return _config.ClientInstalls.TryGetValue(build, out var dir) && ClientVersion.FindExe(dir) is not null ? dir : null;
         if (Path.IsPathRooted(_config.WowExecutablePath) && File.Exists(_config.WowExecutablePath))
             return Path.GetDirectoryName(_config.WowExecutablePath);
         return _config.ClientInstalls.Values.FirstOrDefault(dir => ClientVersion.FindExe(dir) is not null);
     }
 
-    private void UpdateClientState()
+    /// <summary>Also told when the Play page's choice changes.</summary>
+    public void UpdateClientState()
     {
         NeedsClientLocation = ClientDirectory() is null;
         ShowResetVideo = !NeedsClientLocation;

@@ -30,11 +30,11 @@ public sealed class OptionsPage : IFolderPickerService, IClipboardService, IDisp
     public string Home { get; }
 
     public SettingsViewModel Create(LauncherConfig config, IConfigService? configService = null,
-        IProblemReportSender? sender = null, params InitStepReport[] startReport) =>
+        IProblemReportSender? sender = null, Func<int?>? selectedBuild = null, InitStepReport[]? startReport = null) =>
         new(config, configService ?? new ConfigService(Paths), Paths, Home, "1.2.3", this, this, this,
             new LinuxDesktopIntegration(Paths, "/opt/launcher/WowLauncher"), new UpdateCheckLog(Paths),
             sender ?? new HttpProblemReportSender(new HttpClient(), () => ""),
-            report => { Report = report; return Task.CompletedTask; }, Opened.Add, startReport);
+            report => { Report = report; return Task.CompletedTask; }, Opened.Add, selectedBuild ?? (() => null), startReport ?? []);
 
     public Task<string?> PickFolderAsync(string title, string? startAt = null) => Task.FromResult(Picks.Dequeue());
     public Task<bool> SetTextAsync(string text) { Clipboard = text; return Task.FromResult(true); }
@@ -114,8 +114,10 @@ public sealed class OptionsPageTests : IDisposable
         var client = Folder("wow");
         // The version resource keeps its key and value as UTF-16, the value after padding.
         File.WriteAllBytes(Path.Combine(client, "WoW.exe"), Encoding.Unicode.GetBytes("MZ..FileVersion\0\01.12.1.5875\0"));
-        var config = new LauncherConfig { SelectedExpansion = "5875" };
-        var page = _page.Create(config);
+        var other = Folder("modern");
+        File.WriteAllText(Path.Combine(other, "Wow.exe"), "");
+        var config = new LauncherConfig { ClientInstalls = { [42597] = other } };
+        var page = _page.Create(config, selectedBuild: () => 5875);
         Assert.True(page.NeedsClientLocation);
         _page.Picks.Enqueue(client);
 

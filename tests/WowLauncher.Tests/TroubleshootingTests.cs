@@ -112,9 +112,9 @@ public sealed class TroubleshootingTests : IDisposable
     [Fact]
     public async Task StartReport_ListsTheSteps_AndCopyPutsItOnTheClipboard()
     {
-        var page = _page.Create(new LauncherConfig(), null, null,
+        var page = _page.Create(new LauncherConfig(), startReport: [
             new InitStepReport("folders", InitStepState.Done, "Preparing folders…", "/cfg"),
-            new InitStepReport("config", InitStepState.Failed, "Reading settings…", "timed out"));
+            new InitStepReport("config", InitStepState.Failed, "Reading settings…", "timed out")]);
 
         await page.CopyStartReportCommand.ExecuteAsync(null);
 
