@@ -105,6 +105,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         ShowLocateClientSection = true;
         ShowRuntimeSection = OperatingSystem.IsLinux();
         CustomRuntimePath = config.LinuxRuntimeCustomPath;
+        ProfileSyncEnabled = config.ProfileSyncEnabled;
         ShowDesktopIntegration = desktop.IsSupported;
         ShowReleaseInfo = true;
         ShowTroubleshooting = true;
@@ -265,6 +266,13 @@ public sealed partial class SettingsViewModel : ViewModelBase
                 LinuxRuntimeReason.CustomMissing => "Settings_Runtime_Status_CustomMissing",
                 _ => "Settings_Runtime_Status_Uses",
             }, inUse.Wine.WineBinary);
+    }
+
+    partial void OnProfileSyncEnabledChanged(bool value)
+    {
+        if (value == _config.ProfileSyncEnabled) return;
+        _config.ProfileSyncEnabled = value;
+        Save();
     }
 
     [RelayCommand]
