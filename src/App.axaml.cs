@@ -75,16 +75,27 @@ public partial class App : Application
             return;
         }
 
-        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open) };
+        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config);
+        var main = new MainWindow { DataContext = shell };
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
+        await Task.WhenAll(shell.Play.LoadAsync(), shell.Notes.LoadAsync());
     }
 
-    /// <summary>The main window's view model and its pages.</summary>
-    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl) =>
-        new(config, VersionText, openUrl,
-            new PlayViewModel(openUrl),
-            new PatchNotesViewModel(openUrl),
+    private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
+
+    /// <summary>The main window's view model and its pages; paths and config service default to the per-user ones.</summary>
+    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
+        IAppPaths? paths = null, IConfigService? configService = null)
+    {
+        paths ??= AppPaths.ForCurrentOs();
+        var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);
+        var client = new ClientService(() => null, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);
+        return new(config, VersionText, openUrl,
+            new PlayViewModel(openUrl, config, configService ?? new ConfigService(paths), new ManifestService(Http, () => config.ManifestUrl),
+                news, new LanguagePackService(), client, Http),
+            new PatchNotesViewModel(openUrl, news),
             new SettingsViewModel());
+    }
 }

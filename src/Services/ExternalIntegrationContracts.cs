@@ -22,7 +22,7 @@ public interface ILanguagePackService
     /// gameRunning is passed in so the pack step knows the client is open, since its files may be
     /// in use.
     /// </summary>
-    Task<WowLauncher.Services.Platform.VanillaLocaleResult> UpdateAsync(string clientDir, string locale, ManifestLanguagePack pack,
+    Task<WowLauncher.Core.Services.VanillaLocaleResult> UpdateAsync(string clientDir, string locale, ManifestLanguagePack pack,
         bool gameRunning = false, IProgress<DownloadProgress>? progress = null, CancellationToken ct = default);
 
     /// Locales installed under the client's Data directory, sorted.
@@ -32,7 +32,7 @@ public interface ILanguagePackService
     string Active(string clientDir);
 
     /// Brings <paramref name="locale"/> in line with the pack on this install.
-    Task<WowLauncher.Services.Platform.VanillaLocaleResult> EnsureAsync(string clientDir, string locale, ManifestLanguagePack pack,
+    Task<WowLauncher.Core.Services.VanillaLocaleResult> EnsureAsync(string clientDir, string locale, ManifestLanguagePack pack,
         bool gameRunning = false, IProgress<DownloadProgress>? progress = null, CancellationToken ct = default);
 }
 

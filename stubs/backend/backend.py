@@ -23,6 +23,7 @@ Wire format (JSON bodies, camelCase; errors are {"error": "text"}; times as note
   GET  /manifest/<build>.json    {build, files:[{path, size, sha256, url}]}  (its sha256 = fileManifestSha256)
   GET  /files/<build>/<path>     the file; HEAD too; Range: bytes=a-b | a- | -n -> 206 + Content-Range; 416
   GET  /news.json                {items:[{date, category, tag, title, summary, url}]}
+  GET  /images/<name>            <data>/images/<name> (heroImage/logoImage in config.json may name "images/<name>")
   POST /auth/register {username, email, password}   -> 200 session | 409 name taken | 400 blank
   POST /auth/login    {username, password}          -> 200 session | 401
   POST /auth/refresh  {refreshToken}                -> 200 session (both tokens new) | 401
@@ -446,6 +447,10 @@ class Handler(BaseHTTPRequestHandler):
             return 200, file_manifest_bytes(build, client_files(build, self.base()))  # sent byte for byte
         if get and path == "/news.json":
             return 200, news()
+        m = re.fullmatch(r"/images/([\w.-]+)", path)
+        if get and m and os.path.isfile(os.path.join(DATA, "images", m.group(1))):
+            with open(os.path.join(DATA, "images", m.group(1)), "rb") as f:
+                return 200, f.read()
         with LOCK:  # everything below reads and writes the state files
             return self.stateful(method, get, path, body)
 
