@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Services;
+using WowLauncher.Services.Patching;
 using WowLauncher.Services.Platform;
 using WowLauncher.Startup;
 using WowLauncher.ViewModels;
@@ -65,8 +66,10 @@ public partial class App : Application
         SplashViewModel splashModel, IConfigService config)
     {
         var facts = new InitFacts();
-        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts),
-            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text));
+        var update = new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(_paths));
+        var manifests = new ManifestService(Http, () => (facts.Config ?? config.Load()).ManifestUrl);
+        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts, manifests, update),
+            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text), facts);
         var outcome = await splashModel.RunAsync(work, CancellationToken.None);
         Log.Information("Start finished: {Outcome}", outcome);
         if (outcome is StartupOutcome.LauncherUpdate or StartupOutcome.Cancelled)
@@ -75,27 +78,32 @@ public partial class App : Application
             return;
         }
 
-        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config);
+        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update);
         var main = new MainWindow { DataContext = shell };
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
         await Task.WhenAll(shell.Play.LoadAsync(), shell.Notes.LoadAsync());
+        shell.Footer.Refresh();
     }
 
     private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
 
     /// <summary>The main window's view model and its pages; paths and config service default to the per-user ones.</summary>
     public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
-        IAppPaths? paths = null, IConfigService? configService = null)
+        IAppPaths? paths = null, IConfigService? configService = null, UpdateService? update = null)
     {
         paths ??= AppPaths.ForCurrentOs();
+        configService ??= new ConfigService(paths);
+        var manifests = new ManifestService(Http, () => config.ManifestUrl);
         var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);
-        var client = new ClientService(() => null, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);
-        return new(config, VersionText, openUrl,
-            new PlayViewModel(openUrl, config, configService ?? new ConfigService(paths), new ManifestService(Http, () => config.ManifestUrl),
-                news, new LanguagePackService(), client, Http),
+        var client = new ClientService(() => LinuxRuntimeDecision.For(config, paths).WineBinary, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);
+        var play = new PlayViewModel(openUrl, config, configService, manifests, news, new LanguagePackService(), client, Http,
+            update ?? new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(paths)),
+            new InstallEnvironmentGate(), AppContext.BaseDirectory);
+        return new(config, VersionText, openUrl, play,
             new PatchNotesViewModel(openUrl, news),
-            new SettingsViewModel());
+            new SettingsViewModel(),
+            new FooterViewModel(play, config, configService, paths, manifests, new ClientPatcher(Http), client));
     }
 }

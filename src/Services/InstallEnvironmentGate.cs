@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using WowLauncher.Services.Platform;
+using WowLauncher.Services.Preflight;
 
 namespace WowLauncher.Services;
 

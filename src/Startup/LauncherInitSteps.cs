@@ -1,3 +1,4 @@
+using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Services;
 using WowLauncher.Services.Platform;
@@ -9,6 +10,9 @@ public static class LauncherInitSteps
 {
     /// <summary>How long one network step may take.</summary>
     public static TimeSpan NetworkBudget { get; } = TimeSpan.FromSeconds(10);
+
+    /// <summary>The limits a launcher update download runs under.</summary>
+    public static TransferLimits UpdateLimits { get; } = new();
 
     public static IReadOnlyList<InitStep> Build(IAppPaths paths, IConfigService config, InitFacts facts) => new[]
     {
@@ -24,4 +28,19 @@ public static class LauncherInitSteps
             return Task.FromResult(paths.ConfigFilePath);
         }),
     };
+
+    /// <summary>The start steps and then the launcher update check, whose newer version lands in facts.UpdateNotice.</summary>
+    public static IReadOnlyList<InitStep> Build(IAppPaths paths, IConfigService config, InitFacts facts,
+        IManifestService manifests, UpdateService update) =>
+    [
+        .. Build(paths, config, facts),
+        InitStep.WithContext("update", Loc.T("Init_Status_Update"), gatesLogin: false, async context =>
+        {
+            using var check = new ShellSelfUpdate(manifests, context.Unbudgeted);
+            var (started, _) = await check.ApplyAsync(update, context.Report, context.Unbudgeted, Log.Logger);
+            facts.UpdateSwapStarted = started;
+            facts.UpdateNotice = update.Notice;
+            return update.Notice?.Version ?? "";
+        }),
+    ];
 }

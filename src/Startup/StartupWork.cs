@@ -13,14 +13,18 @@ public sealed class StartupWork : IStartupWork
     private readonly Action<string> _status;
     private readonly List<InitStepReport> _reports = new();
 
-    public StartupWork(IReadOnlyList<InitStep> steps, Action<string> status)
+    private readonly InitFacts? _facts;
+
+    /// <param name="facts">Where the update step tells that a launcher update started.</param>
+    public StartupWork(IReadOnlyList<InitStep> steps, Action<string> status, InitFacts? facts = null)
     {
         _steps = steps;
         _status = status;
+        _facts = facts;
     }
 
-    /// <summary>Not raised yet: the launcher update check is not among the steps.</summary>
-    public event EventHandler LauncherUpdateStarted { add { } remove { } }
+    /// <summary>Raised, and the remaining steps skipped, once a step has started a launcher update.</summary>
+    public event EventHandler? LauncherUpdateStarted;
 
     /// <summary>One report per step that ran, in order.</summary>
     public IReadOnlyList<InitStepReport> Reports => _reports;
@@ -39,6 +43,11 @@ public sealed class StartupWork : IStartupWork
                     ? await Task.Run(() => withContext(new InitStepContext(budget.Token, ct, _status)), ct).ConfigureAwait(true)
                     : await Task.Run(() => step.Run(budget.Token), ct).ConfigureAwait(true);
                 _reports.Add(new InitStepReport(step.Key, InitStepState.Done, step.StatusText, detail));
+                if (_facts?.UpdateSwapStarted == true)
+                {
+                    LauncherUpdateStarted?.Invoke(this, EventArgs.Empty);
+                    return;
+                }
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {

@@ -18,7 +18,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private ViewModelBase _currentPage;
 
     public MainWindowViewModel(LauncherConfig config, string versionText, Action<string> openUrl,
-        PlayViewModel play, PatchNotesViewModel notes, SettingsViewModel options)
+        PlayViewModel play, PatchNotesViewModel notes, SettingsViewModel options, FooterViewModel footer)
     {
         _config = config;
         _openUrl = openUrl;
@@ -26,13 +26,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Play = play;
         Notes = notes;
         Options = options;
+        Footer = footer;
         _currentPage = play;
     }
 
     public PlayViewModel Play { get; }
     public PatchNotesViewModel Notes { get; }
     public SettingsViewModel Options { get; }
-    public FooterViewModel Footer { get; } = new();
+    public FooterViewModel Footer { get; }
 
     public string TitleText => Loc.T("App_WindowTitle");
     public string VersionText { get; }

@@ -8,6 +8,9 @@ using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Models;
 using WowLauncher.Services;
+using WowLauncher.Services.Platform;
+using WowLauncher.Services.Preflight;
+using WowLauncher.Startup;
 
 namespace WowLauncher.ViewModels;
 
@@ -30,6 +33,8 @@ public sealed partial class PlayViewModel : ViewModelBase
     private readonly ILanguagePackService _languages;
     private readonly IClientService _client;
     private readonly HttpClient _http;
+    private readonly UpdateService _update;
+    private readonly IReadOnlyList<PreflightFinding> _findings;
     private readonly Dictionary<string, Bitmap> _images = new();
     private ServerStatus _serverStatus = ServerStatus.Unknown;
     private bool _listingLanguages;
@@ -51,7 +56,8 @@ public sealed partial class PlayViewModel : ViewModelBase
     [ObservableProperty] private string _installEnvironmentHint = "";
 
     public PlayViewModel(Action<string> openUrl, LauncherConfig config, IConfigService configService, IManifestService manifests,
-        INewsService news, ILanguagePackService languages, IClientService client, HttpClient http)
+        INewsService news, ILanguagePackService languages, IClientService client, HttpClient http,
+        UpdateService update, IInstallEnvironmentGate installGate, string launcherDir)
     {
         _openUrl = openUrl;
         _config = config;
@@ -61,8 +67,15 @@ public sealed partial class PlayViewModel : ViewModelBase
         _languages = languages;
         _client = client;
         _http = http;
-        ServerStatusText = Loc.T("Play_Server_Unknown");
+        _update = update;
+        // The launcher's own folder is where an update would be swapped in.
+        _findings = installGate.EvaluateSelfUpdateSwap(launcherDir, launcherDir);
+        if (update.Notice is not null) ShowUpdateCheck();
+        OnLauncherLanguageChanged();
     }
+
+    /// <summary>Raised by Repair; the footer runs it, with its progress.</summary>
+    public event Action? RepairRequested;
 
     public ObservableCollection<Expansion> Expansions { get; } = new();
     public ObservableCollection<string> AvailableClientLanguages { get; } = new();
@@ -109,7 +122,12 @@ public sealed partial class PlayViewModel : ViewModelBase
             : status == ServerStatus.Offline ? "Play_Server_Offline" : "Play_Server_Unknown");
     }
 
-    protected override void OnLauncherLanguageChanged() => ShowServerStatus(_serverStatus);
+    protected override void OnLauncherLanguageChanged()
+    {
+        ShowServerStatus(_serverStatus);
+        InstallEnvironmentHint = string.Join("\n", _findings.Select(f => Loc.F(f.MessageKey, f.Args.ToArray())));
+        if (HasLauncherUpdateStatus) ShowUpdateCheck();
+    }
 
     private async Task LoadNewsAsync(CancellationToken ct)
     {
@@ -189,14 +207,20 @@ public sealed partial class PlayViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Verify()
+    private void Verify() => RepairRequested?.Invoke();
+
+    /// <summary>Checks the manifest's launcher version against this one and says what it found.</summary>
+    [RelayCommand]
+    private async Task CheckForUpdatesAsync()
     {
+        using var check = new ShellSelfUpdate(_manifests, CancellationToken.None);
+        await check.ApplyAsync(_update, text => LauncherUpdateStatus = text, CancellationToken.None, Log.Logger);
+        ShowUpdateCheck();
     }
 
-    [RelayCommand]
-    private void CheckForUpdates()
-    {
-    }
+    private void ShowUpdateCheck() =>
+        LauncherUpdateStatus = _update.Notice is { } notice ? Loc.F("Play_LauncherUpdateAvailable", notice.Version, notice.DownloadPage)
+            : Loc.T(_update.Reached ? "Play_LauncherUpToDate" : "Play_LauncherUpdateUnreachable");
 
     /// <summary>Opens a news entry's page.</summary>
     public void Open(NewsItem item) => _openUrl(item.Url);

@@ -9,11 +9,19 @@ public sealed class BackendStandIn : IDisposable
 {
     private readonly Process _process;
 
+    /// <summary>The repository's stubs folder, found above the test binaries.</summary>
+    public static string Stubs { get; } = FindStubs();
+
+    private static string FindStubs()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "backend", "backend.py"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, "stubs");
+    }
+
     public BackendStandIn()
     {
-        var stubs = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(stubs.FullName, "stubs", "backend", "backend.py"))) stubs = stubs.Parent!;
-        var backend = Path.Combine(stubs.FullName, "stubs", "backend");
+        var backend = Path.Combine(Stubs, "backend");
         Root = Directory.CreateTempSubdirectory("wl-backend-").FullName;
         Data = Path.Combine(Root, "data");
         Copy(Path.Combine(backend, "sample"), Data);

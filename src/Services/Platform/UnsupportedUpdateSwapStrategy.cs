@@ -1,4 +1,3 @@
-using WowLauncher.Core.Platform;
 namespace WowLauncher.Services.Platform;
 public sealed class UnsupportedUpdateSwapStrategy : IUpdateSwapStrategy
 {
