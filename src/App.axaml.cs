@@ -76,6 +76,7 @@ public partial class App : Application
         }
 
         var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open) };
+        main.UseCloseChoice(new ClosePreferenceService(config), new ShellWindowController());
         desktop.MainWindow = main;
         main.Show();
         splash.Close();

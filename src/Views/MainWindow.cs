@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using System;
+using WowLauncher.Models;
+using WowLauncher.Services;
 
 namespace WowLauncher.Views;
 
@@ -11,6 +13,10 @@ namespace WowLauncher.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
+    private IClosePreferenceService? _closePreference;
+    private IShellWindowController? _shell;
+    private bool _quitting;
+
     public MainWindow()
     {
         // Must run before the Linux override below; otherwise the BorderOnly value set in the
@@ -40,4 +46,40 @@ public partial class MainWindow : Window
 
     private void OnCloseClick(object? sender, RoutedEventArgs e)
         => Close();
+
+    /// <summary>From here on a close does what LauncherConfig.CloseAction says: ask, keep running in the tray, or quit.</summary>
+    public void UseCloseChoice(IClosePreferenceService preference, ShellWindowController shell)
+    {
+        _closePreference = preference;
+        _shell = shell;
+        shell.Register(this, Quit);
+        Closing += OnClosing;
+    }
+
+    /// <summary>Closes for good, without asking.</summary>
+    public void Quit()
+    {
+        _quitting = true;
+        Close();
+    }
+
+    private void OnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        // Only the user's close is asked about; an application shutdown just closes.
+        if (_quitting || e.CloseReason != WindowCloseReason.WindowClosing) return;
+        var action = _closePreference!.Load();
+        if (action == CloseAction.Quit) return;
+        e.Cancel = true;
+        if (action == CloseAction.Background) _shell!.HideToTray();
+        else _ = AskAsync();
+    }
+
+    private async Task AskAsync()
+    {
+        var choice = await new ClosePromptWindow().ShowDialog<ClosePromptResult?>(this);
+        if (choice is null) return;
+        if (choice.Remember) _closePreference!.Save(choice.KeepRunning ? CloseAction.Background : CloseAction.Quit);
+        if (choice.KeepRunning) _shell!.HideToTray();
+        else Quit();
+    }
 }

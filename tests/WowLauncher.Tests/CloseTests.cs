@@ -1,0 +1,109 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using WowLauncher.Models;
+using WowLauncher.Services;
+using WowLauncher.Services.Platform;
+using WowLauncher.Views;
+using Xunit;
+
+namespace WowLauncher.Tests;
+
+public sealed class CloseTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("wl-close-").FullName;
+    private readonly ConfigService _config;
+
+    public CloseTests() => _config = new ConfigService(AppPaths.UnderRoot(_root));
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [AvaloniaFact]
+    public void Ask_KeepRunningRemembered_HidesToTheTray_TheIconBringsItBack_AndTheNextCloseHidesAtOnce()
+    {
+        var window = Open(trayHost: true);
+
+        CloseButton(window);
+        Answer(window, "promptPrimary");
+
+        Assert.False(window.IsVisible);
+        var tray = Assert.Single(TrayIcon.GetIcons(Application.Current!)!);
+        Assert.True(tray.IsVisible);
+        Assert.Equal(CloseAction.Background, _config.Load().CloseAction);
+
+        tray.Command!.Execute(null);
+        Assert.True(window.IsVisible);
+        Assert.False(tray.IsVisible);
+
+        CloseButton(window);
+        Assert.Empty(window.OwnedWindows);
+        Assert.False(window.IsVisible);
+        window.Quit();
+    }
+
+    [AvaloniaFact]
+    public void Ask_QuitRemembered_Closes_AndTheNextStartsCloseQuitsWithoutAsking()
+    {
+        var window = Open(trayHost: true);
+        var closed = 0;
+        window.Closed += (_, _) => closed++;
+
+        CloseButton(window);
+        Answer(window, "promptGhost");
+
+        Assert.Equal(1, closed);
+        Assert.Equal(CloseAction.Quit, _config.Load().CloseAction);
+
+        var next = Open(trayHost: true);
+        next.Closed += (_, _) => closed++;
+        CloseButton(next);
+        Assert.Equal(2, closed);
+    }
+
+    [AvaloniaFact]
+    public void Background_WithoutATrayHost_MinimisesInsteadOfHiding()
+    {
+        var cfg = _config.Load();
+        cfg.CloseAction = CloseAction.Background;
+        _config.Save(cfg);
+        var window = Open(trayHost: false);
+
+        CloseButton(window);
+
+        Assert.True(window.IsVisible);
+        Assert.Equal(WindowState.Minimized, window.WindowState);
+        window.Quit();
+    }
+
+    private MainWindow Open(bool trayHost)
+    {
+        var window = new MainWindow();
+        window.UseCloseChoice(new ClosePreferenceService(_config), new ShellWindowController(() => Task.FromResult(trayHost)));
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static void CloseButton(MainWindow window) =>
+        Click(window, window.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("close")));
+
+    /// <summary>Ticks "Remember my choice" in the open prompt, then presses the button with that class.</summary>
+    private static void Answer(MainWindow window, string buttonClass)
+    {
+        var prompt = Assert.IsType<ClosePromptWindow>(Assert.Single(window.OwnedWindows));
+        Click(prompt, prompt.GetVisualDescendants().OfType<CheckBox>().Single());
+        Click(prompt, prompt.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains(buttonClass)));
+    }
+
+    private static void Click(Window window, Control target)
+    {
+        var at = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
