@@ -80,6 +80,7 @@ public partial class App : Application
 
         var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update);
         var main = new MainWindow { DataContext = shell };
+        main.UseCloseChoice(new ClosePreferenceService(config), new ShellWindowController());
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
