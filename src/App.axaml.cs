@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Services;
+using WowLauncher.Services.Patching;
 using WowLauncher.Services.Platform;
 using WowLauncher.Startup;
 using WowLauncher.ViewModels;
@@ -65,8 +66,10 @@ public partial class App : Application
         SplashViewModel splashModel, IConfigService config)
     {
         var facts = new InitFacts();
-        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts),
-            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text));
+        var update = new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(_paths));
+        var manifests = new ManifestService(Http, () => (facts.Config ?? config.Load()).ManifestUrl);
+        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts, manifests, update),
+            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text), facts);
         var outcome = await splashModel.RunAsync(work, CancellationToken.None);
         Log.Information("Start finished: {Outcome}", outcome);
         if (outcome is StartupOutcome.LauncherUpdate or StartupOutcome.Cancelled)
@@ -75,26 +78,47 @@ public partial class App : Application
             return;
         }
 
-        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, work.Reports) };
+        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update, work.Reports);
+        var main = new MainWindow { DataContext = shell };
+        main.UseCloseChoice(new ClosePreferenceService(config), new ShellWindowController());
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
+        await Task.WhenAll(shell.Play.LoadAsync(), shell.Notes.LoadAsync());
+        shell.Footer.Refresh();
     }
 
     private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
 
     /// <summary>The main window's view model and its pages; paths and config service default to the per-user ones.</summary>
     public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
-        IAppPaths? paths = null, IConfigService? configService = null, IReadOnlyList<InitStepReport>? startReport = null)
+        IAppPaths? paths = null, IConfigService? configService = null, UpdateService? update = null,
+        IReadOnlyList<InitStepReport>? startReport = null)
     {
         paths ??= AppPaths.ForCurrentOs();
+        configService ??= new ConfigService(paths);
+        var manifests = new ManifestService(Http, () => config.ManifestUrl);
+        var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);
+        var client = new ClientService(() => LinuxRuntimeDecision.For(config, paths).WineBinary, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);
+        var play = new PlayViewModel(openUrl, config, configService, manifests, news, new LanguagePackService(), client, Http,
+            update ?? new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(paths)),
+            new InstallEnvironmentGate(), AppContext.BaseDirectory);
         var window = new MainWindowServices();
-        return new(config, VersionText, openUrl,
-            new PlayViewModel(openUrl),
-            new PatchNotesViewModel(openUrl),
-            new SettingsViewModel(config, configService ?? new ConfigService(paths), paths,
-                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Version, window, window, window,
-                new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
-                new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl, () => null, startReport ?? []));
+        var options = new SettingsViewModel(config, configService, paths,
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Version, window, window, window,
+            new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
+            new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl,
+            () => play.SelectedExpansion?.Build, startReport ?? []);
+        var footer = new FooterViewModel(play, config, configService, paths, manifests, new ClientPatcher(Http), client);
+        // A client located on the Options page, installed by the footer or of another expansion changes both.
+        options.ClientLocated += () => footer.Refresh();
+        footer.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(FooterViewModel.State)) options.UpdateClientState();
+        };
+        return new(config, VersionText, openUrl, play,
+            new PatchNotesViewModel(openUrl, news),
+            options,
+            footer);
     }
 }

@@ -199,7 +199,10 @@ public sealed partial class SettingsViewModel : ViewModelBase
         return _config.ClientInstalls.Values.FirstOrDefault(dir => ClientVersion.FindExe(dir) is not null);
     }
 
-    /// <summary>Also told when the Play page's choice changes.</summary>
+    /// <summary>A client folder was recorded in LauncherConfig.ClientInstalls.</summary>
+    public event Action? ClientLocated;
+
+    /// <summary>Also told when the footer's state changes.</summary>
     public void UpdateClientState()
     {
         NeedsClientLocation = ClientDirectory() is null;
@@ -219,6 +222,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _config.ClientInstalls[build] = folder;
         Save();
         UpdateClientState();
+        ClientLocated?.Invoke();
     }
 
     [RelayCommand]

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using System.Collections.Generic;
 using WowLauncher.Localization;
 using WowLauncher.ViewModels;
@@ -14,7 +15,7 @@ namespace WowLauncher.Tests
         {
         }
 
-        [Fact]
+        [AvaloniaFact]
         public void MissingKey_ShowsTheKey_AndAKeyTheLanguageLacks_ShowsEnglish()
         {
             Assert.Equal("No_Such_Key", Loc.T("No_Such_Key"));
@@ -35,7 +36,7 @@ namespace WowLauncher.Tests
             Assert.Equal("Macros of Ann on Elwynn", Loc.F("Sync_Subject_Character", "Macros", "Ann", "Elwynn"));
         }
 
-        [Fact]
+        [AvaloniaFact]
         public void Switch_TellsFollowersAndChanged_AndTextsFollow()
         {
             using var page = new PageViewModel();

@@ -5,7 +5,7 @@ namespace WowLauncher.Services.Platform;
 /// <summary>The game client's executable in a folder, and the build its version resource names.</summary>
 public static class ClientVersion
 {
-    public static readonly string[] ExeNames = ["Wow.exe", "WowClassic.exe"];
+    public static readonly string[] ExeNames = ["Wow.exe"];
 
     private static readonly byte[] FileVersionKey = Encoding.Unicode.GetBytes("FileVersion\0");
 
