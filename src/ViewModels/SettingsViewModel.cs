@@ -62,7 +62,6 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     [ObservableProperty] private bool _showReleaseInfo;
     [ObservableProperty] private string _releaseVersion = "";
-    [ObservableProperty] private string _releaseDetails = "";
 
     [ObservableProperty] private bool _showTroubleshooting;
     [NotifyPropertyChangedFor(nameof(HasTroubleshootingStatus))]
@@ -134,10 +133,12 @@ public sealed partial class SettingsViewModel : ViewModelBase
         UpdateRuntimeStatus();
         AddToMenuLabel = Loc.T(_config.DesktopIntegrationDone ? "Settings_AddToMenu_Again" : "Settings_AddToMenu");
         ReleaseVersion = Loc.F("Settings_Release_Version", _version);
-        ReleaseDetails = _updateLog.LastSuccess is not { } checkedAt ? Loc.T("Settings_Release_NeverChecked")
-            : _updateLog.LastOffered.Length == 0 ? Loc.F("Settings_Release_NothingOffered", checkedAt.LocalDateTime)
-            : Loc.F("Settings_Release_Offered", checkedAt.LocalDateTime, _updateLog.LastOffered);
     }
+
+    /// <summary>What the last update check found; read anew each time the page is shown.</summary>
+    public string ReleaseDetails => _updateLog.LastSuccess is not { } checkedAt ? Loc.T("Settings_Release_NeverChecked")
+        : _updateLog.LastOffered.Length == 0 ? Loc.F("Settings_Release_NothingOffered", checkedAt.LocalDateTime)
+        : Loc.F("Settings_Release_Offered", checkedAt.LocalDateTime, _updateLog.LastOffered);
 
     /// <summary>Writes the config; the notice says so when it did not reach the disk.</summary>
     private void Save()
