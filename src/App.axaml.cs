@@ -75,16 +75,24 @@ public partial class App : Application
             return;
         }
 
-        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open) };
+        var auth = new LauncherAuthService(new TokenStore(_paths), () => config.Load().AccountApiBaseUrl);
+        // A stored session whose access token ran out is renewed before the home is chosen.
+        await auth.RefreshAsync();
+        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open, config, auth) };
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
     }
 
     /// <summary>The main window's view model and its pages.</summary>
-    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl) =>
+    public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
+        IConfigService configService, LauncherAuthService auth) =>
         new(config, VersionText, openUrl,
             new PlayViewModel(openUrl),
             new PatchNotesViewModel(openUrl),
-            new SettingsViewModel());
+            new SettingsViewModel(),
+            // LoginShellFlag chooses the home: the login view, unless the classic start is chosen
+            // or a stored session is still valid.
+            LoginShellFlag.IsEnabled(config) && !auth.HasStoredSession
+                ? new LoginViewModel(auth, auth, configService, openUrl) : null);
 }

@@ -1,5 +1,3 @@
-using WowLauncher.Services.Events;
-
 namespace WowLauncher.Services;
 
 /// <summary>

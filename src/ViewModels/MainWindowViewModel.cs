@@ -15,10 +15,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private readonly Action<string> _openUrl;
 
     [NotifyPropertyChangedFor(nameof(IsPlayActive), nameof(IsNotesActive), nameof(IsOptionsActive))]
+    [NotifyCanExecuteChangedFor(nameof(ShowPlayCommand), nameof(ShowNotesCommand), nameof(ShowOptionsCommand))]
     [ObservableProperty] private ViewModelBase _currentPage;
 
     public MainWindowViewModel(LauncherConfig config, string versionText, Action<string> openUrl,
-        PlayViewModel play, PatchNotesViewModel notes, SettingsViewModel options)
+        PlayViewModel play, PatchNotesViewModel notes, SettingsViewModel options, LoginViewModel? login)
     {
         _config = config;
         _openUrl = openUrl;
@@ -26,7 +27,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Play = play;
         Notes = notes;
         Options = options;
-        _currentPage = play;
+        // The login view, when given, is the home until a sign-in moves on to the Play page.
+        _currentPage = (ViewModelBase?)login ?? play;
+        if (login != null) login.SignedIn += () => CurrentPage = Play;
     }
 
     public PlayViewModel Play { get; }
@@ -41,9 +44,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool IsNotesActive => CurrentPage == Notes;
     public bool IsOptionsActive => CurrentPage == Options;
 
-    [RelayCommand] private void ShowPlay() => CurrentPage = Play;
-    [RelayCommand] private void ShowNotes() => CurrentPage = Notes;
-    [RelayCommand] private void ShowOptions() => CurrentPage = Options;
+    [RelayCommand(CanExecute = nameof(IsPastLogin))] private void ShowPlay() => CurrentPage = Play;
+    [RelayCommand(CanExecute = nameof(IsPastLogin))] private void ShowNotes() => CurrentPage = Notes;
+    [RelayCommand(CanExecute = nameof(IsPastLogin))] private void ShowOptions() => CurrentPage = Options;
+
+    /// <summary>The rail leads nowhere before the sign-in.</summary>
+    private bool IsPastLogin() => CurrentPage is not LoginViewModel;
 
     [RelayCommand] private void OpenForum() => _openUrl(SitePage("forum"));
     [RelayCommand] private void OpenDiscord() => _openUrl(SitePage("discord"));

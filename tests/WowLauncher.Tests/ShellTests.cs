@@ -6,6 +6,9 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using WowLauncher.Models;
+using WowLauncher.Services;
+using WowLauncher.Services.Platform;
+using WowLauncher.ViewModels;
 using WowLauncher.Views;
 using Xunit;
 
@@ -18,7 +21,7 @@ public class ShellTests
     [AvaloniaFact]
     public void NavRail_ClicksSwitchThePageAndTheActiveMark()
     {
-        var window = new MainWindow { DataContext = App.CreateShell(new LauncherConfig(), _ => { }) };
+        var window = new MainWindow { DataContext = Shell(new LauncherConfig { LauncherShell = "v1" }, _ => { }) };
         window.Show();
         Dispatcher.UIThread.RunJobs();
         var nav = window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("nav")).ToList();
@@ -40,13 +43,20 @@ public class ShellTests
     public void SiteLinks_OpenPagesUnderSiteBaseUrl()
     {
         var opened = new List<string>();
-        var shell = App.CreateShell(new LauncherConfig { SiteBaseUrl = "http://127.0.0.1:8080/" }, opened.Add);
+        var shell = Shell(new LauncherConfig { SiteBaseUrl = "http://127.0.0.1:8080/" }, opened.Add);
 
         shell.OpenForumCommand.Execute(null);
         shell.OpenDiscordCommand.Execute(null);
         shell.OpenDonateCommand.Execute(null);
 
         Assert.Equal(new[] { "http://127.0.0.1:8080/forum", "http://127.0.0.1:8080/discord", "http://127.0.0.1:8080/donate" }, opened);
+    }
+
+    /// <summary>The shell with nobody signed in; nothing is written under the unused folder.</summary>
+    private static MainWindowViewModel Shell(LauncherConfig config, Action<string> openUrl)
+    {
+        var paths = AppPaths.UnderRoot(Path.Combine(Path.GetTempPath(), "wl-shell-" + Guid.NewGuid().ToString("N")));
+        return App.CreateShell(config, openUrl, new ConfigService(paths), new LauncherAuthService(new TokenStore(paths), () => ""));
     }
 
     private static void Click(Window window, Control target)
