@@ -8,6 +8,7 @@ using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Services;
 using WowLauncher.Services.Platform;
+using WowLauncher.Services.SettingsSync;
 using WowLauncher.Startup;
 using WowLauncher.ViewModels;
 using WowLauncher.Views;
@@ -78,7 +79,10 @@ public partial class App : Application
         var auth = new LauncherAuthService(new TokenStore(_paths), () => config.Load().AccountApiBaseUrl);
         // A stored session whose access token ran out is renewed before the home is chosen.
         await auth.RefreshAsync();
-        var main = new MainWindow { DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open, config, auth) };
+        var main = new MainWindow
+        {
+            DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open, config, auth, CreateSettingsSync(_paths, config, auth)),
+        };
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
@@ -86,13 +90,26 @@ public partial class App : Application
 
     /// <summary>The main window's view model and its pages.</summary>
     public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
-        IConfigService configService, LauncherAuthService auth) =>
+        IConfigService configService, LauncherAuthService auth, ISettingsSyncService sync) =>
         new(config, VersionText, openUrl,
             new PlayViewModel(openUrl),
             new PatchNotesViewModel(openUrl),
-            new SettingsViewModel(),
+            new SettingsViewModel { Sync = new SettingsSyncViewModel(sync, configService) },
             // LoginShellFlag chooses the home: the login view, unless the classic start is chosen
             // or a stored session is still valid.
             LoginShellFlag.IsEnabled(config) && !auth.HasStoredSession
                 ? new LoginViewModel(auth, auth, configService, openUrl) : null);
+
+    /// <summary>
+    /// Settings sync against {AccountApiBaseUrl}/sync, with the signed-in session of the auth service;
+    /// a loopback http address is refused unless HttpSettingsSyncClient.DevLoopbackVariable is 1.
+    /// </summary>
+    public static SettingsSyncService CreateSettingsSync(IAppPaths paths, IConfigService config, ILauncherAuthService auth)
+    {
+        string SyncBase() => config.Load().AccountApiBaseUrl.TrimEnd('/') + "/sync";
+        return new SettingsSyncService(new HttpSettingsSyncClient(new HttpClient(), SyncBase, Version, Log.Logger),
+            config, auth, new GameProcessDetector(),
+            new PendingSyncStore(Path.Combine(paths.StateDir, "settings-sync-pending.json"), Log.Logger),
+            SyncBase, Version, Log.Logger);
+    }
 }

@@ -95,7 +95,7 @@ internal static class SyncQa
         {
             "sync-paused" => SyncOverview.Of(SyncOverviewState.Paused),
             "sync-signedout" => SyncOverview.Of(SyncOverviewState.SignedOut),
-            "sync-conflict" => new SyncOverview(SyncOverviewState.ConflictWaiting, SyncMode.On, new[]
+            "sync-conflict" => new SyncOverview(SyncOverviewState.Active, SyncMode.On, new[]
             {
                 new RealmSyncStatus(SlugA, RealmSyncState.Saved, new[]
                 {
@@ -140,7 +140,7 @@ internal static class SyncQa
             {
                 new SyncDocumentChoice(key, "Classic Era on Elwynn"),
             },
-            initialIsAccount: true);
+            restoreAllowed: true);
         // FromCurrentSynchronizationContext throws when there is no current context, so this must
         // be called on the UI thread. The continuation also runs after a failed load, and the
         // count check keeps the index in range. The view model is returned before loading

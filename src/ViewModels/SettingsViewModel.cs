@@ -32,7 +32,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private bool _isProfileSyncActive;
 
     /// <summary>The settings-sync panel; null while there is none.</summary>
-    [ObservableProperty] private object? _sync;
+    [ObservableProperty] private SettingsSyncViewModel? _sync;
 
     [ObservableProperty] private bool _showDesktopIntegration;
     [ObservableProperty] private string _addToMenuLabel = "";

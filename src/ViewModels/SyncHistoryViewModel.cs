@@ -117,9 +117,9 @@ public sealed partial class SyncHistoryViewModel : ViewModelBase
             outcome = SyncActionOutcome.Unavailable;
         }
         Status = SyncConflictViewModel.ResultText(outcome, "Sync_Result_Restored");
-        if (outcome == SyncActionOutcome.Restored) await LoadAsync();
+        if (outcome == SyncActionOutcome.Done) await LoadAsync();
         // The reload sets Status, so the restored text is applied again after it.
-        if (outcome == SyncActionOutcome.Restored) Status = Loc.T("Sync_Result_Restored");
+        if (outcome == SyncActionOutcome.Done) Status = Loc.T("Sync_Result_Restored");
     }
 
     [RelayCommand]

@@ -56,7 +56,8 @@ public class ShellTests
     private static MainWindowViewModel Shell(LauncherConfig config, Action<string> openUrl)
     {
         var paths = AppPaths.UnderRoot(Path.Combine(Path.GetTempPath(), "wl-shell-" + Guid.NewGuid().ToString("N")));
-        return App.CreateShell(config, openUrl, new ConfigService(paths), new LauncherAuthService(new TokenStore(paths), () => ""));
+        var (configService, auth) = (new ConfigService(paths), new LauncherAuthService(new TokenStore(paths), () => ""));
+        return App.CreateShell(config, openUrl, configService, auth, App.CreateSettingsSync(paths, configService, auth));
     }
 
     private static void Click(Window window, Control target)

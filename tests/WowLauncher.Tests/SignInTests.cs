@@ -25,8 +25,10 @@ public sealed class SignInTests : IDisposable
         Directory.Delete(Path.GetDirectoryName(_paths.ConfigDir)!, recursive: true);
     }
 
-    private MainWindowViewModel Start(string apiBase) =>
-        App.CreateShell(_config.Load(), _ => { }, _config, new LauncherAuthService(new TokenStore(_paths), () => apiBase));
+    private MainWindowViewModel Start(string apiBase) => Start(new LauncherAuthService(new TokenStore(_paths), () => apiBase));
+
+    private MainWindowViewModel Start(LauncherAuthService auth) =>
+        App.CreateShell(_config.Load(), _ => { }, _config, auth, App.CreateSettingsSync(_paths, _config, auth));
 
     private async Task CreateAccount(string name, string password)
     {
@@ -56,7 +58,7 @@ public sealed class SignInTests : IDisposable
 
         var next = new LauncherAuthService(new TokenStore(_paths), () => _backend.Url);
         Assert.Equal("Alice", next.CurrentAccount);
-        Assert.IsType<PlayViewModel>(App.CreateShell(_config.Load(), _ => { }, _config, next).CurrentPage);
+        Assert.IsType<PlayViewModel>(Start(next).CurrentPage);
         next.Logout();
         Assert.Equal("alice", Assert.IsType<LoginViewModel>(Start(_backend.Url).CurrentPage).Username);
     }

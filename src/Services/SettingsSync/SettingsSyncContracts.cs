@@ -12,7 +12,7 @@ public interface ISettingsSyncService
     /// </summary>
     Task<IReadOnlyDictionary<string, string>> PrepareProxyLaunchAsync(string proxyDataDir, CancellationToken ct);
     Task<SyncOverview> GetOverviewAsync(CancellationToken ct);
-    Task<SyncConflict> GetConflictAsync(SyncDocumentKey key, CancellationToken ct);
+    Task<SyncConflict?> GetConflictAsync(SyncDocumentKey key, CancellationToken ct);
     Task<SyncResult<SyncHistory>> GetHistoryAsync(SyncDocumentKey key, CancellationToken ct);
     Task<SyncActionOutcome> KeepCandidateAsync(SyncConflict conflict, CancellationToken ct);
     /// <summary>

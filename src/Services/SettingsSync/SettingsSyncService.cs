@@ -151,7 +151,7 @@ public sealed class SettingsSyncService : ISettingsSyncService
             var account = _auth.CurrentAccount;
             if (!cfg.SettingsSyncBindingsEnabled || string.IsNullOrEmpty(token) || string.IsNullOrEmpty(account))
                 return NoSync();
-            if (!HttpSettingsSyncClient.IsAllowedSyncBase(_syncBase(), allowLoopbackHttp: null))
+            if (!HttpSettingsSyncClient.IsAllowedSyncBase(_syncBase(), allowLoopback: null))
             {
                 _log.Warning("Settings sync: the configured API address is not Zaldano; starting without sync");
                 return NoSync();
@@ -229,7 +229,7 @@ public sealed class SettingsSyncService : ISettingsSyncService
 
         // Never under a running game client (its save rewrites these files) nor under a
         // running proxy.
-        if (_detector.IsGameRunning() || _proxyRunning())
+        if (_detector.IsGameRunning(_config.Load().WowExecutablePath) || _proxyRunning())
         {
             _log.Information("Settings sync: a game client or realm proxy is running, queued changes wait");
             return;
@@ -313,7 +313,7 @@ public sealed class SettingsSyncService : ISettingsSyncService
         }
         // The account may have changed during the lock wait or a game may have started:
         // neither may receive a restore.
-        if (!stillValid() || ct.IsCancellationRequested || _detector.IsGameRunning() || _proxyRunning())
+        if (!stillValid() || ct.IsCancellationRequested || _detector.IsGameRunning(_config.Load().WowExecutablePath) || _proxyRunning())
             return false;
         // A save the realm proxy has not yet written waits for a later start.
         if (dirs.Any(d => ModernAccountDataFiles.HasProxySaveWaiting(d, key)))
@@ -421,8 +421,8 @@ public sealed class SettingsSyncService : ISettingsSyncService
             .ToList();
         // A single conflicting document marks the whole realm as in conflict.
         var state = list.Count == 0
-            ? RealmSyncState.NothingSynced
-            : list.Any(d => d.InConflict) ? RealmSyncState.HasConflict : RealmSyncState.UpToDate;
+            ? RealmSyncState.NothingSaved
+            : list.Any(d => d.InConflict) ? RealmSyncState.Conflict : RealmSyncState.Saved;
         return new RealmSyncStatus(slug, state, list);
     }
 
@@ -436,7 +436,7 @@ public sealed class SettingsSyncService : ISettingsSyncService
         var head = docs.Value?.FirstOrDefault(h => h.Key == key.Key);
         // The state is compared with the literal "conflict"; any other state, or a conflict
         // without candidates, means no dialog.
-        if (head == null || head.State != "conflict" || head.ActiveRevision == null || head.ConflictCandidates.Count == 0)
+        if (head == null || head.State != "conflict" || head.ActiveRevision == null || head.ConflictCandidates is not { Count: > 0 })
             return null;
 
         var revs = await _client.ListRevisionsAsync(token, key, ct).ConfigureAwait(false);
@@ -496,7 +496,7 @@ public sealed class SettingsSyncService : ISettingsSyncService
         if (Capture(conflict.OwnerAccount) is not { } session) return SyncActionOutcome.SignedOut;
         // The active revision the dialog showed is the precondition, so a newer push in the
         // meantime makes the server refuse the restore.
-        var (outcome, doc) = await RestoreOnServerAsync(session, conflict.Key, conflict.Candidate.Revision, conflict.Account.Revision, ct).ConfigureAwait(false);
+        var (outcome, doc) = await RestoreOnServerAsync(session, conflict.Key, conflict.Candidate!.Revision, conflict.Account!.Revision, ct).ConfigureAwait(false);
         if (outcome == SyncActionOutcome.Done) Changed?.Invoke();
         return outcome;
     }
@@ -581,7 +581,7 @@ public sealed class SettingsSyncService : ISettingsSyncService
     /// <summary>One restore on the server for this session, checked against the revision the
     /// caller last saw.</summary>
     private async Task<(SyncActionOutcome Outcome, SyncDocumentHeadDto? Doc)> RestoreOnServerAsync(
-        Session session, SyncDocumentKey key, string? from, string ifMatch, CancellationToken ct)
+        Session session, SyncDocumentKey key, string from, string ifMatch, CancellationToken ct)
     {
         if (!Still(session)) return (SyncActionOutcome.SignedOut, null);
         // Each call sends a new GUID, so a retry by the caller is a separate request rather than a
