@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Services;
+using WowLauncher.Services.Patching;
 using WowLauncher.Services.Platform;
 using WowLauncher.Services.SettingsSync;
 using WowLauncher.Startup;
@@ -66,8 +67,10 @@ public partial class App : Application
         SplashViewModel splashModel, IConfigService config)
     {
         var facts = new InitFacts();
-        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts),
-            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text));
+        var update = new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(_paths));
+        var manifests = new ManifestService(Http, () => (facts.Config ?? config.Load()).ManifestUrl);
+        var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts, manifests, update),
+            text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text), facts);
         var outcome = await splashModel.RunAsync(work, CancellationToken.None);
         Log.Information("Start finished: {Outcome}", outcome);
         if (outcome is StartupOutcome.LauncherUpdate or StartupOutcome.Cancelled)
@@ -79,26 +82,40 @@ public partial class App : Application
         var auth = new LauncherAuthService(new TokenStore(_paths), () => config.Load().AccountApiBaseUrl);
         // A stored session whose access token ran out is renewed before the home is chosen.
         await auth.RefreshAsync();
-        var main = new MainWindow
-        {
-            DataContext = CreateShell(facts.Config ?? config.Load(), Browser.Open, config, auth, CreateSettingsSync(_paths, config, auth)),
-        };
+        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update, auth);
+        var main = new MainWindow { DataContext = shell };
+        main.UseCloseChoice(new ClosePreferenceService(config), new ShellWindowController());
         desktop.MainWindow = main;
         main.Show();
         splash.Close();
+        await Task.WhenAll(shell.Play.LoadAsync(), shell.Notes.LoadAsync());
+        shell.Footer.Refresh();
     }
 
-    /// <summary>The main window's view model and its pages.</summary>
+    private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
+
+    /// <summary>The main window's view model and its pages; paths, config and auth services default to the per-user ones.</summary>
     public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
-        IConfigService configService, LauncherAuthService auth, ISettingsSyncService sync) =>
-        new(config, VersionText, openUrl,
-            new PlayViewModel(openUrl),
-            new PatchNotesViewModel(openUrl),
-            new SettingsViewModel { Sync = new SettingsSyncViewModel(sync, configService) },
+        IAppPaths? paths = null, IConfigService? configService = null, UpdateService? update = null, LauncherAuthService? auth = null)
+    {
+        paths ??= AppPaths.ForCurrentOs();
+        configService ??= new ConfigService(paths);
+        auth ??= new LauncherAuthService(new TokenStore(paths), () => config.AccountApiBaseUrl);
+        var manifests = new ManifestService(Http, () => config.ManifestUrl);
+        var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);
+        var client = new ClientService(() => LinuxRuntimeDecision.For(config, paths).WineBinary, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);
+        var play = new PlayViewModel(openUrl, config, configService, manifests, news, new LanguagePackService(), client, Http,
+            update ?? new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(paths)),
+            new InstallEnvironmentGate(), AppContext.BaseDirectory);
+        return new(config, VersionText, openUrl, play,
+            new PatchNotesViewModel(openUrl, news),
+            new SettingsViewModel { Sync = new SettingsSyncViewModel(CreateSettingsSync(paths, configService, auth), configService) },
+            new FooterViewModel(play, config, configService, paths, manifests, new ClientPatcher(Http), client),
             // LoginShellFlag chooses the home: the login view, unless the classic start is chosen
             // or a stored session is still valid.
             LoginShellFlag.IsEnabled(config) && !auth.HasStoredSession
                 ? new LoginViewModel(auth, auth, configService, openUrl) : null);
+    }
 
     /// <summary>
     /// Settings sync against {AccountApiBaseUrl}/sync, with the signed-in session of the auth service;
@@ -107,7 +124,7 @@ public partial class App : Application
     public static SettingsSyncService CreateSettingsSync(IAppPaths paths, IConfigService config, ILauncherAuthService auth)
     {
         string SyncBase() => config.Load().AccountApiBaseUrl.TrimEnd('/') + "/sync";
-        return new SettingsSyncService(new HttpSettingsSyncClient(new HttpClient(), SyncBase, Version, Log.Logger),
+        return new SettingsSyncService(new HttpSettingsSyncClient(Http, SyncBase, Version, Log.Logger),
             config, auth, new GameProcessDetector(),
             new PendingSyncStore(Path.Combine(paths.StateDir, "settings-sync-pending.json"), Log.Logger),
             SyncBase, Version, Log.Logger);

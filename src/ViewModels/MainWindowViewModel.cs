@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private ViewModelBase _currentPage;
 
     public MainWindowViewModel(LauncherConfig config, string versionText, Action<string> openUrl,
-        PlayViewModel play, PatchNotesViewModel notes, SettingsViewModel options, LoginViewModel? login)
+        PlayViewModel play, PatchNotesViewModel notes, SettingsViewModel options, FooterViewModel footer, LoginViewModel? login)
     {
         _config = config;
         _openUrl = openUrl;
@@ -27,6 +27,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Play = play;
         Notes = notes;
         Options = options;
+        Footer = footer;
         // The login view, when given, is the home until a sign-in moves on to the Play page.
         _currentPage = (ViewModelBase?)login ?? play;
         if (login != null) login.SignedIn += () => CurrentPage = Play;
@@ -35,7 +36,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public PlayViewModel Play { get; }
     public PatchNotesViewModel Notes { get; }
     public SettingsViewModel Options { get; }
-    public FooterViewModel Footer { get; } = new();
+    public FooterViewModel Footer { get; }
 
     public string TitleText => Loc.T("App_WindowTitle");
     public string VersionText { get; }

@@ -17,7 +17,7 @@ namespace WowLauncher.Tests;
 public sealed class SettingsSyncTests : IDisposable
 {
     private const string Key = "v1/classic-era-42597/bindings/account/elwynn/-/2";
-    private readonly StandInBackend _backend = new();
+    private readonly BackendStandIn _backend = new();
     private readonly AppPaths _paths = AppPaths.UnderRoot(Directory.CreateTempSubdirectory("wl-sync-").FullName);
     private readonly ConfigService _config;
     private readonly LauncherAuthService _auth;
@@ -58,7 +58,7 @@ public sealed class SettingsSyncTests : IDisposable
     private async Task Upload(byte[] file, string? ifMatch, string deviceId = "other-pc")
     {
         using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Put, $"{_backend.Url}/sync/documents/{Key}")
+        using var request = new HttpRequestMessage(HttpMethod.Put, $"{_backend.Url}sync/documents/{Key}")
         {
             Content = new StringContent(JsonSerializer.Serialize(new { payloadB64 = Convert.ToBase64String(file), ifMatch, deviceId, deviceLabel = "Laptop" })),
         };
@@ -70,7 +70,7 @@ public sealed class SettingsSyncTests : IDisposable
     private async Task<byte[]> Active()
     {
         using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Get, $"{_backend.Url}/sync/documents/{Key}");
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"{_backend.Url}sync/documents/{Key}");
         request.Headers.Authorization = new("Bearer", _auth.CurrentToken);
         using var response = await http.SendAsync(request);
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());

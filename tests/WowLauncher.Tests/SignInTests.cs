@@ -10,7 +10,7 @@ namespace WowLauncher.Tests;
 [Collection("Loc")]
 public sealed class SignInTests : IDisposable
 {
-    private readonly StandInBackend _backend = new();
+    private readonly BackendStandIn _backend = new();
     private readonly AppPaths _paths = AppPaths.UnderRoot(Directory.CreateTempSubdirectory("wl-signin-").FullName);
     private readonly ConfigService _config;
 
@@ -28,13 +28,13 @@ public sealed class SignInTests : IDisposable
     private MainWindowViewModel Start(string apiBase) => Start(new LauncherAuthService(new TokenStore(_paths), () => apiBase));
 
     private MainWindowViewModel Start(LauncherAuthService auth) =>
-        App.CreateShell(_config.Load(), _ => { }, _config, auth, App.CreateSettingsSync(_paths, _config, auth));
+        App.CreateShell(_config.Load(), _ => { }, _paths, _config, auth: auth);
 
     private async Task CreateAccount(string name, string password)
     {
         using var http = new HttpClient();
         var body = $"{{\"username\":\"{name}\",\"email\":\"{name}@x.org\",\"password\":\"{password}\"}}";
-        (await http.PostAsync(_backend.Url + "/auth/register", new StringContent(body))).EnsureSuccessStatusCode();
+        (await http.PostAsync(_backend.Url + "auth/register", new StringContent(body))).EnsureSuccessStatusCode();
     }
 
     [Fact]
@@ -97,7 +97,7 @@ public sealed class SignInTests : IDisposable
     [Fact]
     public async Task SignIn_WithTheServiceStopped_SaysItIsUnavailable()
     {
-        var login = Assert.IsType<LoginViewModel>(Start($"http://127.0.0.1:{StandInBackend.FreePort()}").CurrentPage);
+        var login = Assert.IsType<LoginViewModel>(Start($"http://127.0.0.1:{BackendStandIn.FreePort()}").CurrentPage);
         (login.Username, login.Password) = ("alice", "pw1");
 
         await login.SignInCommand.ExecuteAsync(null);
