@@ -9,6 +9,7 @@ using WowLauncher.Localization;
 using WowLauncher.Services;
 using WowLauncher.Services.Patching;
 using WowLauncher.Services.Platform;
+using WowLauncher.Services.SettingsSync;
 using WowLauncher.Startup;
 using WowLauncher.ViewModels;
 using WowLauncher.Views;
@@ -78,7 +79,10 @@ public partial class App : Application
             return;
         }
 
-        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update, work.Reports);
+        var auth = new LauncherAuthService(new TokenStore(_paths), () => config.Load().AccountApiBaseUrl);
+        // A stored session whose access token ran out is renewed before the home is chosen.
+        await auth.RefreshAsync();
+        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update, auth, work.Reports);
         var main = new MainWindow { DataContext = shell };
         main.UseCloseChoice(new ClosePreferenceService(config), new ShellWindowController());
         desktop.MainWindow = main;
@@ -90,13 +94,14 @@ public partial class App : Application
 
     private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
 
-    /// <summary>The main window's view model and its pages; paths and config service default to the per-user ones.</summary>
+    /// <summary>The main window's view model and its pages; paths, config and auth services default to the per-user ones.</summary>
     public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
-        IAppPaths? paths = null, IConfigService? configService = null, UpdateService? update = null,
+        IAppPaths? paths = null, IConfigService? configService = null, UpdateService? update = null, LauncherAuthService? auth = null,
         IReadOnlyList<InitStepReport>? startReport = null)
     {
         paths ??= AppPaths.ForCurrentOs();
         configService ??= new ConfigService(paths);
+        auth ??= new LauncherAuthService(new TokenStore(paths), () => config.AccountApiBaseUrl);
         var manifests = new ManifestService(Http, () => config.ManifestUrl);
         var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);
         var client = new ClientService(() => LinuxRuntimeDecision.For(config, paths).WineBinary, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);
@@ -108,7 +113,10 @@ public partial class App : Application
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Version, window, window, window,
             new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
             new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl,
-            () => play.SelectedExpansion?.Build, startReport ?? []);
+            () => play.SelectedExpansion?.Build, startReport ?? [])
+        {
+            Sync = new SettingsSyncViewModel(CreateSettingsSync(paths, configService, auth), configService),
+        };
         var footer = new FooterViewModel(play, config, configService, paths, manifests, new ClientPatcher(Http), client);
         // A client located on the Options page, installed by the footer or of another expansion changes both.
         options.ClientLocated += () => footer.Refresh();
@@ -119,6 +127,23 @@ public partial class App : Application
         return new(config, VersionText, openUrl, play,
             new PatchNotesViewModel(openUrl, news),
             options,
-            footer);
+            footer,
+            // LoginShellFlag chooses the home: the login view, unless the classic start is chosen
+            // or a stored session is still valid.
+            LoginShellFlag.IsEnabled(config) && !auth.HasStoredSession
+                ? new LoginViewModel(auth, auth, configService, openUrl) : null);
+    }
+
+    /// <summary>
+    /// Settings sync against {AccountApiBaseUrl}/sync, with the signed-in session of the auth service;
+    /// a loopback http address is refused unless HttpSettingsSyncClient.DevLoopbackVariable is 1.
+    /// </summary>
+    public static SettingsSyncService CreateSettingsSync(IAppPaths paths, IConfigService config, ILauncherAuthService auth)
+    {
+        string SyncBase() => config.Load().AccountApiBaseUrl.TrimEnd('/') + "/sync";
+        return new SettingsSyncService(new HttpSettingsSyncClient(Http, SyncBase, Version, Log.Logger),
+            config, auth, new GameProcessDetector(),
+            new PendingSyncStore(Path.Combine(paths.StateDir, "settings-sync-pending.json"), Log.Logger),
+            SyncBase, Version, Log.Logger);
     }
 }

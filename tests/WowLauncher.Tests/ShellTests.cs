@@ -18,7 +18,7 @@ public class ShellTests
     [AvaloniaFact]
     public void NavRail_ClicksSwitchThePageAndTheActiveMark()
     {
-        var window = new MainWindow { DataContext = App.CreateShell(new LauncherConfig(), _ => { }) };
+        var window = new MainWindow { DataContext = App.CreateShell(new LauncherConfig { LauncherShell = "v1" }, _ => { }) };
         window.Show();
         Dispatcher.UIThread.RunJobs();
         var nav = window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("nav")).ToList();
