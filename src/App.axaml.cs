@@ -112,7 +112,8 @@ public partial class App : Application
         var options = new SettingsViewModel(config, configService, paths,
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Version, window, window, window,
             new LinuxDesktopIntegration(paths), new UpdateCheckLog(paths),
-            new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl,
+            new HttpProblemReportSender(Http, () => config.AccountApiBaseUrl),
+            auth, new ProfileSyncService(config, configService, auth, Http, () => config.AccountApiBaseUrl), window.ShowProblemReport, openUrl,
             () => play.SelectedExpansion?.Build, startReport ?? [])
         {
             Sync = new SettingsSyncViewModel(CreateSettingsSync(paths, configService, auth), configService),
@@ -124,14 +125,18 @@ public partial class App : Application
         {
             if (e.PropertyName == nameof(FooterViewModel.State)) options.UpdateClientState();
         };
+        // LoginShellFlag chooses the home: the login view, unless the classic start is chosen
+        // or a stored session is still valid.
+        var login = LoginShellFlag.IsEnabled(config) && !auth.HasStoredSession
+            ? new LoginViewModel(auth, auth, configService, openUrl) : null;
+        // The profile syncs at sign-in, or now with a stored session.
+        if (login != null) login.SignedIn += () => _ = options.SyncProfileAsync();
+        else _ = options.SyncProfileAsync();
         return new(config, VersionText, openUrl, play,
             new PatchNotesViewModel(openUrl, news),
             options,
             footer,
-            // LoginShellFlag chooses the home: the login view, unless the classic start is chosen
-            // or a stored session is still valid.
-            LoginShellFlag.IsEnabled(config) && !auth.HasStoredSession
-                ? new LoginViewModel(auth, auth, configService, openUrl) : null);
+            login);
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Serilog;
 using WowLauncher.Localization;
 using WowLauncher.Models;
 using WowLauncher.Services;
@@ -23,6 +24,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly IDesktopIntegrationService _desktop;
     private readonly IUpdateCheckLog _updateLog;
     private readonly IProblemReportSender _reportSender;
+    private readonly ILauncherAuthService _auth;
+    private readonly IProfileSyncService _profileSync;
     private readonly Func<ProblemReportViewModel, Task> _showReport;
     private readonly Action<string> _open;
     private readonly Func<int?> _selectedBuild;
@@ -79,7 +82,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public SettingsViewModel(LauncherConfig config, IConfigService configService, IAppPaths paths, string home, string version,
         IFolderPickerService picker, IClipboardService clipboard, IDisplayResolution display,
         IDesktopIntegrationService desktop, IUpdateCheckLog updateLog, IProblemReportSender reportSender,
-        Func<ProblemReportViewModel, Task> showReport, Action<string> open, Func<int?> selectedBuild,
+        ILauncherAuthService auth, IProfileSyncService profileSync, Func<ProblemReportViewModel, Task> showReport, Action<string> open, Func<int?> selectedBuild,
         IReadOnlyList<InitStepReport> startReport)
     {
         _config = config;
@@ -94,6 +97,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _desktop = desktop;
         _updateLog = updateLog;
         _reportSender = reportSender;
+        _auth = auth;
+        _profileSync = profileSync;
         _showReport = showReport;
         _open = open;
         _selectedBuild = selectedBuild;
@@ -105,6 +110,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         ShowRuntimeSection = OperatingSystem.IsLinux();
         CustomRuntimePath = config.LinuxRuntimeCustomPath;
         ProfileSyncEnabled = config.ProfileSyncEnabled;
+        IsProfileSyncActive = ProfileSyncEnabled && auth.IsLoggedIn;
         ShowDesktopIntegration = desktop.IsSupported;
         ShowReleaseInfo = true;
         ShowTroubleshooting = true;
@@ -278,6 +284,19 @@ public sealed partial class SettingsViewModel : ViewModelBase
         if (value == _config.ProfileSyncEnabled) return;
         _config.ProfileSyncEnabled = value;
         Save();
+        _ = SyncProfileAsync();
+    }
+
+    /// <summary>
+    /// While profile sync is on and the launcher signed in, the profile is synced with the
+    /// account: when it is switched on, and at sign-in.
+    /// </summary>
+    public async Task SyncProfileAsync()
+    {
+        IsProfileSyncActive = ProfileSyncEnabled && _auth.IsLoggedIn;
+        if (!IsProfileSyncActive) return;
+        Log.Information("Profile sync: {Outcome}", await _profileSync.SyncAsync());
+        IsProfileSyncActive = ProfileSyncEnabled && _auth.IsLoggedIn;
     }
 
     [RelayCommand]

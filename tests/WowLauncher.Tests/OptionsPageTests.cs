@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using WowLauncher.Localization;
 using WowLauncher.Models;
@@ -30,11 +31,19 @@ public sealed class OptionsPage : IFolderPickerService, IClipboardService, IDisp
     public string Home { get; }
 
     public SettingsViewModel Create(LauncherConfig config, IConfigService? configService = null,
-        IProblemReportSender? sender = null, Func<int?>? selectedBuild = null, InitStepReport[]? startReport = null) =>
-        new(config, configService ?? new ConfigService(Paths), Paths, Home, "1.2.3", this, this, this,
+        IProblemReportSender? sender = null, Func<int?>? selectedBuild = null, InitStepReport[]? startReport = null,
+        string backend = "")
+    {
+        configService ??= new ConfigService(Paths);
+        Auth = new LauncherAuthService(new TokenStore(Paths), () => backend);
+        return new(config, configService, Paths, Home, "1.2.3", this, this, this,
             new LinuxDesktopIntegration(Paths, "/opt/launcher/WowLauncher"), new UpdateCheckLog(Paths),
             sender ?? new HttpProblemReportSender(new HttpClient(), () => ""),
+            Auth, new ProfileSyncService(config, configService, Auth, new HttpClient(), () => backend),
             report => { Report = report; return Task.CompletedTask; }, Opened.Add, selectedBuild ?? (() => null), startReport ?? []);
+    }
+
+    public LauncherAuthService Auth { get; private set; } = null!;
 
     public Task<string?> PickFolderAsync(string title, string? startAt = null) => Task.FromResult(Picks.Dequeue());
     public Task<bool> SetTextAsync(string text) { Clipboard = text; return Task.FromResult(true); }
@@ -176,6 +185,33 @@ public sealed class OptionsPageTests : IDisposable
         Assert.True(config.DesktopIntegrationDone);
         Assert.Equal($"The launcher is in the applications menu: {entry}", page.DesktopIntegrationStatus);
         Assert.Equal("Update the menu entry", page.AddToMenuLabel);
+    }
+
+    [Fact]
+    public async Task ProfileSync_AtSignIn_MergesThisConfigWithTheAccountsProfile()
+    {
+        using var backend = new BackendStandIn();
+        var config = new LauncherConfig
+        {
+            ProfileSyncEnabled = true,
+            Realms = { new RealmEntry { Id = "mine", Name = "Mine", RealmlistAddress = "mine.example", AddedAt = 1 } },
+        };
+        var page = _page.Create(config, backend: backend.Url);
+        await _page.Auth.RegisterAsync(new RegisterRequest("ann", "ann@example.org", "secret", false));
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", _page.Auth.CurrentToken) } };
+        // Another computer saved its realm first.
+        (await http.PutAsync(backend.Url + "profile", new StringContent(
+            """{"baseVersion":0,"profile":{"realms":[{"id":"other","name":"Other","realmlistAddress":"other.example","addedAt":1}],"selectedRealmId":"","deletedRealms":[]}}""",
+            Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+        await page.SyncProfileAsync();
+
+        Assert.True(page.IsProfileSyncActive);
+        Assert.Equal(new[] { "mine", "other" }, config.Realms.Select(r => r.Id).Order());
+        Assert.Equal(2, config.ProfileVersion);
+        var stored = JsonNode.Parse(await http.GetStringAsync(backend.Url + "profile"))!;
+        Assert.Equal(2, (int?)stored["version"]);
+        Assert.Equal(new[] { "mine", "other" }, stored["profile"]!["realms"]!.AsArray().Select(r => (string?)r!["id"]));
     }
 
     [Fact]
