@@ -109,7 +109,7 @@ public sealed class Ledger : Panel
 
             var label = new Rectangle(24, b.Y, LabelW - (r.Description == null ? 8 : 8 + InfoDot + 6), b.Height);
             TextRenderer.DrawText(g, r.Label, Theme.Body, label, Theme.Parchment,
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             if (r.Description != null)
             {
                 var dot = new Rectangle(24 + LabelW - InfoDot - 10, b.Y + (b.Height - InfoDot) / 2, InfoDot, InfoDot);
@@ -123,7 +123,7 @@ public sealed class Ledger : Panel
             int right = r.Buttons.Count > 0 ? r.Buttons[0].Rect.Left - 12 : b.Right - 20;
             var state = new Rectangle(24 + LabelW, b.Y, Math.Max(1, right - 24 - LabelW), b.Height);
             TextRenderer.DrawText(g, r.State ?? "", r.Mono ? Theme.Mono : Theme.Body, state, ToneColor(r.Tone),
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
             foreach (var btn in r.Buttons)
             {

@@ -53,11 +53,11 @@ public sealed class Patch
 
     /// <summary>Moves the files from Data/Patches into Data. Throws when the client holds them open.</summary>
     public static string Enable(Patch p, string gameDir)
-        => $"{p.Name} enabled: {Move(p, Waiting(gameDir), Data(gameDir))} file(s) moved into Data";
+        => $"{p.Name} enabled ({Move(p, Waiting(gameDir), Data(gameDir))} file(s) moved)";
 
     /// <summary>Moves the files from Data into Data/Patches, where the client does not load them.</summary>
     public static string Disable(Patch p, string gameDir)
-        => $"{p.Name} disabled: {Move(p, Data(gameDir), Waiting(gameDir))} file(s) moved into Data{Path.DirectorySeparatorChar}Patches";
+        => $"{p.Name} disabled ({Move(p, Data(gameDir), Waiting(gameDir))} file(s) moved)";
 
     static int Move(Patch p, string from, string to)
     {
