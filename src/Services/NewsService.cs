@@ -33,8 +33,10 @@ public sealed class NewsService : INewsService
         {
             var body = await _http.GetByteArrayAsync(new Uri(new Uri(_manifestUrl()), "news.json"), ct).ConfigureAwait(false);
             var feed = JsonSerializer.Deserialize<NewsFeed>(body) ?? new NewsFeed();
-            Directory.CreateDirectory(Path.GetDirectoryName(_cachePath)!);
-            await File.WriteAllBytesAsync(_cachePath, body, ct).ConfigureAwait(false);
+            // Both pages fetch at start: the cache is swapped in whole, so a reader never sees half of it.
+            var scratch = Path.Combine(Directory.CreateDirectory(Path.GetDirectoryName(_cachePath)!).FullName, Path.GetRandomFileName());
+            await File.WriteAllBytesAsync(scratch, body, ct).ConfigureAwait(false);
+            AtomicFile.Replace(scratch, _cachePath);
             return feed.Items;
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or IOException or UnauthorizedAccessException
