@@ -51,10 +51,10 @@ public sealed class LogWindow : Form
         {
             try
             {
-                if (File.Exists(Log.Path))
+                if (File.Exists(Log.Path) && Environment.OSVersion.Platform != PlatformID.Unix)
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + Log.Path + "\"") { UseShellExecute = true });
                 else
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(AppContext.BaseDirectory) { UseShellExecute = true });
+                    MainForm.ShellOpen(File.Exists(Log.Path) ? Path.GetDirectoryName(Log.Path) : AppContext.BaseDirectory);
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "Could not open the folder"); }
         };

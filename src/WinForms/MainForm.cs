@@ -374,9 +374,15 @@ public sealed class MainForm : Form
             MessageBox.Show("Not a web address: " + url, "Could not open the browser");
             return;
         }
-        try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
+        try { ShellOpen(uri.AbsoluteUri); }
         catch (Exception ex) { MessageBox.Show(ex.Message, "Could not open the browser"); }
     }
+
+    /// <summary>Mono's shell execute opens neither web addresses nor folders: there xdg-open does.</summary>
+    internal static void ShellOpen(string target) =>
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + target + "\"")
+            : new ProcessStartInfo(target) { UseShellExecute = true });
 
     string LoadSettings()
     {

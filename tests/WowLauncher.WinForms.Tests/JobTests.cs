@@ -169,6 +169,21 @@ public class JobTests : IClassFixture<PortalFixture>
     public void Server_modules_carry_on_off_and_installed_only()
         => Assert.Equal(new bool?[] { true, false, null }, _portal.Manifest.Modules.Select(m => m.Enabled));
 
+    [Fact] // 9
+    public void Your_account_opens_the_portal_account_page_in_the_browser()
+    {
+        using var dir = new TempDir();
+        string opened = System.IO.Path.Combine(dir.Path, "opened.txt");
+        string browser = dir.Put("xdg-open", $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        Process.Start("chmod", "+x " + browser).WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir.Path + ":" + path);
+        try { typeof(MainForm).GetMethod("Open", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { _portal.Url + "/panel" }); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(100);
+        Assert.Equal(_portal.Url + "/panel", File.ReadAllText(opened).Trim());
+    }
+
     [Fact] // 10
     public void Log_window_shows_the_log()
     {
