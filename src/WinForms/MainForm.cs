@@ -1222,8 +1222,9 @@ public sealed class MainForm : Form
         // no published client still goes on to addons and the realm address.
         if (_content == null || _gameDir == null) return true;
         // CheckAsync sets _plan, or leaves it null when the check was cancelled or failed; the
-        // next line treats a null plan the same as nothing to do.
-        if (_plan == null) await CheckAsync(false);
+        // next line treats a null plan the same as nothing to do. CheckAsync ends by hiding Cancel;
+        // the install goes on, so Working shows it again.
+        if (_plan == null) { await CheckAsync(false); Working(true); }
         if (_plan == null || _plan.NothingToDo) return true;
 
         // A negative result is read as "unknown", and the space check is then skipped rather than
