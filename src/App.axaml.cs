@@ -68,7 +68,7 @@ public partial class App : Application
     {
         var facts = new InitFacts();
         var update = new UpdateService(Version, new UnsupportedUpdateSwapStrategy(), new UpdateCheckLog(_paths));
-        var manifests = new ManifestService(Http, () => (facts.Config ?? config.Load()).ManifestUrl);
+        var manifests = new ManifestService(Http, () => config.Load().ManifestUrl);
         var work = new StartupWork(LauncherInitSteps.Build(_paths, config, facts, manifests, update),
             text => Dispatcher.UIThread.Post(() => splashModel.StatusText = text), facts);
         var outcome = await splashModel.RunAsync(work, CancellationToken.None);
@@ -82,7 +82,7 @@ public partial class App : Application
         var auth = new LauncherAuthService(new TokenStore(_paths), () => config.Load().AccountApiBaseUrl);
         // A stored session whose access token ran out is renewed before the home is chosen.
         await auth.RefreshAsync();
-        var shell = CreateShell(facts.Config ?? config.Load(), Browser.Open, _paths, config, update, auth, work.Reports);
+        var shell = CreateShell(config.Load(), Browser.Open, _paths, config, update, auth, work.Reports);
         var main = new MainWindow { DataContext = shell };
         main.UseCloseChoice(new ClosePreferenceService(config), new ShellWindowController());
         desktop.MainWindow = main;

@@ -8,7 +8,8 @@ namespace WowLauncher.Services;
 
 /// <summary>
 /// launcher_config.json in the per-user config folder. Properties LauncherConfig does not declare
-/// are kept through its ExtensionData, so a save writes them back.
+/// are kept through its ExtensionData, so a save writes them back. The file is read once: every
+/// caller gets the same LauncherConfig, so a save by one never writes back another's old values.
 /// </summary>
 public sealed class ConfigService : IConfigService
 {
@@ -19,6 +20,7 @@ public sealed class ConfigService : IConfigService
     };
 
     private readonly string _path;
+    private LauncherConfig? _config;
 
     public ConfigService(IAppPaths paths)
     {
@@ -27,8 +29,10 @@ public sealed class ConfigService : IConfigService
 
     public bool LastSaveSucceeded { get; private set; } = true;
 
+    public LauncherConfig Load() => _config ??= Read();
+
     /// <summary>A missing or unreadable file gives the defaults; the file itself is left as it is.</summary>
-    public LauncherConfig Load()
+    private LauncherConfig Read()
     {
         try
         {
@@ -46,6 +50,7 @@ public sealed class ConfigService : IConfigService
     /// <summary>Written to a temporary file beside the config first, then moved over it.</summary>
     public void Save(LauncherConfig config)
     {
+        _config = config;
         var temp = _path + ".tmp";
         try
         {

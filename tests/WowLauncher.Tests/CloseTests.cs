@@ -16,9 +16,8 @@ namespace WowLauncher.Tests;
 public sealed class CloseTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("wl-close-").FullName;
-    private readonly ConfigService _config;
-
-    public CloseTests() => _config = new ConfigService(AppPaths.UnderRoot(_root));
+    /// <summary>The config as a new start reads it from disk.</summary>
+    private ConfigService Config() => new(AppPaths.UnderRoot(_root));
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
@@ -33,7 +32,7 @@ public sealed class CloseTests : IDisposable
         Assert.False(window.IsVisible);
         var tray = Assert.Single(TrayIcon.GetIcons(Application.Current!)!);
         Assert.True(tray.IsVisible);
-        Assert.Equal(CloseAction.Background, _config.Load().CloseAction);
+        Assert.Equal(CloseAction.Background, Config().Load().CloseAction);
 
         tray.Command!.Execute(null);
         Assert.True(window.IsVisible);
@@ -56,7 +55,7 @@ public sealed class CloseTests : IDisposable
         Answer(window, "promptGhost");
 
         Assert.Equal(1, closed);
-        Assert.Equal(CloseAction.Quit, _config.Load().CloseAction);
+        Assert.Equal(CloseAction.Quit, Config().Load().CloseAction);
 
         var next = Open(trayHost: true);
         next.Closed += (_, _) => closed++;
@@ -67,9 +66,10 @@ public sealed class CloseTests : IDisposable
     [AvaloniaFact]
     public void Background_WithoutATrayHost_MinimisesInsteadOfHiding()
     {
-        var cfg = _config.Load();
+        var config = Config();
+        var cfg = config.Load();
         cfg.CloseAction = CloseAction.Background;
-        _config.Save(cfg);
+        config.Save(cfg);
         var window = Open(trayHost: false);
 
         CloseButton(window);
@@ -82,7 +82,7 @@ public sealed class CloseTests : IDisposable
     private MainWindow Open(bool trayHost)
     {
         var window = new MainWindow();
-        window.UseCloseChoice(new ClosePreferenceService(_config), new ShellWindowController(() => Task.FromResult(trayHost)));
+        window.UseCloseChoice(new ClosePreferenceService(Config()), new ShellWindowController(() => Task.FromResult(trayHost)));
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;

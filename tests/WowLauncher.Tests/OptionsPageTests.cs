@@ -68,7 +68,7 @@ public sealed class OptionsPageTests : IDisposable
         var page = _page.Create(new LauncherConfig(), service);
 
         page.WowPath = "/games/wow/Wow.exe";
-        Assert.Equal("/games/wow/Wow.exe", service.Load().WowExecutablePath);
+        Assert.Equal("/games/wow/Wow.exe", new ConfigService(_page.Paths).Load().WowExecutablePath);
         Assert.False(page.HasNotice);
 
         Directory.CreateDirectory(_page.Paths.ConfigFilePath + ".tmp");
@@ -85,7 +85,7 @@ public sealed class OptionsPageTests : IDisposable
         try
         {
             page.SelectedLanguage = page.Languages.Single(l => l.Code == "de");
-            Assert.Equal("de", service.Load().LauncherLanguage);
+            Assert.Equal("de", new ConfigService(_page.Paths).Load().LauncherLanguage);
             Assert.Equal("Automatisch", page.SelectedRuntime);
 
             page.SelectedLanguage = page.Languages.Single(l => l.Code == "");

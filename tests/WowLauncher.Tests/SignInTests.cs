@@ -55,6 +55,8 @@ public sealed class SignInTests : IDisposable
         login.RememberUsername = true;
         await login.SignInCommand.ExecuteAsync(null);
         Assert.Same(shell.Play, shell.CurrentPage);
+        // A later save from the shell keeps the remembered name.
+        shell.Options.WowPath = "/games/wow/Wow.exe";
 
         var next = new LauncherAuthService(new TokenStore(_paths), () => _backend.Url);
         Assert.Equal("Alice", next.CurrentAccount);
