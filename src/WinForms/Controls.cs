@@ -22,7 +22,7 @@ public sealed class NavRail : Control
         get => _selected;
         set
         {
-            if (value == _selected || value < 0 || value >= _items.Length) return;
+            if (value == _selected) return;
             _selected = value;
             Invalidate();
             SelectedChanged?.Invoke(this, EventArgs.Empty);
@@ -78,7 +78,7 @@ public sealed class ProgressStrip : Control
     public double Value
     {
         get => _value;
-        set { _value = Math.Max(0, Math.Min(1, double.IsNaN(value) ? 0 : value)); Invalidate(); }
+        set { _value = value; Invalidate(); }
     }
 
     protected override void OnPaint(PaintEventArgs e)

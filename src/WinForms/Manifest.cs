@@ -24,10 +24,8 @@ public sealed class Manifest
         string body = await http.GetStringAsync(url);
         var m = JsonSerializer.Deserialize<Manifest>(body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? throw new InvalidDataException("the manifest was empty");
-        // A JSON null replaces the empty lists; callers may count and walk them without checking.
+        // A JSON null replaces the empty lists; callers count and walk these without checking.
         m.Groups ??= new();
-        m.Modules ??= new();
-        m.Groups.RemoveAll(g => g == null);
         foreach (var g in m.Groups) g.Files ??= new();
         return m;
     }
@@ -43,7 +41,6 @@ public sealed class Manifest
     public sealed class Group
     {
         [JsonPropertyName("id")]    public string? Id { get; set; }
-        [JsonPropertyName("name")]  public string? Name { get; set; }
         [JsonPropertyName("files")] public List<Item> Files { get; set; } = new();
     }
 

@@ -43,7 +43,7 @@ public sealed class Patch
     /// <summary>Enabled when every file is in Data, Disabled when every file waits in Data/Patches.</summary>
     public static State StateOf(Patch p, string? gameDir)
     {
-        if (string.IsNullOrWhiteSpace(gameDir) || p.Files.Count == 0) return State.NotInstalled;
+        if (string.IsNullOrWhiteSpace(gameDir)) return State.NotInstalled;
         int on = p.Files.Count(f => File.Exists(Path.Combine(Data(gameDir!), f)));
         int off = p.Files.Count(f => File.Exists(Path.Combine(Waiting(gameDir!), f)));
         if (on == p.Files.Count) return State.Enabled;

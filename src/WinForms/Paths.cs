@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace WowLauncher;
 
 /// <summary>
@@ -23,8 +21,8 @@ public static class Paths
     public static string Downloads => Folder(Path.Combine(Root, "downloads"));
     public static string Updates => Folder(Path.Combine(Root, "updates"));
 
-    /// <summary>The running launcher. Under Mono the process module is mono itself, so the entry assembly names it.</summary>
-    public static string Exe => Assembly.GetEntryAssembly()?.Location is { Length: > 0 } l ? l : Application.ExecutablePath;
+    /// <summary>The running launcher (under Mono the process module is mono itself, not this exe).</summary>
+    public static string Exe => Application.ExecutablePath;
 
     /// <summary>
     /// Set when an installed launcher found the settings of an earlier portable run beside the
