@@ -79,7 +79,7 @@ public partial class App : Application
             return;
         }
 
-        var auth = new LauncherAuthService(new TokenStore(_paths), () => config.Load().AccountApiBaseUrl);
+        var auth = new LauncherAuthService(new TokenStore(_paths), Http, () => config.Load().AccountApiBaseUrl);
         // A stored session whose access token ran out is renewed before the home is chosen.
         await auth.RefreshAsync();
         var shell = CreateShell(config.Load(), Browser.Open, _paths, config, update, auth, work.Reports);
@@ -101,7 +101,7 @@ public partial class App : Application
     {
         paths ??= AppPaths.ForCurrentOs();
         configService ??= new ConfigService(paths);
-        auth ??= new LauncherAuthService(new TokenStore(paths), () => config.AccountApiBaseUrl);
+        auth ??= new LauncherAuthService(new TokenStore(paths), Http, () => config.AccountApiBaseUrl);
         var manifests = new ManifestService(Http, () => config.ManifestUrl);
         var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);
         var client = new ClientService(() => LinuxRuntimeDecision.For(config, paths).WineBinary, () => WineOptions.ForShareDir(paths.ShareDir).PrefixPath);

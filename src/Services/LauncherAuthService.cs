@@ -24,11 +24,11 @@ public sealed class LauncherAuthService : ILauncherAuthService, IAuthGateway
     private readonly HttpClient _http;
     private LauncherSession? _session;
 
-    public LauncherAuthService(ITokenStore store, Func<string> apiBase, HttpClient? http = null)
+    public LauncherAuthService(ITokenStore store, HttpClient http, Func<string> apiBase)
     {
         _store = store;
         _apiBase = apiBase;
-        _http = http ?? new HttpClient();
+        _http = http;
         _session = store.Load();
     }
 

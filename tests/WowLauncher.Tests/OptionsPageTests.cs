@@ -35,7 +35,7 @@ public sealed class OptionsPage : IFolderPickerService, IClipboardService, IDisp
         string backend = "")
     {
         configService ??= new ConfigService(Paths);
-        Auth = new LauncherAuthService(new TokenStore(Paths), () => backend);
+        Auth = new LauncherAuthService(new TokenStore(Paths), new HttpClient(), () => backend);
         return new(config, configService, Paths, Home, "1.2.3", this, this, this,
             new LinuxDesktopIntegration(Paths, "/opt/launcher/WowLauncher"), new UpdateCheckLog(Paths),
             sender ?? new HttpProblemReportSender(new HttpClient(), () => ""),

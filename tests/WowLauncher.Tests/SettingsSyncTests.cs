@@ -29,7 +29,7 @@ public sealed class SettingsSyncTests : IDisposable
         Environment.SetEnvironmentVariable(HttpSettingsSyncClient.DevLoopbackVariable, "1");
         _config = new ConfigService(_paths);
         _config.Save(new LauncherConfig { AccountApiBaseUrl = _backend.Url });
-        _auth = new LauncherAuthService(new TokenStore(_paths), () => _backend.Url);
+        _auth = new LauncherAuthService(new TokenStore(_paths), new HttpClient(), () => _backend.Url);
         _sync = App.CreateSettingsSync(_paths, _config, _auth);
         _panel = new SettingsSyncViewModel(_sync, _config);
     }

@@ -25,7 +25,7 @@ public sealed class SignInTests : IDisposable
         Directory.Delete(Path.GetDirectoryName(_paths.ConfigDir)!, recursive: true);
     }
 
-    private MainWindowViewModel Start(string apiBase) => Start(new LauncherAuthService(new TokenStore(_paths), () => apiBase));
+    private MainWindowViewModel Start(string apiBase) => Start(new LauncherAuthService(new TokenStore(_paths), new HttpClient(), () => apiBase));
 
     private MainWindowViewModel Start(LauncherAuthService auth) =>
         App.CreateShell(_config.Load(), _ => { }, _paths, _config, auth: auth);
@@ -58,7 +58,7 @@ public sealed class SignInTests : IDisposable
         // A later save from the shell keeps the remembered name.
         shell.Options.WowPath = "/games/wow/Wow.exe";
 
-        var next = new LauncherAuthService(new TokenStore(_paths), () => _backend.Url);
+        var next = new LauncherAuthService(new TokenStore(_paths), new HttpClient(), () => _backend.Url);
         Assert.Equal("Alice", next.CurrentAccount);
         Assert.IsType<PlayViewModel>(Start(next).CurrentPage);
         next.Logout();
@@ -81,7 +81,7 @@ public sealed class SignInTests : IDisposable
         form.ConfirmPassword = "pw2";
         await form.SubmitCommand.ExecuteAsync(null);
         Assert.Same(shell.Play, shell.CurrentPage);
-        Assert.True(new LauncherAuthService(new TokenStore(_paths), () => _backend.Url).HasStoredSession);
+        Assert.True(new LauncherAuthService(new TokenStore(_paths), new HttpClient(), () => _backend.Url).HasStoredSession);
     }
 
     [Fact]
