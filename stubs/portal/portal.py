@@ -1,12 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the realm portal the WinForms launcher talks to (manifest, login, content index, files).
 
-Follows /work/notes/portal-wire.md. Everything it answers is worked out from the data folder it is given:
+Answers the JSON that src/WinForms/Manifest.cs and ContentIndex read (see README.md), worked out from
+the data folder it is given:
   client/      the game client tree (content index; paths relative to client/)
   optional/    optional patch files and readme.txt (index paths "optional/<file>")
   addons/      addon zips; a plain folder addons/<Name>/ is zipped at start into <Name>.zip
   installers/  installer files; a plain folder is zipped the same way
-  launcher/    launcher builds WowLauncher-<version>.exe
+  launcher/    the launcher build WowLauncher-<launcher.version>.exe
   pages/       web pages (/panel is pages/panel.html, /pages/<file>)
   portal.json  realm, accounts, modules, launcher version and notes, item details, links, sources to compile
 Zips and compiled files go to a cache folder outside the data folder. Listens on 127.0.0.1 only.
@@ -17,7 +18,6 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import quote, unquote, urlsplit
 
 AREAS = ("client", "optional", "addons", "installers", "launcher")
-LAUNCHER_RE = re.compile(r"^WowLauncher-(\d+(?:\.\d+)*)\.exe$", re.I)
 
 
 class Portal:
@@ -42,12 +42,6 @@ class Portal:
             v = self.conf.get("launcher", {}).get("version")
             if not v: sys.exit("--launcher-build needs launcher.version in portal.json")
             self.built[f"launcher/WowLauncher-{v}.exe"] = os.path.abspath(launcher_build)
-        readme = os.path.join(self.data, "optional", "readme.txt")
-        if os.path.isfile(readme):            # say so at start when the readme names a file that is not there
-            for name, _, files in parse_readme(open(readme, encoding="utf-8").read()):
-                for fn in files:
-                    if not os.path.isfile(os.path.join(self.data, "optional", fn)):
-                        print(f"warning: patch {name!r} lists {fn}, which optional/ does not hold", file=sys.stderr)
 
     def zip_folder(self, folder, zip_name):
         """Zips the folder's contents (paths relative to it) with fixed times, so the sha256 stays put."""
@@ -139,18 +133,13 @@ class Portal:
                     it.update({k: v for k, v in self.fill(link, base).items() if k != "group"})
                     items.append(it)
             groups.append({"id": gid, "name": gname, "files": items})
-        builds = {}
-        for p in files:
-            m = LAUNCHER_RE.match(p[len("launcher/"):]) if p.startswith("launcher/") else None
-            if m: builds[m.group(1)] = p
         lconf = self.conf.get("launcher", {})
-        vkey = lambda v: tuple(int(x) for x in v.split("."))
-        version = lconf.get("version") or (max(builds, key=vkey) if builds else None)
+        version = lconf.get("version")
         launcher = None
         if version:
             launcher = {"version": version, "notes": lconf.get("notes", ""), "x64": None, "x86": None}
-            pick = builds.get(version) or (builds[max(builds, key=vkey)] if builds else None)
-            if pick:
+            pick = f"launcher/WowLauncher-{version}.exe"
+            if pick in files:
                 build = {"url": f"{base}/files/{quote(pick)}", "sha256": self.sha256(files[pick])}
                 launcher["x64"] = launcher["x86"] = build
         realm = self.conf.get("realm", {})
@@ -168,7 +157,7 @@ class Portal:
             if area not in ("client", "optional"): continue
             entries.append({"path": rel if area == "client" else p, "size": os.path.getsize(files[p]),
                             "sha256": self.sha256(files[p]), "url": f"{base}/files/{quote(p)}"})
-        return {"ok": True, "tree": self.conf.get("tree", "client"), "base": f"{base}/files/client",
+        return {"ok": True, "tree": "client", "base": f"{base}/files/client",
                 "count": len(entries), "bytes": sum(e["size"] for e in entries), "files": entries}
 
     def login(self, username, password):
@@ -178,15 +167,6 @@ class Portal:
                 with self.lock: self.tokens[token] = user
                 return token, user
         return None, None
-
-
-def parse_readme(text):
-    """The agreed readme: one patch a line, `Name | Credit | file1, file2`; blank and '#' lines skipped."""
-    for line in text.splitlines():
-        line = line.strip()
-        if not line or line.startswith("#"): continue
-        parts = [p.strip() for p in line.split("|")]
-        if len(parts) == 3: yield parts[0], parts[1], [f.strip() for f in parts[2].split(",") if f.strip()]
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -202,9 +182,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        if self.command != "HEAD": self.wfile.write(body)
-
-    def do_HEAD(self): self.do_GET()
+        self.wfile.write(body)
 
     def do_GET(self):
         path = unquote(urlsplit(self.path).path)
@@ -221,7 +199,7 @@ class Handler(BaseHTTPRequestHandler):
         if path == "/panel" or path.startswith("/pages/"):
             rel = "panel.html" if path == "/panel" else path[len("/pages/"):]
             pages = os.path.join(self.portal.data, "pages")
-            full = os.path.normpath(os.path.join(pages, rel + ("index.html" if rel.endswith("/") or not rel else "")))
+            full = os.path.normpath(os.path.join(pages, rel))
             if full.startswith(pages + os.sep) and os.path.isfile(full): return self.send_file(full, "text/html; charset=utf-8")
         self.send_json(404, {"error": "not found"})
 
@@ -239,23 +217,19 @@ class Handler(BaseHTTPRequestHandler):
     def send_file(self, full, ctype="application/octet-stream"):
         if not full or not os.path.isfile(full): return self.send_json(404, {"error": "not found"})
         size = os.path.getsize(full)
-        start, end = 0, size - 1
-        m = re.fullmatch(r"bytes=(\d+)-(\d*)", self.headers.get("Range", "").strip())
-        if m:
-            start = int(m.group(1))
-            end = min(int(m.group(2)), size - 1) if m.group(2) else size - 1
-            if start >= size or start > end:
-                self.send_response(416)
-                self.send_header("Content-Range", f"bytes */{size}")
-                self.send_header("Content-Length", "0")
-                return self.end_headers()
+        m = re.fullmatch(r"bytes=(\d+)-", self.headers.get("Range", "").strip())   # the launcher resumes with "bytes=N-"
+        start, end = (int(m.group(1)) if m else 0), size - 1
+        if m and start >= size:
+            self.send_response(416)
+            self.send_header("Content-Range", f"bytes */{size}")
+            self.send_header("Content-Length", "0")
+            return self.end_headers()
         self.send_response(206 if m else 200)
         self.send_header("Content-Type", ctype)
         self.send_header("Accept-Ranges", "bytes")
         if m: self.send_header("Content-Range", f"bytes {start}-{end}/{size}")
         self.send_header("Content-Length", str(end - start + 1))
         self.end_headers()
-        if self.command == "HEAD": return
         try:
             with open(full, "rb") as f:
                 f.seek(start)
