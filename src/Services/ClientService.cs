@@ -13,8 +13,6 @@ namespace WowLauncher.Services;
 /// </summary>
 public sealed partial class ClientService : IClientService
 {
-    private const string ExeName = "Wow.exe";
-
     private readonly Func<string?> _wineBinary;
     private readonly Func<string> _winePrefix;
     private Process? _game;
@@ -37,11 +35,11 @@ public sealed partial class ClientService : IClientService
         File.Exists(configuredPath) ? Path.GetFullPath(configuredPath) : null;
 
     public string? FindWowExeForBuild(int gameBuild, IReadOnlyDictionary<int, string> installs) =>
-        installs.TryGetValue(gameBuild, out var dir) && File.Exists(Path.Combine(dir, ExeName)) ? Path.Combine(dir, ExeName) : null;
+        installs.TryGetValue(gameBuild, out var dir) ? ClientVersion.FindExe(dir) : null;
 
     /// <summary>The known installs whose folder still holds Wow.exe.</summary>
     public IReadOnlyDictionary<int, string> DetectInstalls(IReadOnlyDictionary<int, string> known) =>
-        known.Where(i => File.Exists(Path.Combine(i.Value, ExeName))).ToDictionary(i => i.Key, i => i.Value);
+        known.Where(i => ClientVersion.FindExe(i.Value) is not null).ToDictionary(i => i.Key, i => i.Value);
 
     /// <summary>The last number of Wow.exe's file version ("1.12.1.5875" gives 5875).</summary>
     public int? DetectBuild(string wowDirectory) => ClientVersion.DetectBuild(wowDirectory);
