@@ -22,6 +22,9 @@ namespace WowLauncher.Models
 
         public string SiteBaseUrl { get; set; } = "https://zaldano.app";
 
+        /// <summary>A page under SiteBaseUrl.</summary>
+        public string SitePage(string page) => SiteBaseUrl.TrimEnd('/') + "/" + page;
+
         public bool ProfileSyncEnabled { get; set; }
 
         public long ProfileVersion { get; set; }

@@ -29,7 +29,7 @@ public sealed partial class LoginViewModel : ViewModelBase
         _openUrl = openUrl;
         _username = config.Load().LastAccountName;
         _rememberUsername = _username.Length > 0;
-        Register = new RegisterViewModel(auth, () => SitePage("terms"), openUrl);
+        Register = new RegisterViewModel(auth, () => config.Load().SitePage("terms"), openUrl);
         Register.Registered += () => SignedIn?.Invoke();
     }
 
@@ -56,10 +56,7 @@ public sealed partial class LoginViewModel : ViewModelBase
         SignedIn?.Invoke();
     }
 
-    [RelayCommand] private void ForgotPassword() => _openUrl(SitePage("forgot-password"));
+    [RelayCommand] private void ForgotPassword() => _openUrl(_config.Load().SitePage("forgot-password"));
     [RelayCommand] private void ShowRegister() => IsRegistering = true;
     [RelayCommand] private void BackToSignIn() => IsRegistering = false;
-
-    /// <summary>A page under LauncherConfig.SiteBaseUrl, read at click time.</summary>
-    private string SitePage(string page) => _config.Load().SiteBaseUrl.TrimEnd('/') + "/" + page;
 }

@@ -52,10 +52,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>The rail leads nowhere before the sign-in.</summary>
     private bool IsPastLogin() => CurrentPage is not LoginViewModel;
 
-    [RelayCommand] private void OpenForum() => _openUrl(SitePage("forum"));
-    [RelayCommand] private void OpenDiscord() => _openUrl(SitePage("discord"));
-    [RelayCommand] private void OpenDonate() => _openUrl(SitePage("donate"));
-
-    /// <summary>A page under LauncherConfig.SiteBaseUrl, read at click time.</summary>
-    private string SitePage(string page) => _config.SiteBaseUrl.TrimEnd('/') + "/" + page;
+    [RelayCommand] private void OpenForum() => _openUrl(_config.SitePage("forum"));
+    [RelayCommand] private void OpenDiscord() => _openUrl(_config.SitePage("discord"));
+    [RelayCommand] private void OpenDonate() => _openUrl(_config.SitePage("donate"));
 }
