@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 
 namespace WowLauncher.Tests;
@@ -19,10 +17,7 @@ public sealed class PortalFixture : IDisposable
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "stubs", "portal", "portal.py"))) root = root.Parent!;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = Loopback.FreePort();
         Url = $"http://127.0.0.1:{port}";
         string stubs = Path.Combine(root.FullName, "stubs", "portal");
         _portal = Process.Start(new ProcessStartInfo("python3",

@@ -3,6 +3,19 @@ using System.Net.Sockets;
 
 namespace WowLauncher.Tests;
 
+static class Loopback
+{
+    /// <summary>A port on 127.0.0.1 that nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+}
+
 /// <summary>A fresh folder under the temp path, removed afterwards.</summary>
 sealed class TempDir : IDisposable
 {
@@ -29,11 +42,7 @@ sealed class Served : IDisposable
 
     public Served()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Base = $"http://127.0.0.1:{port}/";
+        Base = $"http://127.0.0.1:{Loopback.FreePort()}/";
         _http.Prefixes.Add(Base);
         _http.Start();
         _ = Task.Run(Loop);
