@@ -17,7 +17,6 @@ public sealed class LauncherAuthService : ILauncherAuthService, IAuthGateway
 {
     /// <summary>An access token this close to its expiry is renewed by RefreshAsync.</summary>
     private static readonly TimeSpan RefreshMargin = TimeSpan.FromMinutes(2);
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private readonly ITokenStore _store;
     private readonly Func<string> _apiBase;
@@ -82,7 +81,7 @@ public sealed class LauncherAuthService : ILauncherAuthService, IAuthGateway
                 return RefreshOutcome.SignedOut;
             }
             if (!response.IsSuccessStatusCode) return RefreshOutcome.Unavailable;
-            Keep(await response.Content.ReadFromJsonAsync<SessionDto>(Json, ct));
+            Keep(await response.Content.ReadFromJsonAsync<SessionDto>(JsonSerializerOptions.Web, ct));
             return RefreshOutcome.Refreshed;
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -99,13 +98,13 @@ public sealed class LauncherAuthService : ILauncherAuthService, IAuthGateway
             using var response = await SendAsync(path, body, null, ct);
             if (response.IsSuccessStatusCode)
             {
-                Keep(await response.Content.ReadFromJsonAsync<SessionDto>(Json, ct));
+                Keep(await response.Content.ReadFromJsonAsync<SessionDto>(JsonSerializerOptions.Web, ct));
                 SessionEpoch++;
                 return new LoginOutcome(AuthResultKind.Success);
             }
             // A refusal (4xx) carries the backend's text; anything else means the service is not there.
             if ((int)response.StatusCode is < 400 or >= 500) return new LoginOutcome(AuthResultKind.Unavailable);
-            var error = await response.Content.ReadFromJsonAsync<ErrorDto>(Json, ct);
+            var error = await response.Content.ReadFromJsonAsync<ErrorDto>(JsonSerializerOptions.Web, ct);
             return new LoginOutcome(AuthResultKind.Rejected, error?.Error);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -125,7 +124,7 @@ public sealed class LauncherAuthService : ILauncherAuthService, IAuthGateway
         limit.CancelAfter(AuthPolicy.Timeout);
         using var request = new HttpRequestMessage(HttpMethod.Post, _apiBase().TrimEnd('/') + "/" + path)
         {
-            Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), Json), Encoding.UTF8, "application/json"),
+            Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), JsonSerializerOptions.Web), Encoding.UTF8, "application/json"),
         };
         if (token != null) request.Headers.Authorization = new("Bearer", token);
         return await _http.SendAsync(request, limit.Token);

@@ -13,8 +13,6 @@ namespace WowLauncher.Services;
 /// </summary>
 public sealed class ManifestService : IManifestService
 {
-    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
     private readonly HttpClient _http;
     private readonly Func<string> _manifestUrl;
 
@@ -46,7 +44,7 @@ public sealed class ManifestService : IManifestService
                 Log.Warning("Manifest {Url} does not match its pinned SHA-256", url);
                 return null;
             }
-            return JsonSerializer.Deserialize<T>(body, Json);
+            return JsonSerializer.Deserialize<T>(body, JsonSerializerOptions.Web);
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidOperationException
             or UriFormatException or TaskCanceledException && !ct.IsCancellationRequested)
