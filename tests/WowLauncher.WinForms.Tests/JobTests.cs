@@ -173,7 +173,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Process.Start("chmod", "+x " + browser).WaitForExit();
         string path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", dir.Path + ":" + path);
-        try { typeof(MainForm).GetMethod("Open", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { _portal.Url + "/panel" }); }
+        try { NoHang.Run(() => typeof(MainForm).GetMethod("Open", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { _portal.Url + "/panel" })); }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
         for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(100);
         Assert.Equal(_portal.Url + "/panel", File.ReadAllText(opened).Trim());
@@ -202,9 +202,12 @@ public class JobTests : IClassFixture<PortalFixture>
     {
         using var dir = new TempDir();
         await _portal.Sync(dir.Path);
-        using var form = new MainForm();
-        Set(form, "_gameDir", dir.Path);
-        Call(form, "Play");
+        NoHang.Run(() =>
+        {
+            using var form = new MainForm();
+            Set(form, "_gameDir", dir.Path);
+            Call(form, "Play");
+        });
         string log = Path.Combine(dir.Path, "started.log");
         for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
         Assert.Contains("dir: " + dir.Path, File.ReadAllText(log));

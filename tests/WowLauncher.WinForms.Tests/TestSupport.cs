@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 
 namespace WowLauncher.Tests;
 
@@ -13,6 +14,23 @@ static class Loopback
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+}
+
+static class NoHang
+{
+    /// <summary>
+    /// Runs a launcher call that reports a failure in a MessageBox, which nobody closes under Xvfb,
+    /// on a thread of its own: a failing test then ends instead of waiting forever.
+    /// </summary>
+    public static void Run(Action call, int seconds = 30)
+    {
+        Exception? error = null;
+        var thread = new Thread(() => { try { call(); } catch (Exception e) { error = e; } }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(seconds)), "no answer: most likely a message box is waiting for a click");
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 }
 
