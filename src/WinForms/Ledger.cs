@@ -138,7 +138,7 @@ public sealed class Ledger : Panel
     }
 
     /// <summary>The button under the point, else the row; a point below the rows hits nothing.</summary>
-    internal object? HitAt(Point p)
+    private object? HitAt(Point p)
     {
         foreach (var r in _rows)
         {

@@ -76,6 +76,9 @@ public class JobTests : IClassFixture<PortalFixture>
     static void Set(object target, string field, object? value)
         => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
 
+    static object? Get(object target, string field)
+        => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
+
     [Fact] // 1
     public void Start_reads_the_realm_and_the_groups_from_the_manifest()
     {
@@ -161,8 +164,15 @@ public class JobTests : IClassFixture<PortalFixture>
     }
 
     [Fact] // 8
-    public void Server_modules_carry_on_off_and_installed_only()
-        => Assert.Equal(new bool?[] { true, false, null }, _portal.Manifest.Modules.Select(m => m.Enabled));
+    public void Server_modules_show_on_off_and_installed_and_only_a_published_source_opens()
+    {
+        using var form = new MainForm();
+        Set(form, "_manifest", _portal.Manifest);
+        Call(form, "RefillModules");
+        var cells = (List<Grid.Cell>)Get(Get(form, "_moduleGrid")!, "_cells")!;
+        Assert.Equal(new[] { "on", "off", "installed" }, cells.Select(c => c.State));
+        Assert.Equal(new[] { true, false, false }, cells.Select(c => c.OnClick != null));
+    }
 
     [Fact] // 9
     public void Your_account_opens_the_portal_account_page_in_the_browser()

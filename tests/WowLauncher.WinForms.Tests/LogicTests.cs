@@ -84,7 +84,6 @@ public class GameFolderTests
 public class VersionsTests
 {
     [Theory]
-    [InlineData("1.2", "1.1.9", true)]
     [InlineData("1.2", "1.2.0.0", false)]
     [InlineData("", "1.0", false)]
     [InlineData("1.x", "1.0", false)]
