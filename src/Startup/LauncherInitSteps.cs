@@ -24,12 +24,11 @@ public static class LauncherInitSteps
         new InitStep("config", Loc.T("Init_Status_Config"), gatesLogin: true, _ =>
         {
             facts.Config = config.Load();
-            facts.Installs = facts.Config.ClientInstalls;
             return Task.FromResult(paths.ConfigFilePath);
         }),
     };
 
-    /// <summary>The start steps and then the launcher update check, whose newer version lands in facts.UpdateNotice.</summary>
+    /// <summary>The start steps and then the launcher update check, whose newer version lands in update.Notice.</summary>
     public static IReadOnlyList<InitStep> Build(IAppPaths paths, IConfigService config, InitFacts facts,
         IManifestService manifests, UpdateService update) =>
     [
@@ -39,7 +38,6 @@ public static class LauncherInitSteps
             using var check = new ShellSelfUpdate(manifests, context.Unbudgeted);
             var (started, _) = await check.ApplyAsync(update, context.Report, context.Unbudgeted, Log.Logger);
             facts.UpdateSwapStarted = started;
-            facts.UpdateNotice = update.Notice;
             return update.Notice?.Version ?? "";
         }),
     ];

@@ -151,7 +151,7 @@ public sealed class FooterTests : IDisposable
         var outcome = await new SplashViewModel("v1").RunAsync(new StartupWork(steps, _ => { }, facts), TestContext.Current.CancellationToken);
 
         Assert.Equal(StartupOutcome.Completed, outcome);
-        Assert.Equal(new LauncherUpdateNotice("99.0", "https://example.org/launcher/download"), facts.UpdateNotice);
+        Assert.Equal(new LauncherUpdateNotice("99.0", "https://example.org/launcher/download"), update.Notice);
     }
 
     [Fact]
