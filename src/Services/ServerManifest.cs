@@ -4,14 +4,13 @@ namespace WowLauncher.Services;
 
 /// <summary>
 /// The main manifest (manifest.json at LauncherConfig.ManifestUrl): the realm, the launcher's
-/// latest version, the expansions with their client file manifests, and the language packs.
+/// latest version, and the expansions with their client file manifests.
 /// </summary>
 public sealed class ServerManifest
 {
     public ManifestRealm Realm { get; set; } = new();
     public ManifestLauncher Launcher { get; set; } = new();
     public List<Expansion> Expansions { get; set; } = new();
-    public List<ManifestLanguagePack> LanguagePacks { get; set; } = new();
 }
 
 /// <summary>The realm and the address written to the client's realmlist.</summary>
@@ -28,11 +27,8 @@ public sealed class ManifestLauncher
     public string DownloadPage { get; set; } = "";
 }
 
-/// <summary>One locale of a build: the client files under Data/&lt;locale&gt;/.</summary>
-public sealed class ManifestLanguagePack
-{
-    public int Build { get; set; }
-    public string Locale { get; set; } = "";
-    public long Size { get; set; }
-    public int FileCount { get; set; }
-}
+/// <summary>
+/// One locale of a build, as ILanguagePackService's pack calls take it. Packs come with the client
+/// files (Data/&lt;locale&gt;/), so nothing reads one.
+/// </summary>
+public sealed class ManifestLanguagePack;
