@@ -7,21 +7,18 @@ It works on the data folder it is given and keeps its state there (JSON files), 
 accounts, sessions, profiles, sync documents and reports. Standard library only; listens on
 127.0.0.1 only.
 
-    python3 stubs/backend/backend.py --data <data folder> [--port 8480] [--clients <folder>]
+    python3 stubs/backend/backend.py --data <data folder> [--port 8480]
 
 Data folder: config.json (realm, launcher version, expansions, sync switch), news.json
-({"items":[...]}), clients/<build>/... (one client tree per build, or --clients), and, written by
-this program, state/*.json and reports/<ticketId>.json.
+({"items":[...]}), clients/<build>/... (one client tree per build), and, written by this program,
+state/*.json and reports/<ticketId>.json.
 
 Wire format (JSON bodies, camelCase; errors are {"error": "text"}; times as noted):
-  GET  /manifest.json            {realm:{name, realmlist, status:"online"|"offline"},
-                                  launcher:{version, downloadPage},
+  GET  /manifest.json            {realm:{name, realmlist}, launcher:{version, downloadPage},
                                   expansions:[{displayName, shortName, build, heroImage?, logoImage?,
-                                               locales:[..], fileManifestUrl, fileManifestSha256,
-                                               files:[{path, size, sha256, url}]}],
-                                  languagePacks:[{build, locale, size, fileCount}], generatedAt}
+                                               fileManifestUrl, fileManifestSha256}]}
   GET  /manifest/<build>.json    {build, files:[{path, size, sha256, url}]}  (its sha256 = fileManifestSha256)
-  GET  /files/<build>/<path>     the file; HEAD too; Range: bytes=a-b | a- | -n -> 206 + Content-Range; 416
+  GET  /files/<build>/<path>     the file; Range: bytes=a-b | a- | -n -> 206 + Content-Range; 416
   GET  /news.json                {items:[{date, category, tag, title, summary, url}]}
   GET  /images/<name>            <data>/images/<name> (heroImage/logoImage in config.json may name "images/<name>")
   POST /auth/register {username, email, password}   -> 200 session | 409 name taken | 400 blank
@@ -43,7 +40,7 @@ Wire format (JSON bodies, camelCase; errors are {"error": "text"}; times as note
   POST /sync/documents/{key}/restore {fromRevision, ifMatch, clientUploadId, deviceId, deviceLabel}
        -> head | 409 {head} when ifMatch != activeRevision | 404 | 403 when mode is not "on"
 """
-import argparse, base64, binascii, datetime, hashlib, hmac, json, os, re, secrets, socket
+import argparse, base64, binascii, datetime, hashlib, hmac, json, os, re, secrets
 import threading, time, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -51,7 +48,6 @@ DATA = CLIENTS = ""
 LOCK = threading.Lock()
 HASHES = {}  # (path, size, mtime_ns) -> sha256
 MAX_PAYLOAD = 128 << 10  # one settings file, as ModernAccountDataFiles.MaxFileSize
-LOCALE = re.compile(r"^[a-z]{2}[A-Z]{2}$")
 
 
 def now_ms():
@@ -124,22 +120,6 @@ def file_manifest_bytes(build, files):
     return json.dumps({"build": build, "files": files}, sort_keys=True, separators=(",", ":")).encode()
 
 
-def locales(build):
-    data = os.path.join(CLIENTS, str(build), "Data")
-    return sorted(d for d in os.listdir(data) if LOCALE.match(d) and os.path.isdir(os.path.join(data, d))) \
-        if os.path.isdir(data) else []
-
-
-def realm_status(address):
-    """Whether something accepts connections at the realmlist address (default port 3724)."""
-    try:
-        parts = urllib.parse.urlsplit("//" + address)
-        with socket.create_connection((parts.hostname, parts.port or 3724), timeout=0.5):
-            return "online"
-    except (OSError, ValueError):
-        return "offline"
-
-
 def absolute(url, base):
     return url if not url or "://" in url else base + "/" + url.lstrip("/")
 
@@ -148,28 +128,22 @@ def manifest(base):
     cfg = config()
     realm = cfg.get("realm", {})
     known = {int(e["build"]): e for e in cfg.get("expansions", [])}
-    expansions, packs, present = [], [], builds()
+    expansions, present = [], builds()
     for build in sorted(set(known) | set(present)):
         e = known.get(build, {})
         files = client_files(build, base) if build in present else []
         entry = {"displayName": e.get("displayName", f"Build {build}"), "shortName": e.get("shortName", str(build)),
-                 "build": build, "locales": locales(build),
-                 "fileManifestUrl": f"{base}/manifest/{build}.json",
-                 "fileManifestSha256": hashlib.sha256(file_manifest_bytes(build, files)).hexdigest(),
-                 "files": files}
+                 "build": build, "fileManifestUrl": f"{base}/manifest/{build}.json",
+                 "fileManifestSha256": hashlib.sha256(file_manifest_bytes(build, files)).hexdigest()}
         for img in ("heroImage", "logoImage"):
             if e.get(img):
                 entry[img] = absolute(e[img], base)
         expansions.append(entry)
-        for loc in entry["locales"]:
-            mine = [f for f in files if f["path"].startswith(f"Data/{loc}/")]
-            packs.append({"build": build, "locale": loc, "size": sum(f["size"] for f in mine), "fileCount": len(mine)})
     launcher = cfg.get("launcher", {})
-    return {"realm": {"name": realm.get("name", ""), "realmlist": realm.get("realmlist", ""),
-                      "status": realm_status(realm.get("realmlist", ""))},
+    return {"realm": {"name": realm.get("name", ""), "realmlist": realm.get("realmlist", "")},
             "launcher": {"version": launcher.get("version", ""),
                          "downloadPage": absolute(launcher.get("downloadPage", ""), base)},
-            "expansions": expansions, "languagePacks": packs, "generatedAt": int(time.time())}
+            "expansions": expansions}
 
 
 def news():
@@ -411,14 +385,10 @@ class Handler(BaseHTTPRequestHandler):
             self.send_header(k, v)
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.wfile.write(data)
 
     def do_GET(self):
         self.route("GET")
-
-    def do_HEAD(self):
-        self.route("HEAD")
 
     def do_POST(self):
         self.route("POST")
@@ -432,13 +402,13 @@ class Handler(BaseHTTPRequestHandler):
         body = self.body() if method in ("POST", "PUT") else {}
         if body is None:
             return self.send(400, {"error": "the body must be a JSON object"})
-        if method in ("GET", "HEAD") and path.startswith("/files/"):
+        if method == "GET" and path.startswith("/files/"):
             return self.serve_file(path[len("/files/"):])
         status, value = self.answer(method, path, body)
         self.send(status, value, {"WWW-Authenticate": "Bearer"} if status == 401 else None)
 
     def answer(self, method, path, body):
-        get = method in ("GET", "HEAD")
+        get = method == "GET"
         if get and path == "/manifest.json":
             return 200, manifest(self.base())
         m = re.fullmatch(r"/manifest/(\d+)\.json", path)
@@ -471,7 +441,7 @@ class Handler(BaseHTTPRequestHandler):
                 return 401, {"error": "Sign in first."}
             if path == "/profile":
                 return get_profile(user) if get else put_profile(user, body) if method == "PUT" else (405, {"error": "method not allowed"})
-            return sync("GET" if get else method, user, path[len("/sync/"):].strip("/"), body)
+            return sync(method, user, path[len("/sync/"):].strip("/"), body)
         return 404, {"error": "not found"}
 
     def serve_file(self, rest):
@@ -495,13 +465,10 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/octet-stream")
         self.send_header("Accept-Ranges", "bytes")
-        self.send_header("ETag", '"' + sha256_file(full) + '"')
         if status == 206:
             self.send_header("Content-Range", f"bytes {start}-{end}/{size}")
         self.send_header("Content-Length", str(end - start + 1))
         self.end_headers()
-        if self.command == "HEAD":
-            return
         with open(full, "rb") as f:
             f.seek(start)
             left = end - start + 1
@@ -518,10 +485,9 @@ def main():
     p = argparse.ArgumentParser(description="Launcher backend stand-in (127.0.0.1 only).")
     p.add_argument("--data", required=True, help="data folder (config.json, news.json, clients/; state is written here)")
     p.add_argument("--port", type=int, default=8480)
-    p.add_argument("--clients", help="client trees, one folder per build (default: <data>/clients)")
     a = p.parse_args()
     DATA = os.path.abspath(a.data)
-    CLIENTS = os.path.abspath(a.clients or os.path.join(DATA, "clients"))
+    CLIENTS = os.path.join(DATA, "clients")
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     print(f"backend stand-in on http://127.0.0.1:{a.port}/ data={DATA} clients={CLIENTS}", flush=True)
     try:
