@@ -313,6 +313,9 @@ public static class Downloader
             // The server refused the range (or the service no longer holds this file); start clean.
             have = 0;
             File.Delete(part);
+            // 416 (the part already holds every byte, e.g. cancelled while verifying) carries no file.
+            if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+                return await FetchAsync(http, url, destFile, expectSha256, report, ct).ConfigureAwait(false);
         }
         resp.EnsureSuccessStatusCode();
 

@@ -79,6 +79,21 @@ public class DownloaderTests
     }
 
     [Fact]
+    public async Task Fetch_starts_over_when_the_part_already_holds_the_whole_file()
+    {
+        using var dir = new TempDir();
+        using var server = new Served();
+        server.Files["f.bin"] = Body;
+        string dest = Path.Combine(dir.Path, "f.bin");
+        File.WriteAllBytes(dest + ".part", Body);
+
+        using var http = new HttpClient();
+        await Downloader.FetchAsync(http, server.Base + "f.bin", dest, BodySha, Quiet, CancellationToken.None);
+        Assert.Equal(Body, File.ReadAllBytes(dest));
+        Assert.Equal(new[] { "bytes=5000-", null }, server.RangesAsked);
+    }
+
+    [Fact]
     public async Task Fetch_refuses_a_hash_mismatch_and_keeps_no_part()
     {
         using var dir = new TempDir();

@@ -49,7 +49,7 @@ sealed class TempDir : IDisposable
     public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
 }
 
-/// <summary>A tiny file server on 127.0.0.1 that honours "bytes=N-" ranges when Ranges is set.</summary>
+/// <summary>A tiny file server on 127.0.0.1 that honours "bytes=N-" ranges when Ranges is set (416 past the end).</summary>
 sealed class Served : IDisposable
 {
     private readonly HttpListener _http = new();
@@ -79,6 +79,7 @@ sealed class Served : IDisposable
             if (Ranges && range != null && range.StartsWith("bytes="))
             {
                 from = int.Parse(range.Substring(6).TrimEnd('-'));
+                if (from >= body.Length) { c.Response.StatusCode = 416; c.Response.Close(); continue; }
                 c.Response.StatusCode = 206;
                 c.Response.AddHeader("Content-Range", $"bytes {from}-{body.Length - 1}/{body.Length}");
             }
