@@ -94,13 +94,11 @@ public partial class App : Application
 
     private static readonly HttpClient Http = new() { Timeout = LauncherInitSteps.NetworkBudget };
 
-    /// <summary>The main window's view model and its pages; paths, config and auth services default to the per-user ones.</summary>
+    /// <summary>The main window's view model and its pages; the update and auth services default to new ones over the paths.</summary>
     public static MainWindowViewModel CreateShell(Models.LauncherConfig config, Action<string> openUrl,
-        IAppPaths? paths = null, IConfigService? configService = null, UpdateService? update = null, LauncherAuthService? auth = null,
+        IAppPaths paths, IConfigService configService, UpdateService? update = null, LauncherAuthService? auth = null,
         IReadOnlyList<InitStepReport>? startReport = null)
     {
-        paths ??= AppPaths.ForCurrentOs();
-        configService ??= new ConfigService(paths);
         auth ??= new LauncherAuthService(new TokenStore(paths), Http, () => config.AccountApiBaseUrl);
         var manifests = new ManifestService(Http, () => config.ManifestUrl);
         var news = new NewsService(Http, () => config.ManifestUrl, paths.NewsCacheFilePath);

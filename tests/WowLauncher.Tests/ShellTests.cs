@@ -6,6 +6,9 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using WowLauncher.Models;
+using WowLauncher.Services;
+using WowLauncher.Services.Platform;
+using WowLauncher.ViewModels;
 using WowLauncher.Views;
 using Xunit;
 
@@ -13,12 +16,19 @@ namespace WowLauncher.Tests;
 
 // The shell's view models follow Loc, which the Loc tests switch: run apart from them.
 [Collection("Loc")]
-public class ShellTests
+public sealed class ShellTests : IDisposable
 {
+    private readonly AppPaths _paths = AppPaths.UnderRoot(Directory.CreateTempSubdirectory("wl-shell-").FullName);
+
+    public void Dispose() => Directory.Delete(Path.GetDirectoryName(_paths.ConfigDir)!, recursive: true);
+
+    private MainWindowViewModel Shell(LauncherConfig config, Action<string> openUrl) =>
+        App.CreateShell(config, openUrl, _paths, new ConfigService(_paths));
+
     [AvaloniaFact]
     public void NavRail_ClicksSwitchThePageAndTheActiveMark()
     {
-        var window = new MainWindow { DataContext = App.CreateShell(new LauncherConfig { LauncherShell = "v1" }, _ => { }) };
+        var window = new MainWindow { DataContext = Shell(new LauncherConfig { LauncherShell = "v1" }, _ => { }) };
         window.Show();
         Dispatcher.UIThread.RunJobs();
         var nav = window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("nav")).ToList();
@@ -40,7 +50,7 @@ public class ShellTests
     public void SiteLinks_OpenPagesUnderSiteBaseUrl()
     {
         var opened = new List<string>();
-        var shell = App.CreateShell(new LauncherConfig { SiteBaseUrl = "http://127.0.0.1:8080/" }, opened.Add);
+        var shell = Shell(new LauncherConfig { SiteBaseUrl = "http://127.0.0.1:8080/" }, opened.Add);
 
         shell.OpenForumCommand.Execute(null);
         shell.OpenDiscordCommand.Execute(null);
