@@ -23,15 +23,12 @@ public sealed record LinuxRuntimeDecision(LinuxRuntimeKind Requested, LinuxRunti
     public static string Setting(LinuxRuntimeKind kind) => kind.ToString().ToLowerInvariant();
 
     /// <summary>The decision for this config; Wine-GE is looked for in the launcher's share folder.</summary>
-    public static LinuxRuntimeDecision For(LauncherConfig config, IAppPaths paths) =>
-        Decide(config.LinuxRuntime, config.LinuxRuntimeCustomPath, Path.Combine(paths.ShareDir, "wine-ge", "bin", "wine"), OnPath);
-
-    /// <param name="wineGe">Where the Wine-GE install keeps its wine.</param>
-    /// <param name="onPath">Finds a program on PATH; null when it is not there.</param>
-    public static LinuxRuntimeDecision Decide(string setting, string customPath, string wineGe, Func<string, string?> onPath)
+    public static LinuxRuntimeDecision For(LauncherConfig config, IAppPaths paths)
     {
-        var requested = Kind(setting);
-        var system = onPath("wine");
+        var requested = Kind(config.LinuxRuntime);
+        var customPath = config.LinuxRuntimeCustomPath;
+        var system = OnPath("wine");
+        var wineGe = Path.Combine(paths.ShareDir, "wine-ge", "bin", "wine");
         var ge = File.Exists(wineGe) ? wineGe : null;
         // Wine-GE and a custom binary fall back to auto when they are missing.
         return requested switch
@@ -47,7 +44,7 @@ public sealed record LinuxRuntimeDecision(LinuxRuntimeKind Requested, LinuxRunti
     }
 
     /// <summary>The first file of that name in a PATH folder.</summary>
-    public static string? OnPath(string program) =>
+    private static string? OnPath(string program) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
             .Select(dir => Path.Combine(dir, program)).FirstOrDefault(File.Exists);
 
