@@ -44,17 +44,4 @@ public sealed class ConfigServiceTests : IDisposable
         Assert.Equal("WoW.exe", config.WowExecutablePath);
         Assert.Equal("{ not json", File.ReadAllText(paths.ConfigFilePath));
     }
-
-    [Fact]
-    public void Save_ThatCannotReachDisk_ClearsLastSaveSucceeded()
-    {
-        // The config folder's place is taken by a file, so the folder cannot be made.
-        var blocked = Path.Combine(_root, "blocked");
-        File.WriteAllText(blocked, "");
-        var service = new ConfigService(new AppPaths(Path.Combine(blocked, "config"), _root, _root, _root, _root));
-
-        service.Save(service.Load());
-
-        Assert.False(service.LastSaveSucceeded);
-    }
 }

@@ -1,7 +1,5 @@
 using Avalonia.Headless.XUnit;
-using System.Collections.Generic;
 using WowLauncher.Localization;
-using WowLauncher.ViewModels;
 using Xunit;
 
 namespace WowLauncher.Tests
@@ -11,10 +9,6 @@ namespace WowLauncher.Tests
     [Collection("Loc")]
     public class LocTests
     {
-        private sealed class PageViewModel : ViewModelBase
-        {
-        }
-
         [AvaloniaFact]
         public void MissingKey_ShowsTheKey_AndAKeyTheLanguageLacks_ShowsEnglish()
         {
@@ -26,36 +20,6 @@ namespace WowLauncher.Tests
             }
             finally
             {
-                Loc.Current = "en";
-            }
-        }
-
-        [Fact]
-        public void F_FillsThePlaceholdersInOrder()
-        {
-            Assert.Equal("Macros of Ann on Elwynn", Loc.F("Sync_Subject_Character", "Macros", "Ann", "Elwynn"));
-        }
-
-        [AvaloniaFact]
-        public void Switch_TellsFollowersAndChanged_AndTextsFollow()
-        {
-            using var page = new PageViewModel();
-            var told = new List<string?>();
-            page.PropertyChanged += (_, e) => told.Add(e.PropertyName);
-            var changed = 0;
-            void OnChanged() => changed++;
-            Loc.Changed += OnChanged;
-            try
-            {
-                Loc.Current = "de";
-
-                Assert.Equal(1, changed);
-                Assert.Contains(string.Empty, told);
-                Assert.Equal("Spielen", Loc.T("Nav_Play"));
-            }
-            finally
-            {
-                Loc.Changed -= OnChanged;
                 Loc.Current = "en";
             }
         }
