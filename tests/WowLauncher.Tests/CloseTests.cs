@@ -1,8 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using WowLauncher.Models;
@@ -89,21 +87,13 @@ public sealed class CloseTests : IDisposable
     }
 
     private static void CloseButton(MainWindow window) =>
-        Click(window, window.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("close")));
+        ShellTests.Click(window, window.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("close")));
 
     /// <summary>Ticks "Remember my choice" in the open prompt, then presses the button with that class.</summary>
     private static void Answer(MainWindow window, string buttonClass)
     {
         var prompt = Assert.IsType<ClosePromptWindow>(Assert.Single(window.OwnedWindows));
-        Click(prompt, prompt.GetVisualDescendants().OfType<CheckBox>().Single());
-        Click(prompt, prompt.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains(buttonClass)));
-    }
-
-    private static void Click(Window window, Control target)
-    {
-        var at = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        ShellTests.Click(prompt, prompt.GetVisualDescendants().OfType<CheckBox>().Single());
+        ShellTests.Click(prompt, prompt.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains(buttonClass)));
     }
 }

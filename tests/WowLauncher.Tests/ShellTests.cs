@@ -59,7 +59,7 @@ public sealed class ShellTests : IDisposable
         Assert.Equal(new[] { "http://127.0.0.1:8080/forum", "http://127.0.0.1:8080/discord", "http://127.0.0.1:8080/donate" }, opened);
     }
 
-    private static void Click(Window window, Control target)
+    internal static void Click(Window window, Control target)
     {
         var at = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
