@@ -58,11 +58,11 @@ class Portal:
 
     def compile(self, source, served):
         """Compiles a C# source with mcs; kept while the source is unchanged, so its sha256 stays put."""
-        with open(source, "rb") as f: src_sha = hashlib.sha256(f.read()).hexdigest()
         out = os.path.join(self.cache, served.replace("/", "_"))
         stamp = out + ".source-sha256"
-        if os.path.isfile(out) and os.path.isfile(stamp) and open(stamp).read() == src_sha: return out
         try:
+            with open(source, "rb") as f: src_sha = hashlib.sha256(f.read()).hexdigest()
+            if os.path.isfile(out) and os.path.isfile(stamp) and open(stamp).read() == src_sha: return out
             subprocess.run(["mcs", "-nologo", "-out:" + out, source], check=True)
         except (OSError, subprocess.CalledProcessError) as e:
             print(f"warning: could not compile {source} ({e}); {served} is not served", file=sys.stderr)
