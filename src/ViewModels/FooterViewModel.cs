@@ -106,7 +106,10 @@ public sealed partial class FooterViewModel : ViewModelBase
                 await _play.LoadAsync();
                 Refresh();
                 break;
-            case LauncherState.DownloadError: await RunAsync(_failedRoute); break;
+            case LauncherState.DownloadError:
+                await _play.LoadAsync();
+                await RunAsync(_failedRoute);
+                break;
         }
     }
 

@@ -111,6 +111,21 @@ public sealed class FooterTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Repair_AfterTheServerChangedAFile_FailsOnTheOldFileList_ThenRetryReadsTheManifestAgain()
+    {
+        var shell = await InstalledShell();
+        File.WriteAllText(Path.Combine(_server, "Data", "patch.txt"), "patch, second edition");
+
+        shell.Play.VerifyCommand.Execute(null);
+        await PlayPageTests.Until(() => shell.Footer.State == LauncherState.DownloadError);
+        Assert.Equal("Download failed: The file list could not be read.", shell.Footer.Detail);
+
+        await shell.Footer.PrimaryCommand.ExecuteAsync(null);
+        Assert.Equal(LauncherState.Ready, shell.Footer.State);
+        Assert.Equal("patch, second edition", File.ReadAllText(Installed("Data/patch.txt")));
+    }
+
+    [AvaloniaFact]
     public async Task Play_StartsTheClientThroughTheRunner_WithRealmlistAndLocaleWritten()
     {
         _config.LinuxRuntime = "custom";
