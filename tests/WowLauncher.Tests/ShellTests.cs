@@ -26,7 +26,7 @@ public sealed class ShellTests : IDisposable
         App.CreateShell(config, openUrl, _paths, new ConfigService(_paths));
 
     [AvaloniaFact]
-    public void NavRail_ClicksSwitchThePageAndTheActiveMark()
+    public void NavRail_ClicksSwitchThePageAndTheActiveMark_AllPatchNotesOpensNotes()
     {
         var window = new MainWindow { DataContext = Shell(new LauncherConfig { LauncherShell = "v1" }, _ => { }) };
         window.Show();
@@ -43,6 +43,10 @@ public sealed class ShellTests : IDisposable
         Click(window, nav[2]);
         Assert.NotEmpty(window.GetVisualDescendants().OfType<SettingsView>());
         Assert.Equal(new[] { false, false, true }, nav.Select(b => b.Classes.Contains("active")));
+
+        Click(window, nav[0]);
+        Click(window, window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "All patch notes"));
+        Assert.NotEmpty(window.GetVisualDescendants().OfType<PatchNotesView>());
         window.Close();
     }
 
