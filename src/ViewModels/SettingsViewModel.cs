@@ -177,9 +177,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
         if (value.Length > 0 && ClientFolderAccess.Check(value) is { Writable: false } refused)
         {
             Notice = Loc.F("Settings_InstallFolder_Refused", value, refused.Problem);
-            InstallFolder = _config.PreferredInstallRoot ?? "";
-            // A binding ignores what its own write changes back, so the box is told once the write is over.
-            Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(InstallFolder)));
+            // A binding ignores what its own write changes back, so the old folder is put back once the write is over.
+            Dispatcher.UIThread.Post(() => InstallFolder = _config.PreferredInstallRoot ?? "");
             return;
         }
         _config.PreferredInstallRoot = value.Length > 0 ? value : null;

@@ -1,12 +1,18 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using WowLauncher.Localization;
 using WowLauncher.Models;
 using WowLauncher.Services;
 using WowLauncher.Services.Platform;
 using WowLauncher.Startup;
 using WowLauncher.ViewModels;
+using WowLauncher.Views;
 using Xunit;
 
 namespace WowLauncher.Tests;
@@ -97,8 +103,8 @@ public sealed class OptionsPageTests : IDisposable
         }
     }
 
-    [Fact]
-    public async Task BrowseInstallFolder_TakesAWritableFolder_AndRefusesOneItCannotUse()
+    [AvaloniaFact]
+    public async Task InstallFolder_TakesABrowsedFolder_AndTheBoxRefusesOneItCannotUse_ShowingTheKeptOneAgain()
     {
         var config = new LauncherConfig();
         var page = _page.Create(config);
@@ -106,15 +112,23 @@ public sealed class OptionsPageTests : IDisposable
         var blocker = Path.Combine(_page.Root, "file");
         File.WriteAllText(blocker, "");
         _page.Picks.Enqueue(good);
-        _page.Picks.Enqueue(Path.Combine(blocker, "sub"));
-
         await page.BrowseInstallFolderCommand.ExecuteAsync(null);
         Assert.Equal(good, config.PreferredInstallRoot);
 
-        await page.BrowseInstallFolderCommand.ExecuteAsync(null);
+        var window = new Window { Content = new SettingsView { DataContext = page } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var box = window.GetVisualDescendants().OfType<TextBox>().Single(b => b.Text == good);
+        ShellTests.Click(window, box);
+        box.SelectAll();
+        window.KeyTextInput(Path.Combine(blocker, "sub"));
+        window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+        Dispatcher.UIThread.RunJobs();
+
         Assert.Equal(good, config.PreferredInstallRoot);
-        Assert.Equal(good, page.InstallFolder);
+        Assert.Equal(good, box.Text);
         Assert.True(page.HasNotice);
+        window.Close();
     }
 
     [Fact]
