@@ -237,7 +237,8 @@ namespace WoWLauncher
 
         protected override void OnRenderToolStripBackground(System.Windows.Forms.ToolStripRenderEventArgs e)
         {
-            e.Graphics.FillRectangle(new System.Drawing.SolidBrush(DarkSlateBrown), e.AffectedBounds);
+            using (var brush = new System.Drawing.SolidBrush(DarkSlateBrown))
+                e.Graphics.FillRectangle(brush, e.AffectedBounds);
         }
 
         protected override void OnRenderMenuItemBackground(System.Windows.Forms.ToolStripItemRenderEventArgs e)
@@ -245,11 +246,13 @@ namespace WoWLauncher
             var bounds = new System.Drawing.Rectangle(System.Drawing.Point.Empty, e.Item.Size);
             if (e.Item.Selected)
             {
-                e.Graphics.FillRectangle(new System.Drawing.SolidBrush(OrangeGold), bounds);
+                using (var brush = new System.Drawing.SolidBrush(OrangeGold))
+                    e.Graphics.FillRectangle(brush, bounds);
             }
             else
             {
-                e.Graphics.FillRectangle(new System.Drawing.SolidBrush(DarkSlateBrown), bounds);
+                using (var brush = new System.Drawing.SolidBrush(DarkSlateBrown))
+                    e.Graphics.FillRectangle(brush, bounds);
             }
         }
 
@@ -261,7 +264,8 @@ namespace WoWLauncher
 
         protected override void OnRenderSeparator(System.Windows.Forms.ToolStripSeparatorRenderEventArgs e)
         {
-            e.Graphics.FillRectangle(new System.Drawing.SolidBrush(DarkSlateBrown), e.Item.ContentRectangle);
+            using (var brush = new System.Drawing.SolidBrush(DarkSlateBrown))
+                e.Graphics.FillRectangle(brush, e.Item.ContentRectangle);
             
             var bounds = new System.Drawing.Rectangle(
                 e.Item.ContentRectangle.Left + 30, 
@@ -269,13 +273,15 @@ namespace WoWLauncher
                 e.Item.ContentRectangle.Width - 60, 
                 1
             );
-            e.Graphics.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(100, 212, 175, 55)), bounds);
+            using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(100, 212, 175, 55)))
+                e.Graphics.FillRectangle(brush, bounds);
         }
 
         protected override void OnRenderToolStripBorder(System.Windows.Forms.ToolStripRenderEventArgs e)
         {
+            using var pen = new System.Drawing.Pen(BrownBorder, 1);
             e.Graphics.DrawRectangle(
-                new System.Drawing.Pen(BrownBorder, 1), 
+                pen, 
                 new System.Drawing.Rectangle(0, 0, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1)
             );
         }

@@ -57,12 +57,15 @@ namespace WoWLauncher.Wpf.Tests
         }
 
         [Fact]
-        public async Task Repair_FileTheServerLacks_IsReportedAsFailed()
+        public async Task Repair_FileTheServerLacksOrSendsShorterThanListed_IsReportedAsFailed()
         {
             var file = new ClientFile { nombre = "patch-4.MPQ", ruta_relativa = "Data/patch-4.MPQ", tamano_bytes = 10 };
+            long served = new System.IO.FileInfo(Path.Combine(_server.Root, "cliente_wow", "WTF", "Config.wtf")).Length;
+            var shorter = new ClientFile { nombre = "Config.wtf", ruta_relativa = "WTF/Config.wtf", tamano_bytes = served + 5 };
 
             Assert.False(await _service.DownloadFileAsync(file, _client));
             Assert.False(File.Exists(Path.Combine(_client, "Data", "patch-4.MPQ")));
+            Assert.False(await _service.DownloadFileAsync(shorter, _client));
         }
 
         [Fact]

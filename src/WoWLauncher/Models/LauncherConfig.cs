@@ -2,7 +2,7 @@ namespace WoWLauncher.Models
 {
     public class LauncherConfig
     {
-        public string ServerUrl { get; set; } = "http://downloads.example/download";
+        public string ServerUrl { get; set; } = "https://downloads.example/download";
         public string ManifestFileName { get; set; } = "estructura_carpetas.json";
         public string FilesFileName { get; set; } = "archivos_con_peso.json";
         public string ClientFolderName { get; set; } = "cliente_wow";

@@ -228,12 +228,14 @@ namespace WoWLauncher.Services
                         Console.WriteLine($"  ✓ Descarga completada: {totalBytesRead} bytes escritos");
                         
                         // Verificar tamaño
+                        await fileStream.FlushAsync();
                         var finalSize = new System.IO.FileInfo(localPath).Length;
                         Console.WriteLine($"  Tamaño final del archivo: {finalSize} bytes");
                         
                         if (finalSize != fileInfo.tamano_bytes)
                         {
                             Console.WriteLine($"  ⚠️ ADVERTENCIA: Tamaño no coincide! Esperado: {fileInfo.tamano_bytes}, Real: {finalSize}");
+                            return false;
                         }
 
                         return true;

@@ -218,7 +218,7 @@ namespace WoWLauncher.Services
                     _mainWindow.AddLog($"✗ Error descargando: {file.ruta_relativa}");
                 }
 
-                UpdateDownloadStats(file.tamano_bytes);
+                UpdateDownloadStats(0);
             }
 
             if (failed > 0)
@@ -235,14 +235,15 @@ namespace WoWLauncher.Services
         private void UpdateDownloadStats(long additionalBytes)
         {
             var elapsed = DateTime.Now - _downloadStartTime;
-            var speed = elapsed.TotalSeconds > 0 ? _bytesDownloaded / elapsed.TotalSeconds : 0;
+            var bytesDone = _bytesDownloaded + additionalBytes;
+            var speed = elapsed.TotalSeconds > 0 ? bytesDone / elapsed.TotalSeconds : 0;
             var speedMBps = speed / 1024;
 
-            var remainingBytes = _totalBytesToDownload - _bytesDownloaded;
+            var remainingBytes = _totalBytesToDownload - bytesDone;
             var remainingSeconds = speed > 0 ? remainingBytes / speed : 0;
             var remainingTime = TimeSpan.FromSeconds(remainingSeconds);
 
-            var sizeMB = _bytesDownloaded / (1024.0 * 1024.0);
+            var sizeMB = bytesDone / (1024.0 * 1024.0);
             var timeText = remainingSeconds < 60 
                 ? $"{(int)remainingTime.Seconds}s restante"
                 : remainingSeconds < 3600
@@ -268,7 +269,7 @@ namespace WoWLauncher.Services
                         UseShellExecute = true
                     };
 
-                    var process = Process.Start(startInfo);
+                    using var process = Process.Start(startInfo);
                     
                     if (process != null)
                     {
