@@ -53,6 +53,7 @@ public sealed class MainForm : Form
     readonly List<Patch> _patches = new();
     ContentIndex _content;
     SyncPlan _plan;
+    int _clientFilesSynced;
     bool _needSignIn;
     Font _hero = Theme.DisplayFont(21f, FontStyle.Regular), _pageTitle = Theme.DisplayFont(13f, FontStyle.Regular);
 
@@ -722,9 +723,8 @@ public sealed class MainForm : Form
         if (GameFolder.Classify(_gameDir) == GameFolder.Kind.Missing)
         {
             PickFolder();
-            // A folder that was picked but then refused leaves _gameDir unchanged, so a stale
-            // value that still classifies as missing gets through this check.
-            if (_gameDir == null) return;
+            // A cancelled or refused pick leaves _gameDir unchanged, so it is classified again.
+            if (GameFolder.Classify(_gameDir) == GameFolder.Kind.Missing) return;
         }
 
         _cts = new CancellationTokenSource();
@@ -899,9 +899,8 @@ public sealed class MainForm : Form
                 return;
             }
 
-            // ConfigureAwait(false) lets the rest run off the UI thread; it only touches _patches,
-            // and the rows are rebuilt later by the caller on the UI thread.
-            var parsed = Patch.Parse(await _http.GetStringAsync(readme.Url).ConfigureAwait(false));
+            // The rest runs back on the UI thread, which also reads _patches when it rebuilds the rows.
+            var parsed = Patch.Parse(await _http.GetStringAsync(readme.Url));
             foreach (var p in parsed)
             {
                 foreach (var file in p.Files)
@@ -1218,14 +1217,16 @@ public sealed class MainForm : Form
     /// </summary>
     async Task<bool> SyncClientAsync(IProgress<Progress> progress)
     {
+        _clientFilesSynced = 0;
         // Returns true when there is nothing to sync (no index or no folder), so an install with
         // no published client still goes on to addons and the realm address.
         if (_content == null || _gameDir == null) return true;
-        // CheckAsync sets _plan, or leaves it null when the check was cancelled or failed; the
-        // next line treats a null plan the same as nothing to do. CheckAsync ends by hiding Cancel;
-        // the install goes on, so Working shows it again.
+        // CheckAsync sets _plan, or leaves it null when the check was cancelled or failed; a null
+        // plan then stops the install, and the check's own message stays. CheckAsync ends by
+        // hiding Cancel; the install goes on, so Working shows it again.
         if (_plan == null) { await CheckAsync(false); Working(true); }
-        if (_plan == null || _plan.NothingToDo) return true;
+        if (_plan == null) return false;
+        if (_plan.NothingToDo) return true;
 
         // A negative result is read as "unknown", and the space check is then skipped rather than
         // blocking the install.
@@ -1270,7 +1271,8 @@ public sealed class MainForm : Form
         _state.Save();
         Log.Write($"client sync finished: {_plan.Download.Count} file(s), {total} bytes");
         // The plan is spent; clearing it makes the Game page offer a fresh check rather than show
-        // stale counts.
+        // stale counts. Install reads the count of what was fetched from _clientFilesSynced.
+        _clientFilesSynced = _plan.Download.Count;
         _plan = null;
         return true;
     }
@@ -1337,10 +1339,9 @@ public sealed class MainForm : Form
         string realmNote = "";
         try
         {
-            // Taken before SyncClientAsync, which clears _plan on success; it is only non-zero
-            // when a check was already run before Install was pressed.
-            int clientFiles = _plan?.Download.Count ?? 0;
             if (!await SyncClientAsync(progress)) return;
+            // Counted by SyncClientAsync, which clears _plan on success and may run the check itself.
+            int clientFiles = _clientFilesSynced;
             // The rows are the work list, so only items Refill has already shown (installers on
             // the Game page, addons on the Addons page) are installed; patches are never part of
             // this.
@@ -1352,6 +1353,7 @@ public sealed class MainForm : Form
             foreach (var row in work)
             {
                 var f = (Manifest.Item)row.Tag;
+                bool addon = _addonList.Rows.Contains(row);
                 if (f.IsBrowserOnly)
                 {
                     // Published, but only as a web page: it needs a human click, so it gets
@@ -1385,8 +1387,15 @@ public sealed class MainForm : Form
                     row.State = "unpacking…";
                     _gameList.Invalidate();
                     _addonList.Invalidate();
-                    // A null Path unpacks straight into the game folder root.
-                    Downloader.Unpack(tmp, InsideGameDir(f.Path ?? ""), progress);
+                    // A null Path unpacks an addon into Interface/AddOns, as its row's Install does,
+                    // and anything else straight into the game folder root.
+                    Downloader.Unpack(tmp, InsideGameDir(f.Path ?? (addon ? "Interface/AddOns" : "")), progress);
+                }
+                // Recorded under AddonRow's key, as InstallAddonAsync does, so the Addons page shows it.
+                if (addon && !string.IsNullOrWhiteSpace(f.Sha256))
+                {
+                    _state.Files[$"addon:{f.Id ?? f.Name ?? "?"}"] = new LocalState.Record { Size = new FileInfo(tmp).Length, Mtime = 0, Sha256 = f.Sha256 };
+                    _state.Save();
                 }
                 row.State = string.IsNullOrWhiteSpace(f.Sha256) ? "installed (unverified — no hash published)" : "installed and verified";
                 row.Tone = string.IsNullOrWhiteSpace(f.Sha256) ? Tone.Warn : Tone.Neutral;

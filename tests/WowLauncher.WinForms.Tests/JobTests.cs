@@ -134,6 +134,30 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Equal("127.0.0.1:3724", GameFolder.CurrentRealmlist(dir.Path));
     }
 
+    /// <summary>Runs Install off the form's thread, whose WinForms context nothing pumps; the form has no window handle.</summary>
+    static void Install(MainForm form)
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        Task.Run(() => (Task)Call(form, "InstallAsync")!).Wait();
+    }
+
+    [Fact]
+    public void Install_without_a_check_stops_when_its_own_check_fails()
+    {
+        using var dir = new TempDir();
+        NoHang.Run(() =>
+        {
+            using var form = new MainForm();
+            Set(form, "_manifest", _portal.Manifest);
+            Set(form, "_content", _portal.Index);
+            Set(form, "_gameDir", dir.Path);
+            // The check's progress goes through BeginInvoke, which fails without a window handle.
+            Install(form);
+            Assert.StartsWith("check failed", ((Control)Get(form, "_status")!).Text);
+        });
+        Assert.Null(GameFolder.CurrentRealmlist(dir.Path));
+    }
+
     [Fact] // 6
     public async Task Our_addon_installs_into_Interface_AddOns()
     {
@@ -145,6 +169,30 @@ public class JobTests : IClassFixture<PortalFixture>
         Downloader.Unpack(zip, Path.Combine(dir.Path, addon.Path!), new Progress<Progress>());
         Assert.True(File.Exists(Path.Combine(dir.Path, "Interface", "AddOns", "RealmBank", "RealmBank.toc")));
         Assert.True(_portal.Item("addons", "mapnotes").IsBrowserOnly);
+    }
+
+    [Fact]
+    public void Install_puts_an_addon_without_a_path_into_Interface_AddOns_and_the_Addons_page_shows_it()
+    {
+        using var dir = new TempDir();
+        var addon = _portal.Item("addons", "RealmBank");
+        string published = addon.Path!;
+        addon.Path = null;
+        try
+        {
+            NoHang.Run(() =>
+            {
+                using var form = new MainForm();
+                ((LocalState)Get(form, "_state")!).Files.Remove("addon:RealmBank");
+                Set(form, "_manifest", _portal.Manifest);
+                Set(form, "_gameDir", dir.Path);
+                Call(form, "Refill");
+                Install(form);
+                Assert.Equal("installed · up to date", ((Ledger.Row)Call(form, "AddonRow", addon)!).State);
+            });
+        }
+        finally { addon.Path = published; }
+        Assert.True(File.Exists(Path.Combine(dir.Path, "Interface", "AddOns", "RealmBank", "RealmBank.toc")));
     }
 
     [Fact] // 7
