@@ -73,7 +73,7 @@ namespace WowLauncher.Models
             // Keep this device's selection if still valid; else adopt the server's.
             bool localSelectionValid =
                 !string.IsNullOrWhiteSpace(local.SelectedRealmId) &&
-                (local.Realms.Any(r => string.Equals(r.Id, local.SelectedRealmId, StringComparison.OrdinalIgnoreCase)) ||
+                (merged.Realms.Any(r => string.Equals(r.Id, local.SelectedRealmId, StringComparison.OrdinalIgnoreCase)) ||
                  RealmRegistry.Presets().Any(p => string.Equals(p.Id, local.SelectedRealmId, StringComparison.OrdinalIgnoreCase)));
 
             // With no server snapshot, the local selection is always kept.

@@ -11,18 +11,18 @@ public sealed class InstallEnvironmentGate : IInstallEnvironmentGate
 {
     public IReadOnlyList<PreflightFinding> EvaluateSelfUpdateSwap(string launcherBaseDir, string targetDir)
     {
-        // Sandbox, staging free space and configured Wine are fixed to false or 0 here instead of
-        // probed, so the preflight judges them on those constants.
+        // Configured Wine is fixed to false here instead of probed, so the preflight judges it on
+        // that constant.
         var facts = new InstallEnvironmentFacts(
             Os: InstallEnvironmentProbes.CurrentOs(),
             LauncherBaseDir: launcherBaseDir,
             TargetDir: targetDir,
-            SandboxActive: false,
+            SandboxActive: InstallEnvironmentProbes.ProbeSandbox(),
             Env: InstallEnvironmentProbes.CollectEnvironmentVars(),
             MacOsQuarantined: InstallEnvironmentProbes.HasQuarantineAttribute(
                 InstallEnvironmentProbes.ResolveMacBundleRoot(launcherBaseDir)),
             TargetWritable: InstallEnvironmentProbes.ProbeWritable(targetDir),
-            TargetStagingFreeBytes: 0,
+            TargetStagingFreeBytes: InstallEnvironmentProbes.ProbeFreeBytes(targetDir),
             ConfiguredWinePresent: false);
 
         return InstallEnvironmentPreflight.EvaluateSelfUpdateSwap(facts);

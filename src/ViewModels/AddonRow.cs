@@ -178,7 +178,7 @@ public sealed partial class AddonRow : ObservableObject
     /// <summary>
     /// Also raises IsUpdateTag, since the update tag depends on HasUpdate as well as FitsClient.
     /// </summary>
-    [NotifyPropertyChangedFor(nameof(VersionLine), nameof(HasVersionLine),
+    [NotifyPropertyChangedFor(nameof(VersionLine), nameof(HasVersionLine), nameof(CanInstall),
         nameof(ActionLabel), nameof(StateTag), nameof(HasStateTag), nameof(IsUpdateTag))]
     [ObservableProperty] private bool   _hasUpdate;
     /// <summary>

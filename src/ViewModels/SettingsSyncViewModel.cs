@@ -121,6 +121,7 @@ public sealed partial class SettingsSyncViewModel : ViewModelBase
         // pinned overview stays.
         Interlocked.Increment(ref _refreshGeneration);
         Apply(overview, new Dictionary<(string Slug, ulong GuidLow), string>());
+        IsBusy = false;
     }
 
     private void Apply(SyncOverview overview, Dictionary<(string Slug, ulong GuidLow), string> names)

@@ -34,6 +34,9 @@ public sealed partial class SyncConflictViewModel : ViewModelBase
         KeepLabel = conflict.CandidateIsThisComputer
             ? Loc.T("Sync_Conflict_KeepLocal")
             : Loc.T("Sync_Conflict_KeepCopy");
+        // While one decision is being sent, the other stays disabled too.
+        KeepCandidateCommand.PropertyChanged += (_, _) => UseAccountCommand.NotifyCanExecuteChanged();
+        UseAccountCommand.PropertyChanged += (_, _) => KeepCandidateCommand.NotifyCanExecuteChanged();
     }
 
     public string Body { get; }
@@ -58,7 +61,7 @@ public sealed partial class SyncConflictViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(UseAccountCommand))]
     private bool _decided;
 
-    private bool CanDecide() => !Decided;
+    private bool CanDecide() => !Decided && !KeepCandidateCommand.IsRunning && !UseAccountCommand.IsRunning;
 
     [RelayCommand(CanExecute = nameof(CanDecide))]
     private async Task KeepCandidateAsync()

@@ -48,6 +48,18 @@ public static class InstallEnvironmentProbes
         return xattr?.ExitCode == 0;
     }
 
+    /// <summary>Whether the launcher runs inside a Flatpak, Snap or macOS app sandbox.</summary>
+    public static bool ProbeSandbox() =>
+        File.Exists("/.flatpak-info") || Environment.GetEnvironmentVariable("SNAP") is not null
+        || Environment.GetEnvironmentVariable("APP_SANDBOX_CONTAINER_ID") is not null;
+
+    /// <summary>Free bytes on the drive that holds the folder; 0 when it cannot be read.</summary>
+    public static long ProbeFreeBytes(string dir)
+    {
+        try { return new DriveInfo(Path.GetFullPath(dir)).AvailableFreeSpace; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return 0; }
+    }
+
     /// <summary>Whether a file can be created (and removed again) in the folder.</summary>
     public static bool ProbeWritable(string dir)
     {
