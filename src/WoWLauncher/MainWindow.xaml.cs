@@ -227,7 +227,7 @@ namespace WoWLauncher
 
     public class CustomContextMenuRenderer : System.Windows.Forms.ToolStripProfessionalRenderer
     {
-        private static readonly System.Drawing.Color DarkSlateBrown = System.Drawing.Color.FromArgb(25, 25, 25);
+        private static readonly System.Drawing.Color MenuBackground = System.Drawing.Color.FromArgb(25, 25, 25);
         private static readonly System.Drawing.Color OrangeGold = System.Drawing.Color.FromArgb(60, 212, 175, 55);
         private static readonly System.Drawing.Color BrownBorder = System.Drawing.Color.FromArgb(139, 69, 19);
 
@@ -237,7 +237,7 @@ namespace WoWLauncher
 
         protected override void OnRenderToolStripBackground(System.Windows.Forms.ToolStripRenderEventArgs e)
         {
-            using (var brush = new System.Drawing.SolidBrush(DarkSlateBrown))
+            using (var brush = new System.Drawing.SolidBrush(MenuBackground))
                 e.Graphics.FillRectangle(brush, e.AffectedBounds);
         }
 
@@ -251,7 +251,7 @@ namespace WoWLauncher
             }
             else
             {
-                using (var brush = new System.Drawing.SolidBrush(DarkSlateBrown))
+                using (var brush = new System.Drawing.SolidBrush(MenuBackground))
                     e.Graphics.FillRectangle(brush, bounds);
             }
         }
@@ -264,7 +264,7 @@ namespace WoWLauncher
 
         protected override void OnRenderSeparator(System.Windows.Forms.ToolStripSeparatorRenderEventArgs e)
         {
-            using (var brush = new System.Drawing.SolidBrush(DarkSlateBrown))
+            using (var brush = new System.Drawing.SolidBrush(MenuBackground))
                 e.Graphics.FillRectangle(brush, e.Item.ContentRectangle);
             
             var bounds = new System.Drawing.Rectangle(
@@ -293,7 +293,7 @@ namespace WoWLauncher
 
         public class CustomColorTable : System.Windows.Forms.ProfessionalColorTable
     {
-        private static readonly System.Drawing.Color DarkSlateBrown = System.Drawing.Color.FromArgb(25, 25, 25);
+        private static readonly System.Drawing.Color MenuBackground = System.Drawing.Color.FromArgb(25, 25, 25);
         private static readonly System.Drawing.Color GoldAccent = System.Drawing.Color.FromArgb(212, 175, 55);
         private static readonly System.Drawing.Color BrownBorder = System.Drawing.Color.FromArgb(139, 69, 19);
 
@@ -303,12 +303,12 @@ namespace WoWLauncher
         public override System.Drawing.Color MenuItemSelectedGradientBegin => System.Drawing.Color.FromArgb(60, 212, 175, 55);
         public override System.Drawing.Color MenuItemSelectedGradientEnd => System.Drawing.Color.FromArgb(60, 212, 175, 55);
 
-        public override System.Drawing.Color ToolStripDropDownBackground => DarkSlateBrown;
-        public override System.Drawing.Color ImageMarginGradientBegin => DarkSlateBrown;
-        public override System.Drawing.Color ImageMarginGradientMiddle => DarkSlateBrown;
-        public override System.Drawing.Color ImageMarginGradientEnd => DarkSlateBrown;
+        public override System.Drawing.Color ToolStripDropDownBackground => MenuBackground;
+        public override System.Drawing.Color ImageMarginGradientBegin => MenuBackground;
+        public override System.Drawing.Color ImageMarginGradientMiddle => MenuBackground;
+        public override System.Drawing.Color ImageMarginGradientEnd => MenuBackground;
 
         public override System.Drawing.Color SeparatorDark => GoldAccent;
-        public override System.Drawing.Color SeparatorLight => DarkSlateBrown;
+        public override System.Drawing.Color SeparatorLight => MenuBackground;
     }
 }

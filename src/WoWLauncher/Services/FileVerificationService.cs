@@ -125,23 +125,23 @@ namespace WoWLauncher.Services
             logCallback?.Invoke($"Ruta base del cliente: {clientPath}");
             logCallback?.Invoke($"=== VERIFICANDO CADA ARCHIVO ===");
             
-            int checked_ = 0;
+            int checkedCount = 0;
             foreach (var file in filesToVerify)
             {
-                checked_++;
+                checkedCount++;
                 // Normalizar la ruta: el manifest usa forward slashes, convertir al separador local
                 string localRelativePath = file.ruta_relativa.Replace('/', Path.DirectorySeparatorChar);
                 string localPath = Path.Combine(clientPath, localRelativePath);
                 
                 if (!IsWithinBase(clientPath, localPath))
                 {
-                    logCallback?.Invoke($"[{checked_}/{filesToVerify.Count}] Ruta fuera del cliente omitida: {file.ruta_relativa}");
+                    logCallback?.Invoke($"[{checkedCount}/{filesToVerify.Count}] Ruta fuera del cliente omitida: {file.ruta_relativa}");
                     continue;
                 }
 
                 if (!File.Exists(localPath))
                 {
-                    logCallback?.Invoke($"[{checked_}/{filesToVerify.Count}] ❌ FALTA: {file.ruta_relativa}");
+                    logCallback?.Invoke($"[{checkedCount}/{filesToVerify.Count}] ❌ FALTA: {file.ruta_relativa}");
                     filesToDownload.Add(file);
                     continue;
                 }
@@ -149,23 +149,23 @@ namespace WoWLauncher.Services
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(localPath);
                 if (fileInfo.Length != file.tamano_bytes)
                 {
-                    logCallback?.Invoke($"[{checked_}/{filesToVerify.Count}] ⚠️ TAMAÑO INCORRECTO: {file.ruta_relativa}");
+                    logCallback?.Invoke($"[{checkedCount}/{filesToVerify.Count}] ⚠️ TAMAÑO INCORRECTO: {file.ruta_relativa}");
                     logCallback?.Invoke($"    Esperado: {file.tamano_bytes} bytes, Real: {fileInfo.Length} bytes");
                     filesToDownload.Add(file);
                 }
                 else
                 {
                     // Log cada 50 archivos para no saturar
-                    if (checked_ % 50 == 0)
+                    if (checkedCount % 50 == 0)
                     {
-                        logCallback?.Invoke($"[{checked_}/{filesToVerify.Count}] Verificando...");
+                        logCallback?.Invoke($"[{checkedCount}/{filesToVerify.Count}] Verificando...");
                     }
                 }
             }
 
             logCallback?.Invoke($"=== VERIFICACIÓN COMPLETADA ===");
-            logCallback?.Invoke($"Total verificados: {checked_}");
-            logCallback?.Invoke($"Archivos OK: {checked_ - filesToDownload.Count}");
+            logCallback?.Invoke($"Total verificados: {checkedCount}");
+            logCallback?.Invoke($"Archivos OK: {checkedCount - filesToDownload.Count}");
             logCallback?.Invoke($"Archivos que necesitan reparación: {filesToDownload.Count}");
             
             return filesToDownload;

@@ -237,7 +237,7 @@ namespace WoWLauncher.Services
             var elapsed = DateTime.Now - _downloadStartTime;
             var bytesDone = _bytesDownloaded + additionalBytes;
             var speed = elapsed.TotalSeconds > 0 ? bytesDone / elapsed.TotalSeconds : 0;
-            var speedMBps = speed / 1024;
+            var speedKBps = speed / 1024;
 
             var remainingBytes = _totalBytesToDownload - bytesDone;
             var remainingSeconds = speed > 0 ? remainingBytes / speed : 0;
@@ -250,7 +250,7 @@ namespace WoWLauncher.Services
                     ? $"{(int)remainingTime.Minutes}m {(int)remainingTime.Seconds}s restante"
                     : $"{(int)remainingTime.Hours}h {(int)remainingTime.Minutes}m restante";
 
-            _mainWindow.UpdateDownloadInfo(speedMBps, timeText, sizeMB);
+            _mainWindow.UpdateDownloadInfo(speedKBps, timeText, sizeMB);
         }
 
         public async Task LaunchGameAsync()
