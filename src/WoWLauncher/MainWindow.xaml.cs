@@ -83,7 +83,7 @@ namespace WoWLauncher
 
                 _notifyIcon.ContextMenuStrip = contextMenu;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // si falla el ico, ponemos uno por defecto para evitar crasheos
                 _notifyIcon = new NotifyIcon
@@ -291,7 +291,7 @@ namespace WoWLauncher
         }
     }
 
-        public class CustomColorTable : System.Windows.Forms.ProfessionalColorTable
+    public class CustomColorTable : System.Windows.Forms.ProfessionalColorTable
     {
         private static readonly System.Drawing.Color MenuBackground = System.Drawing.Color.FromArgb(25, 25, 25);
         private static readonly System.Drawing.Color GoldAccent = System.Drawing.Color.FromArgb(212, 175, 55);

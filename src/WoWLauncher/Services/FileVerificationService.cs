@@ -32,8 +32,7 @@ namespace WoWLauncher.Services
                     NullValueHandling = NullValueHandling.Ignore,
                     MissingMemberHandling = MissingMemberHandling.Ignore
                 };
-                var manifest = JsonConvert.DeserializeObject<ManifestData>(json, settings);
-                return manifest;
+                return JsonConvert.DeserializeObject<ManifestData>(json, settings);
             }
             catch (HttpRequestException httpEx)
             {
@@ -58,8 +57,7 @@ namespace WoWLauncher.Services
             try
             {
                 string json = await _httpClient.GetStringAsync(_config.FilesUrl);
-                var filesData = JsonConvert.DeserializeObject<FilesData>(json);
-                return filesData;
+                return JsonConvert.DeserializeObject<FilesData>(json);
             }
             catch (HttpRequestException httpEx)
             {

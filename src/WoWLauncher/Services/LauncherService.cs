@@ -29,8 +29,7 @@ namespace WoWLauncher.Services
             _config = File.Exists(settingsPath) ? JsonConvert.DeserializeObject<LauncherConfig>(File.ReadAllText(settingsPath))! : new LauncherConfig();
             _verificationService = new FileVerificationService(_config);
             
-            var appPath = AppDomain.CurrentDomain.BaseDirectory;
-            _clientPath = Path.Combine(appPath, _config.ClientFolderName);
+            _clientPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _config.ClientFolderName);
         }
 
         public async Task InitializeAsync()
@@ -98,7 +97,7 @@ namespace WoWLauncher.Services
 
                 _mainWindow.AddLog($"Lista de archivos descargada: {filesData.estadisticas.total_archivos} archivos");
 
-                // ✅ Filtrar archivos .log y .bak ANTES de contar
+                // Filtrar archivos .log y .bak ANTES de contar
                 _totalFiles = filesData.archivos.Count(f => 
                     !f.ruta_relativa.EndsWith(".log", StringComparison.OrdinalIgnoreCase) &&
                     !f.ruta_relativa.EndsWith(".bak", StringComparison.OrdinalIgnoreCase));
@@ -245,10 +244,10 @@ namespace WoWLauncher.Services
 
             var sizeMB = bytesDone / (1024.0 * 1024.0);
             var timeText = remainingSeconds < 60 
-                ? $"{(int)remainingTime.Seconds}s restante"
+                ? $"{remainingTime.Seconds}s restante"
                 : remainingSeconds < 3600
-                    ? $"{(int)remainingTime.Minutes}m {(int)remainingTime.Seconds}s restante"
-                    : $"{(int)remainingTime.Hours}h {(int)remainingTime.Minutes}m restante";
+                    ? $"{remainingTime.Minutes}m {remainingTime.Seconds}s restante"
+                    : $"{remainingTime.Hours}h {remainingTime.Minutes}m restante";
 
             _mainWindow.UpdateDownloadInfo(speedKBps, timeText, sizeMB);
         }
