@@ -30,7 +30,7 @@ internal static class HorizonFarClip
     internal static int? LowerBound(string farClip)
     {
         // With no farclip value the client's default applies: 350 + 528 = 878.
-        if (string.IsNullOrEmpty(farClip)) return 878;
+        if (string.IsNullOrEmpty(farClip)) return DefaultFarClip + AboveFarClip;
 
         if (!PlainNumber.IsMatch(farClip)) return null;
 
