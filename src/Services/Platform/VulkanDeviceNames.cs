@@ -83,7 +83,7 @@ public static class VulkanDeviceNames
                 GetPhysicalDeviceProperties(device, properties);
 
                 uint vendor = unchecked((uint)Marshal.ReadInt32(properties, VendorIdOffset));
-                uint device_id = unchecked((uint)Marshal.ReadInt32(properties, DeviceIdOffset));
+                uint deviceId = unchecked((uint)Marshal.ReadInt32(properties, DeviceIdOffset));
                 Marshal.Copy(properties + DeviceNameOffset, nameBytes, 0, DeviceNameBytes);
                 // The name ends at its first NUL; with none, all 256 bytes are used.
                 int length = Array.IndexOf(nameBytes, (byte)0);
@@ -97,7 +97,7 @@ public static class VulkanDeviceNames
 
                 devices.Add(new VulkanDevice(
                     vendor.ToString("x4", System.Globalization.CultureInfo.InvariantCulture),
-                    device_id.ToString("x4", System.Globalization.CultureInfo.InvariantCulture),
+                    deviceId.ToString("x4", System.Globalization.CultureInfo.InvariantCulture),
                     name));
             }
             return devices;
