@@ -128,7 +128,7 @@ public sealed class MainForm : Form
         catch { }
         ClientSize = new Size(960, height);
         ShowPage(0);
-        Layout1();
+        LayoutWindow();
         Refill();
         Shown += async (_, _) => await LoadAsync();
     }
@@ -146,10 +146,10 @@ public sealed class MainForm : Form
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
-        Layout1();
+        LayoutWindow();
     }
 
-    void Layout1()
+    void LayoutWindow()
     {
         // OnResize can fire while the base constructor runs, before _pages is assigned, so layout
         // waits until then.
@@ -214,15 +214,15 @@ public sealed class MainForm : Form
         g.Clear(Theme.Slab);
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         string name = _manifest?.Realm?.Name ?? "WotLK-Playerbots";
-        using (var name2 = new SolidBrush(Theme.Parchment))
+        using (var brush = new SolidBrush(Theme.Parchment))
         {
-            g.DrawString(name, _hero, name2, 18, 18);
+            g.DrawString(name, _hero, brush, 18, 18);
         }
 
         if (!string.IsNullOrWhiteSpace(_auth.Username))
         {
-            float want = g.MeasureString(name, _hero).Width;
-            Theme.DrawTracked(g, $"SIGNED IN AS {_auth.Username.ToUpperInvariant()}", Theme.Label, Theme.Bronze, 18 + want + 10, 18 + _hero.Height - Theme.Label.Height - 5, 1.5f);
+            float nameWidth = g.MeasureString(name, _hero).Width;
+            Theme.DrawTracked(g, $"SIGNED IN AS {_auth.Username.ToUpperInvariant()}", Theme.Label, Theme.Bronze, 18 + nameWidth + 10, 18 + _hero.Height - Theme.Label.Height - 5, 1.5f);
         }
 
         var address = _manifest?.Realm?.Realmlist;
