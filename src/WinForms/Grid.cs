@@ -20,7 +20,7 @@ public sealed class Grid : Panel
     public string? Header;
 
     /// <summary>Where the cells start: below the header strip when there is one.</summary>
-    private int Top => Header is { Length: > 0 } ? 6 + 34 : 6;
+    private int Top => Header is { Length: > 0 } ? 6 + HeadH : 6;
 
     private readonly List<Cell> _cells = new();
     /// <summary>
