@@ -20,7 +20,7 @@ public sealed class Grid : Panel
     public string? Header;
 
     /// <summary>Where the cells start: below the header strip when there is one.</summary>
-    private int Top => Header is { Length: > 0 } ? 6 + HeadH : 6;
+    private int CellsTop => Header is { Length: > 0 } ? 6 + HeadH : 6;
 
     private readonly List<Cell> _cells = new();
     /// <summary>
@@ -64,13 +64,13 @@ public sealed class Grid : Panel
         // At a width of 650 with 3 columns, (610 - 12) / 3 gives cells 199 pixels wide.
         int w = Math.Max(1, (Width - 40 - (cols - 1) * Gap)) / cols;
         // Rows share the height, capped at MaxCellH. Below 28 rows are too short to read, so floor it there.
-        int h = Math.Max(28, Math.Min(MaxCellH, Math.Max(1, Height - Top - 6 - (rows - 1) * Gap) / rows));
+        int h = Math.Max(28, Math.Min(MaxCellH, Math.Max(1, Height - CellsTop - 6 - (rows - 1) * Gap) / rows));
 
         // Cells fill row by row, left to right, in the order they were added.
         for (int i = 0; i < n; i++)
         {
             int r = i / cols, c = i % cols;
-            _cells[i].Rect = new Rectangle(20 + c * (w + Gap), Top + r * (h + Gap), w, h);
+            _cells[i].Rect = new Rectangle(20 + c * (w + Gap), CellsTop + r * (h + Gap), w, h);
             // Info dot hugs the Rect's top-right corner.
             _cells[i].InfoHit = string.IsNullOrWhiteSpace(_cells[i].Description)
                 ? Rectangle.Empty
@@ -94,8 +94,8 @@ public sealed class Grid : Panel
         if (Header is { Length: > 0 })
         {
             string head = Header.ToUpperInvariant();
-            // The title sits in the strip just above Top, so it follows whatever Top says.
-            float x = 20f, y = Top - Theme.Label.Height - 10;
+            // The title sits in the strip just above CellsTop, so it follows whatever CellsTop says.
+            float x = 20f, y = CellsTop - Theme.Label.Height - 10;
             Theme.DrawTracked(g, head, Theme.Label, Theme.Bronze, x, y, 1.8f);
             float tw = Theme.MeasureTracked(g, head, Theme.Label, 1.8f);
             using (Pen line = new(Color.FromArgb(120, Theme.BronzeDim)))
@@ -107,7 +107,7 @@ public sealed class Grid : Panel
 
         if (_cells.Count == 0)
         {
-            TextRenderer.DrawText(g, "Nothing published yet.", Theme.Body, new Rectangle(20, Top + 8, Width - 40, 30), Theme.Ash,
+            TextRenderer.DrawText(g, "Nothing published yet.", Theme.Body, new Rectangle(20, CellsTop + 8, Width - 40, 30), Theme.Ash,
                 TextFormatFlags.Default);
             return;
         }
