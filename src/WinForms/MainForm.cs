@@ -32,10 +32,10 @@ public sealed class MainForm : Form
 
     readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(30) };
     readonly Panel _header = new();
-    readonly NavRail _nav = new(new[] { "Game", "Addons", "Settings", "Help", "Your account" }) { };
-    readonly Ledger _gameList = new() { };
-    readonly Ledger _addonList = new() { };
-    readonly Ledger _patchList = new() { };
+    readonly NavRail _nav = new(new[] { "Game", "Addons", "Settings", "Help", "Your account" });
+    readonly Ledger _gameList = new();
+    readonly Ledger _addonList = new();
+    readonly Ledger _patchList = new();
     readonly Grid _moduleGrid = new() { Header = "Server modules" };
     readonly ProgressStrip _strip = new();
     readonly Label _status = new();
@@ -45,7 +45,7 @@ public sealed class MainForm : Form
     readonly ActionButton _refresh = new("Refresh");
     readonly LogChip _logChip = new();
     readonly UpdateChip _updateChip = new();
-    readonly ToolTip _tips = new() { };
+    readonly ToolTip _tips = new();
     readonly ActionButton _cancel = new("Cancel");
     readonly Panel[] _pages;
     readonly Auth _auth = Auth.Load();
