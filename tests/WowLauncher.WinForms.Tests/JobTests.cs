@@ -79,7 +79,7 @@ public class JobTests : IClassFixture<PortalFixture>
     static object? Get(object target, string field)
         => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
 
-    [Fact] // 1
+    [Fact]
     public void Start_reads_the_realm_and_the_groups_from_the_manifest()
     {
         var m = _portal.Manifest;
@@ -88,7 +88,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Equal(new[] { "installers", "addons" }, m.Groups.Select(g => g.Id));
     }
 
-    [Fact] // 2
+    [Fact]
     public void The_chosen_game_folder_is_saved_and_read_back()
     {
         using var dir = new TempDir();
@@ -98,7 +98,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Equal(dir.Path, Call(form, "LoadSettings"));
     }
 
-    [Fact] // 3
+    [Fact]
     public async Task Sign_in_refuses_a_wrong_password_and_its_token_opens_the_content_index()
     {
         string url = _portal.Url + "/api/content/player-client";
@@ -110,7 +110,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Contains(index.Files, f => f.Path == "optional/readme.txt");
     }
 
-    [Fact] // 4
+    [Fact]
     public void Check_of_an_empty_folder_lists_the_client_but_not_optional_or_launcher_files()
     {
         using var dir = new TempDir();
@@ -119,7 +119,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.DoesNotContain(plan.Download, f => Patch.IsOptional(f.Path) || SyncPlan.IsLauncherOwned(f.Path));
     }
 
-    [Fact] // 5
+    [Fact]
     public async Task Install_brings_the_folder_up_to_date_with_installer_and_realmlist()
     {
         using var dir = new TempDir();
@@ -158,7 +158,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Null(GameFolder.CurrentRealmlist(dir.Path));
     }
 
-    [Fact] // 6
+    [Fact]
     public async Task Our_addon_installs_into_Interface_AddOns()
     {
         using var dir = new TempDir();
@@ -195,7 +195,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.True(File.Exists(Path.Combine(dir.Path, "Interface", "AddOns", "RealmBank", "RealmBank.toc")));
     }
 
-    [Fact] // 7
+    [Fact]
     public async Task Published_patches_download_disabled_and_enable()
     {
         using var dir = new TempDir();
@@ -211,7 +211,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Equal(Patch.State.Enabled, Patch.StateOf(patch, dir.Path));
     }
 
-    [Fact] // 8
+    [Fact]
     public void Server_modules_show_on_off_and_installed_and_only_a_published_source_opens()
     {
         using var form = new MainForm();
@@ -222,7 +222,7 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Equal(new[] { true, false, false }, cells.Select(c => c.OnClick != null));
     }
 
-    [Fact] // 9
+    [Fact]
     public void Your_account_opens_the_portal_account_page_in_the_browser()
     {
         using var dir = new TempDir();
@@ -237,15 +237,15 @@ public class JobTests : IClassFixture<PortalFixture>
         Assert.Equal(_portal.Url + "/panel", File.ReadAllText(opened).Trim());
     }
 
-    [Fact] // 10
+    [Fact]
     public void Log_window_shows_the_log()
     {
-        Log.Write("job-10 marker");
+        Log.Write("log window marker");
         using var window = new LogWindow();
-        Assert.Contains("job-10 marker", window.Controls.OfType<TextBox>().Single().Text);
+        Assert.Contains("log window marker", window.Controls.OfType<TextBox>().Single().Text);
     }
 
-    [Fact] // 11
+    [Fact]
     public async Task A_newer_launcher_is_offered_and_its_download_verifies()
     {
         var launcher = _portal.Manifest.Launcher!;
@@ -255,7 +255,7 @@ public class JobTests : IClassFixture<PortalFixture>
         await _portal.Fetch(build.Url!, Path.Combine(dir.Path, $"WowLauncher-{launcher.Version}.exe"), build.Sha256);
     }
 
-    [Fact] // 12
+    [Fact]
     public async Task Play_starts_Wow_exe_in_the_game_folder()
     {
         using var dir = new TempDir();
