@@ -155,8 +155,8 @@ public sealed partial class SyncRevisionRowViewModel : ObservableObject
         Tag = current ? Loc.T("Sync_History_Current")
             : rev.Kind == "conflict-candidate" ? Loc.T("Sync_History_ConflictCopy")
             : rev.Kind == "restore" && rev.RestoredFrom is not null
-              && all.TryGetValue(rev.RestoredFrom, out var a)
-                ? Loc.F("Sync_History_RestoredFrom", SettingsSyncViewModel.FormatTime(a.CreatedAt))
+              && all.TryGetValue(rev.RestoredFrom, out var source)
+                ? Loc.F("Sync_History_RestoredFrom", SettingsSyncViewModel.FormatTime(source.CreatedAt))
             : rev.Kind == "restore" ? Loc.T("Sync_History_Restored")
             : "";
         // The current revision can never be restored, and no row can when restore is not allowed.
