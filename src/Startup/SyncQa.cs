@@ -9,7 +9,7 @@ namespace WowLauncher.Startup;
 /// </summary>
 internal static class SyncQa
 {
-    private const string SlugA = "elwynn";
+    private const string RealmSlug = "elwynn";
     private const string AccountKey = "v1/classic-era-42597/bindings/account/elwynn/-/2";
 
     /// <summary>
@@ -97,7 +97,7 @@ internal static class SyncQa
             "sync-signedout" => SyncOverview.Of(SyncOverviewState.SignedOut),
             "sync-conflict" => new SyncOverview(SyncOverviewState.Active, SyncMode.On, new[]
             {
-                new RealmSyncStatus(SlugA, RealmSyncState.Saved, new[]
+                new RealmSyncStatus(RealmSlug, RealmSyncState.Saved, new[]
                 {
                     new SyncDocumentStatus(key, new SyncDocumentHeadDto
                     {
@@ -111,7 +111,7 @@ internal static class SyncQa
             }),
             _ => new SyncOverview(SyncOverviewState.Active, SyncMode.On, new[]
             {
-                new RealmSyncStatus(SlugA, RealmSyncState.Saved,
+                new RealmSyncStatus(RealmSlug, RealmSyncState.Saved,
                     new[] { new SyncDocumentStatus(key, head, false) }),
                 new RealmSyncStatus("barrens", RealmSyncState.NothingSaved, Array.Empty<SyncDocumentStatus>())
             })
