@@ -15,8 +15,8 @@ public sealed record SyncDocumentKey(string Key, SyncDescriptor Descriptor, stri
     {
         var s = key.Split('/');
         if (s.Length != 7 || s[0] != "v1" || s.Any(p => p.Length == 0)) return null;
-        var flavor = s[1].LastIndexOf('-');
-        if (flavor <= 0 || !uint.TryParse(s[1].AsSpan(flavor + 1), NumberStyles.None, CultureInfo.InvariantCulture, out _))
+        var flavorEnd = s[1].LastIndexOf('-');
+        if (flavorEnd <= 0 || !uint.TryParse(s[1].AsSpan(flavorEnd + 1), NumberStyles.None, CultureInfo.InvariantCulture, out _))
             return null;
         var descriptor = (descriptors ?? SyncDescriptors.All).FirstOrDefault(d =>
             d.Family == s[2] && (d.IsCharacter ? "character" : "account") == s[3] && d.TypeSegment == s[6]);
