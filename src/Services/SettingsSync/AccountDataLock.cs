@@ -49,7 +49,7 @@ public sealed class AccountDataLock : IDisposable
         if (fileLockingDisabled is null ? FileLockingDisabled : fileLockingDisabled())
             return null;
         var held = new List<FileStream>();
-        var deadline = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         // Full paths without a trailing separator make "x" and "x/" one entry, so the same
         // directory is never opened twice. Ordinal ordering gives every process the same order.
         foreach (var dir in realmDirs
@@ -63,7 +63,7 @@ public sealed class AccountDataLock : IDisposable
                 // The wait bounds the whole set, not each directory: with the 2 s default, if
                 // earlier locks took 1.5 s this one gets 0.5 s. Once the time is spent, the
                 // remaining wait is zero or negative and TryOpenAsync makes a single attempt.
-                stream = await TryOpenAsync(Path.Combine(dir, FileName), wait - deadline.Elapsed, ct)
+                stream = await TryOpenAsync(Path.Combine(dir, FileName), wait - clock.Elapsed, ct)
                     .ConfigureAwait(false);
             }
             catch
