@@ -38,7 +38,7 @@ public sealed class SyncCapability : IEquatable<SyncCapability>
         Mode != SyncMode.Off && _families.TryGetValue(family, out bool active) && active;
 
     /// <summary>
-    /// Restore needs the full On mode; ApiOnly still allows IsActive but never restore.
+    /// Restore needs the full On mode; UploadOnly still allows IsActive but never restore.
     /// </summary>
     public bool RestoreAllowed(string family) => Mode == SyncMode.On && IsActive(family);
 
